@@ -53,7 +53,7 @@ public sealed record StreamSettings(uint DisplayID, StreamQuality Quality, bool 
         // defaults. The order must match Encode.
         if (r.Remaining >= 4) s = s with { ViewerWidth = r.U16(), ViewerHeight = r.U16() };
         if (r.Remaining >= 1) s = s with { Hevc = (r.U8() & 1) != 0 };
-        if (r.Remaining >= 1) s = s with { MaxFrameRate = Math.Min(120, r.U8()) };
+        if (r.Remaining >= 1) s = s with { MaxFrameRate = Math.Min(120, (int)r.U8()) };
         if (r.Remaining >= 4) s = s with { FitWidth = r.U16(), FitHeight = r.U16() };
         // Flag bit 1 is LtrRecovery and bit 2 is RollingCanvas. FitScale follows in the same
         // two-byte tail.

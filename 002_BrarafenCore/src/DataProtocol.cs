@@ -72,7 +72,7 @@ public sealed class MediaCipher
     {
         // Packets under 29 bytes, the 13-byte header plus 16 more, are dropped here.
         var key = MediaWire.Peek(d);
-        if (key is not { } h || h.LinkID != LinkID || h.Kind is < (byte)MediaKind.Hello or > (byte)MediaKind.Put) { return null; }
+        if (key is not { } h || h.LinkID != LinkID || h.Kind is < (byte)MediaKind.Hello or > (byte)MediaKind.Keepalive) { return null; }
 
         var sequence = BinaryPrimitives.ReadUInt64BigEndian(d.Slice(5, 8));
         // Checked before decryption, but marked only after authentication succeeds, so forged

@@ -21,7 +21,7 @@ internal static class HostRateLimits
         {
             return StreamQualities.MaxBitrate(quality);
         }
-        var appleStreamCeiling = quality == StreamQuality.High ? 150_000_000 : 60_000_000;
+        var appleStreamCeiling = quality == StreamQuality.Best ? 150_000_000 : 60_000_000;
         // The cast is applied after the cap, so the value always fits in an int.
         return Math.Max(StreamQualities.MaxBitrate(quality), (int)Math.Min(appleStreamCeiling, pixelRate * 0.15));
     }

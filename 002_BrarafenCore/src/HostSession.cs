@@ -240,7 +240,7 @@ public sealed class HostSession
         _wake = null;
         _receiver.CancelAll();
         // Senders are cancelled quietly, since the channel is closing anyway.
-        foreach (var sender in _senders.Values) sender.Cancel(tellViewer: false);
+        foreach (var sender in _senders.Values) sender.Cancel(notifyPeer: false);
         _senders.Clear();
         _media?.Close();
         _media = null;
@@ -648,7 +648,7 @@ public sealed class HostSession
     }
 
     // Whether the queueing delay clearly exceeds the round trip.
-    bool QueueGrowing => _frameRTT.Estimate(Timestamp.Now()) is { } qe && qe.queue > qe.rtt * 1.5 + 0.03;
+    bool QueueGrowing => _frameRTT.Estimate(Timestamp.Now()) is { } qe && qe.Average > qe.Floor * 1.5 + 0.03;
     double PacingRate => _burstPacing.Rate(_bitrate);
 
     /// <summary>The encoder's bit rate: the current budget less the media link's parity,
@@ -801,7 +801,7 @@ public sealed class HostSession
         double lossRate = _mediaActive ? _media?.LossRate ?? 0 : 0;
         int rateBefore = _bitrate;
         _bitrate = _rateControl.Next(_bitrate, BitrateCeiling(quality), _encodedThisWindow,
-                                    estimate.rtt, estimate.queue, lossRate,
+                                    estimate.Floor, estimate.Average, lossRate,
                                     _channel.PendingBytes, windowSeconds: 0.25,
                                     wireBytes: _bytesThisWindow);
         // Any cut marks the path as limited. That changes how restarts pick their rate and lets
@@ -814,9 +814,9 @@ public sealed class HostSession
         // Mean wire rate in bit/s over the kept windows. For example, 8 windows totalling
         // 1,000,000 bytes give 8,000,000 bits / 2 s = 4,000,000 bit/s.
         double windowed = _recentWindowBytes.Sum() * 8 / (_recentWindowBytes.Count * 0.25);
-        if (_delayGuard.Next(_bitrate, estimate.rtt, _frameRTT.Standing(now),
+        if (_delayGuard.Next(_bitrate, estimate.Floor, _frameRTT.Standing(now),
                              (_mediaActive ? _media?.RecentDeliveredRate : null),
-                             _encodedThisWindow > 0, window: 0.25, wireRate: windowed) is int standing)
+                             _encodedThisWindow > 0, elapsed: 0.25, sent: windowed) is int standing)
         {
             // Only a decrease is applied, never below EvidenceFloor, and the adaptive
             // state adopts this exact value.
@@ -824,7 +824,7 @@ public sealed class HostSession
             if (attempt < _bitrate) { _bitrate = attempt; _pathLimited = true; _rateControl.MeasuredCut(attempt); }
         }
         if (_media is { } media) {
-            double pathRTT = estimate.queue ?? estimate.rtt;
+            double pathRTT = estimate.Average ?? estimate.Floor;
             media.PathRTT = pathRTT; media.PacingRate = PacingRate; media.Budget = _bitrate;
             // Parity follows the observed loss, within a floor set by the path delay and a 50% cap.
             media.ParityRatio = Math.Min(0.50, Math.Max(HostRateLimits.ParityFloor(pathRTT), lossRate * 4));
@@ -934,7 +934,7 @@ public sealed class HostSession
         if (!_policy.Files) { _channel.Send(MsgType.DirectoryListing, new DirectoryListing(id, path, "File transfer is turned off on the remote computer.", []).Encode()); return; }
         Task.Run(() =>
         {
-            var listing = ProtectedPaths.IsProtected(_platform.NormalizePath(path)) ? new DirectoryListing(id, path, "That folder is protected and can't be shared.", []) : _platform.ReadDirectory(path, id);
+            var listing = ProtectedPaths.IsProtected(_platform.NormalizePath(path)) ? new DirectoryListing(id, path, "That folder is protected and can't be shared.", []) : _platform.ReadDirectory(_platform.NormalizePath(path), id);
             _queue.Async(() => { if (!_ended) _channel.Send(MsgType.DirectoryListing, listing.Encode()); });
         });
     }
@@ -964,7 +964,7 @@ public sealed class HostSession
                 break;
             case MsgType.FileCancel:
                 _receiver.Cancel(id);
-                if (_senders.Remove(id, out var sender)) sender.Cancel(tellViewer: false);
+                if (_senders.Remove(id, out var sender)) sender.Cancel(notifyPeer: false);
                 else _cancelledRequests.Add(id);
                 break;
         }

@@ -5,8 +5,7 @@ public interface IAudioSource : IDisposable
     Action<byte[]>? OnPacket { get; set; }
     void Start();
     /// <summary>
-    /// The default body means a source with a fixed bitrate need not implement this, and calls on
-    /// it are ignored.
+    /// A source with a fixed bitrate implements this as an empty method, so calls on it are ignored.
     /// </summary>
-    public void SetBitrate(int bitsPerSecond) { }
+    public void SetBitrate(int bitsPerSecond);
 }

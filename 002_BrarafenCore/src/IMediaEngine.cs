@@ -15,9 +15,9 @@ public interface IInputInjector
     void Handle(InputEvent e);
     void ReleaseAll();
     /// <summary>Raised when an injected event is refused. null on an injector that never refuses.</summary>
-    Action<int>? OnInputBlocked { get => null; set { } }
+    Action<int>? OnInputBlocked { get; set; }
     /// <summary>Raised when input is withheld without rejecting one particular event. null on an injector that never does.</summary>
-    Action<string>? OnInputNotice { get => null; set { } }
+    Action<string>? OnInputNotice { get; set; }
 }
 
 /// <summary>No-op cursor monitor, so a sender with only a video source still works.</summary>

@@ -14,7 +14,7 @@ public static class InstallFolderGuard
     /// <summary>
     /// The names the installer puts at the top of the folder. A folder holding anything else is not deleted.
     /// </summary>
-    public static readonly IReadOnlySet<string> ShippedEntries = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
+    public static readonly IReadOnlyCollection<string> ShippedEntries = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
     {
         MainExe, HelperExe, "skylight-build.txt", "README.txt", "PrivateNetwork-NOTICES.txt",
     };

@@ -17,7 +17,7 @@ public sealed class LocalSessionHistory {
     public Guid Begin(Guid computerID, string name, string route) {
         var id = Guid.NewGuid();
         // The newest session goes first, so at the limit the oldest record is dropped.
-        Save([new(id, computerID, name, route, DateTime.UtcNow, null, null, "Connecting", null), .. Records].Take(_limit).ToList());
+        Save(((List<LocalSessionRecord>)[new(id, computerID, name, route, DateTime.UtcNow, null, null, "Connecting", null), .. Records]).Take(_limit).ToList());
         return id;
     }
     public void Connected(Guid id) => Save(Records.Select(r => r.Id == id && r.EndedAt is null ? r with { ConnectedAt = r.ConnectedAt ?? DateTime.UtcNow, Result = "Connected" } : r).ToList());

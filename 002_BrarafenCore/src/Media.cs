@@ -59,7 +59,7 @@ public sealed class ViewerMediaLink
 
     public ViewerMediaLink(MediaOffer offer, IPEndPoint endpoint, SerialQueue queue)
     {
-        _cipher = new(offer.Key, offer.LinkID, client: false);
+        _cipher = new(offer.Key, offer.LinkID, isHost: false);
         _queue = queue; _endpoint = endpoint;
         _socket = new(endpoint.AddressFamily, SocketType.Dgram, ProtocolType.Udp)
         {
@@ -179,7 +179,7 @@ public sealed class ViewerMediaLink
             {
                 _helloAttempts++;
                 _lastSent = now;
-                Transmit(_cipher.Seal(MediaKind.Hello));
+                Transmit(_cipher.Seal(MediaKind.Hello, default));
             }
             return;
         }
@@ -219,7 +219,7 @@ public sealed class ViewerMediaLink
         {
             // Keep NAT mapped when we ask for nothing.
             _lastSent = now;
-            Transmit(_cipher.Seal(MediaKind.Keepalive));
+            Transmit(_cipher.Seal(MediaKind.Keepalive, default));
         }
     }
 
@@ -427,7 +427,7 @@ public sealed class HostMediaLink
         // A fresh 32-byte key per link, given to the viewer through Offer.
         var key = Rand.Bytes(32);
         Offer = new MediaOffer(LinkID, key, port);
-        _cipher = new MediaCipher(key, LinkID, client: true);
+        _cipher = new MediaCipher(key, LinkID, isHost: true);
         listener.Register(this);
         // Don't let the viewer age the path out between frames.
         _keepalive = queue.Every(TimeSpan.FromSeconds(0.25), TimeSpan.FromSeconds(0.25), () =>
@@ -491,7 +491,7 @@ public sealed class HostMediaLink
     public void SendFrame(uint number, bool keyframe, byte[] payload)
     {
         if (_closed) return;
-        var fragments = FrameFragmenter.Fragments(number, keyframe, payload, ParityRatio, audio: false);
+        var fragments = FrameFragmenter.Fragments(number, keyframe, payload, ParityRatio);
         // Each fragment counts its body, fixed overheads of 13 and 16 bytes and IP/UDP, so the
         // wire budget learns how much a frame grows on the wire.
         int wireBytes = fragments.Sum(fragment => fragment.Body.Length + 13 +
@@ -540,7 +540,7 @@ public sealed class HostMediaLink
         {
             (MediaKind Kind, byte[] Body) next;
             // Repairs go ahead of fresh fragments and leave under the Parity kind.
-            if (_urgent.Count > 0) next = (MediaKind.Parity, _urgent.Take());
+            if (_urgent.Count > 0) next = (MediaKind.Video, _urgent.Take());
             else if (_head < _pending.Count) next = _pending[_head++];
             else break;
             QueuedBytes -= next.Body.Length;

@@ -15,6 +15,7 @@ public sealed class MemoryTransport : ITransport
     public Action<byte[]>? OnReceive { get; set; }
     public Action<string?>? OnClose { get; set; }
     public int PendingBytes => 0;
+    public string? RemoteAddress => null;
 
     private MemoryTransport(SerialQueue queue) { _queue = queue; }
 

@@ -190,7 +190,7 @@ public static class ProtectedPaths
         // -1 = INVALID_HANDLE_VALUE.
         var h = CreateFileW(path, 0, 7 /* FILE_SHARE_ALL */, nint.Zero,
             3 /* OPEN_EXISTING */, 0x0200_0000 /* FILE_FLAG_BACKUP_SEMANTICS: incl. dirs */, nint.Zero);
-        if (h == new nint(-1)) return null;
+        if (h == (nint)(-1)) return null;
         try
         {
             var buffer = new System.Text.StringBuilder(1024);

@@ -23,7 +23,7 @@ public interface ITransport
     string PathDescription { get; }
 
     /// <summary>The remote address of the path, when there is one.</summary>
-    string? RemoteAddress => null;
+    string? RemoteAddress { get; }
 
     void Start();
     void Send(byte[] data);

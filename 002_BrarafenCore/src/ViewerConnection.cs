@@ -218,7 +218,7 @@ public sealed class ViewerConnection
                     {
                         // The label is capped at 64 UTF-16 characters.
                         var label = DeviceName.Length > 64 ? DeviceName[..64] : DeviceName;
-                        channel.Send(MsgType.TrustRequest, new ByteWriter(64).U8(1)
+                        channel.Send(MsgType.TrustDevice, new ByteWriter(64).U8(1)
                             .Raw(DeviceKey.PublicKey)
                             .String(label)
                             .ToArray());
@@ -770,11 +770,12 @@ public sealed class ViewerConnection
             // Preparing is every bit as cancellable as Running.
             if (!_transfers.TryGetValue(id, out var status)
                 || status.Phase is not (TransferPhase.Running or TransferPhase.Preparing)) return;
+            // Reported first, so the sender's own failure report below finds the transfer ended.
+            Update(id, s => s with { Phase = TransferPhase.Failed, Message = "Cancelled " + s.Name + "." });
             // Our own upload is cancelled locally; a download must be stopped on the host.
             if (_uploads.Remove(id, out var sender)) sender.Cancel(true);
             else _channel?.Send(MsgType.FileCancel, new ByteWriter(64).U32(id).ToArray());
             Receiver.Cancel(id);
-            Update(id, s => s with { Phase = TransferPhase.Failed, Message = "Cancelled " + s.Name + "." });
         });
     }
 
@@ -841,7 +842,7 @@ public sealed class ViewerConnection
                         CancelRemote(id);
                         Update(id, s => s with { Phase = TransferPhase.Failed, Message = "Couldn't save " + s.Name + " — this computer may be out of space." });
                         break;
-                    case FileReceiver.ChunkResult.Ignored:
+                    case FileReceiver.ChunkResult.Unknown:
                         break;
                 }
                 break;

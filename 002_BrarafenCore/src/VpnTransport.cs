@@ -20,6 +20,7 @@ public sealed class VpnTransport : ITransport
     public Action<byte[]>? OnReceive { get; set; }
     public Action<string?>? OnClose { get; set; }
     public int PendingBytes => _inner.PendingBytes;
+    public string? RemoteAddress => null;
 
     private bool _ready, _finished;
 
