@@ -158,7 +158,8 @@ public sealed class ClientHandshake
     {
         if (_done) return;
         _done = true;
-        if (outcome is Failure) _transport.OnReceive = null;
+        // A failed attempt is reported with its own message, not the close that follows it.
+        if (outcome is Failure) { _transport.OnReceive = null; _transport.OnClose = null; }
         _finish?.Invoke(outcome);
     }
 }

@@ -107,7 +107,7 @@ public sealed class AppModel
         Server.Start();
         OperationsMonitor.Changed += () => Changed?.Invoke();
         OperationsMonitor.HostState = () => (
-            Settings.HostEnabled && Server.State == HostServer.LinkState.Listening,
+            Settings.HostEnabled && Server.State == HostServer.LinkState.Running,
             HostSessions.Count);
         OperationsMonitor.Start();
         _mdns.OnChange = list => Ui(() =>

@@ -1,0 +1,157 @@
+using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Sockets;
+using Brarafen.Core;
+using Xunit;
+
+namespace Brarafen.Tests;
+
+public class SignInTests
+{
+    static int FreePort()
+    {
+        var l = new TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        int port = ((IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        return port;
+    }
+
+    static HostServer Host(int port, bool approval = false, byte[]? totp = null, TrustedDeviceList? trusted = null)
+    {
+        var server = new HostServer(new HostServer.Settings(true, "Test PC", "123456789", "secret", approval, new HostPolicy(), port, totp, trusted),
+            new TestHost(), new Ed25519Key()) { Limiter = new AttemptLimiter() };
+        server.Start();
+        Assert.Equal(HostServer.LinkState.Running, server.State);
+        return server;
+    }
+
+    /// <summary>A viewer whose states, session info and video are collected as they arrive.</summary>
+    sealed class Viewer
+    {
+        public readonly ViewerConnection Connection;
+        public readonly BlockingCollection<ViewerConnection.State> States = new();
+        public readonly ConcurrentQueue<ViewerConnection.State> Seen = new();
+        public readonly TaskCompletionSource<SessionInfo> Info = new();
+        public readonly TaskCompletionSource<VideoPacket> Video = new();
+
+        public Viewer(int port, string password)
+        {
+            Connection = new ViewerConnection(new ConnectTarget.Direct("127.0.0.1", port), password, "Viewer", a => a())
+            {
+                OnSessionInfo = (info, _) => Info.TrySetResult(info),
+                OnVideo = v => Video.TrySetResult(v),
+            };
+            Connection.OnState = s => { Seen.Enqueue(s); States.Add(s); };
+        }
+
+        public ViewerConnection.State Final()
+        {
+            Connection.Connect();
+            while (States.TryTake(out var s, 20000))
+                if (s is ViewerConnection.Connected or ViewerConnection.Disconnected) return s;
+            throw new TimeoutException("No final state.");
+        }
+    }
+
+    [Fact]
+    public void ViewerSignsInAndGetsSessionInfoAndVideo()
+    {
+        int port = FreePort();
+        var server = Host(port);
+        var viewer = new Viewer(port, "secret");
+        Assert.IsType<ViewerConnection.Connected>(viewer.Final());
+        Assert.True(viewer.Info.Task.Wait(10000));
+        Assert.Equal("Test display", viewer.Info.Task.Result.Displays[0].Name);
+        Assert.True(viewer.Video.Task.Wait(10000));
+        Assert.True(viewer.Video.Task.Result.IsKeyframe);
+        viewer.Connection.Disconnect();
+        server.Stop();
+    }
+
+    [Fact]
+    public void WrongPasswordIsRefusedThenLockedOut()
+    {
+        int port = FreePort();
+        var server = Host(port);
+        for (int i = 1; i < AttemptLimiter.MaxFailures; i++)
+        {
+            var wrong = new Viewer(port, "guess" + i);
+            Assert.Equal("The password is incorrect.", Assert.IsType<ViewerConnection.Disconnected>(wrong.Final()).Reason);
+        }
+        var last = new Viewer(port, "guess");
+        Assert.IsType<ViewerConnection.Disconnected>(last.Final());
+        Assert.Equal(AuthCode.LockedOut, last.Connection.AuthCode);
+        // Locked out even with the right password.
+        var right = new Viewer(port, "secret");
+        Assert.IsType<ViewerConnection.Disconnected>(right.Final());
+        Assert.Equal(AuthCode.LockedOut, right.Connection.AuthCode);
+        server.Stop();
+    }
+
+    [Fact]
+    public void HostWithAVerificationCodeAsksForItAndAcceptsTheCurrentOne()
+    {
+        int port = FreePort();
+        var secret = Totp.NewSecret();
+        var server = Host(port, totp: secret);
+        var asked = false;
+        var viewer = new Viewer(port, "secret");
+        viewer.Connection.RequestCode = (hello, answer) =>
+        {
+            asked = hello.RequiresCode;
+            answer(Totp.CodeAt(secret, DateTimeOffset.UtcNow.ToUnixTimeSeconds()));
+        };
+        Assert.IsType<ViewerConnection.Connected>(viewer.Final());
+        Assert.True(asked);
+        viewer.Connection.Disconnect();
+
+        var wrongCode = new Viewer(port, "secret");
+        wrongCode.Connection.RequestCode = (_, answer) => answer("000000" == Totp.CodeAt(secret, DateTimeOffset.UtcNow.ToUnixTimeSeconds()) ? "111111" : "000000");
+        Assert.Equal(Totp.BadCodeMessage, Assert.IsType<ViewerConnection.Disconnected>(wrongCode.Final()).Reason);
+        server.Stop();
+    }
+
+    [Fact]
+    public void DeclinedApprovalEndsTheAttempt()
+    {
+        int port = FreePort();
+        var server = Host(port, approval: true);
+        string? askedFor = null;
+        server.Approve = (name, peer, decide) => { askedFor = name; decide(false); return () => { }; };
+        var viewer = new Viewer(port, "secret");
+        Assert.IsType<ViewerConnection.Disconnected>(viewer.Final());
+        Assert.Equal(AuthCode.Declined, viewer.Connection.AuthCode);
+        Assert.Equal("Viewer", askedFor);
+        Assert.Contains(viewer.Seen, s => s is ViewerConnection.AwaitingApproval);
+        server.Stop();
+    }
+
+    [Fact]
+    public void TrustedDeviceSignsInWithoutTheCode()
+    {
+        int port = FreePort();
+        var trusted = new TrustedDeviceList();
+        var device = new Ed25519Key();
+        trusted.Enroll(device.PublicKey, "Laptop");
+        var identity = new Ed25519Key();
+        var server = new HostServer(new HostServer.Settings(true, "Test PC", "123456789", "secret", false, new HostPolicy(), port, Totp.NewSecret(), trusted),
+            new TestHost(), identity) { Limiter = new AttemptLimiter() };
+        server.Start();
+        var viewer = new Viewer(port, "secret");
+        viewer.Connection.DeviceKey = device;
+        viewer.Connection.TrustedBy = identity.PublicKey;
+        viewer.Connection.RequestCode = (_, answer) => throw new InvalidOperationException("A trusted device is not asked for the code.");
+        Assert.IsType<ViewerConnection.Connected>(viewer.Final());
+        viewer.Connection.Disconnect();
+
+        // A device the host no longer trusts is told so, and asked for the code next time.
+        trusted.Clear();
+        var removed = new Viewer(port, "secret");
+        removed.Connection.DeviceKey = device;
+        removed.Connection.TrustedBy = identity.PublicKey;
+        Assert.IsType<ViewerConnection.Disconnected>(removed.Final());
+        Assert.True(removed.Connection.TrustRejected);
+        server.Stop();
+    }
+}
