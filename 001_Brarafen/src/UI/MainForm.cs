@@ -9,7 +9,7 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using Brarafen.App;
 using Brarafen.Core;
-using Brarafen.Core.Mdns;
+using static Brarafen.Core.Mdns;
 
 namespace Brarafen.UI;
 
