@@ -37,7 +37,7 @@ public sealed class VideoView : Control
     /// Bounds on queued input: at most 30 packets or 16 &lt;&lt; 20 = 16,777,216 bytes, whichever
     /// is reached first.
     /// </summary>
-    private readonly VideoDecodeMailbox _queue = new(maxPackets: 30, maxBytes: 16 << 20);
+    private readonly VideoDecodeMailbox _queue = new(maxFrames: 30, maxBytes: 16 << 20);
     private readonly AutoResetEvent _wake = new(false);
     /// <summary>
     /// Written on the UI thread and read on the render thread, hence volatile.
@@ -151,9 +151,9 @@ public sealed class VideoView : Control
         // The mailbox decides whether a keyframe is needed and whether the render thread must be
         // woken.
         var r = _queue.Offer(p);
-        if (r.RequestKeyframe)
+        if (r.KeyframeRequested)
             RequestKeyframe?.Invoke();
-        if (r.SignalWake)
+        if (r.Accepted)
             _wake.Set();
     }
 
@@ -199,7 +199,7 @@ public sealed class VideoView : Control
         {
             // Null means nothing to decode. The loop then only redraws on request, and sleeps up
             // to 100 ms or until woken.
-            VideoPacket? p = _queue.Take(ref generation);
+            VideoPacket? p = _queue.Take(out generation);
             if (viewGeneration != generation)
             {
                 // New connection: anything still held for the old one is gone.
