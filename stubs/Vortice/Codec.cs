@@ -88,16 +88,39 @@ internal abstract class TransformCore
     }
 }
 
-/// <summary>NV12 in, Annex-B out; synchronous, one output per input.</summary>
+/// <summary>
+/// NV12 in, Annex-B out; synchronous, one output per input. Through ICodecAPI it takes a forced
+/// keyframe, a keyframe interval and a mean bitrate: a picture whose deflated size exceeds its
+/// share of the bitrate is sent with the low bits of its samples dropped, the fewest that fit.
+/// </summary>
 internal sealed class H264EncoderCore : TransformCore
 {
+    static readonly Guid ForceKeyFrame = new("398c1b98-8353-475a-9ef2-8f265d260345");
+    static readonly Guid GopSize = new("95f31b26-95a4-41aa-9303-246a7fc6eef1");
+    static readonly Guid MeanBitRate = new("f7222374-2144-4815-b550-a37f8e12ee52");
+
     byte[]? _previous;
     IMFMediaType? _output, _input;
+    bool _forceKey;
+    uint _gop, _sinceKey, _bitrate, _fps = 30;
+
+    public int SetCodecValue(Guid api, ulong value)
+    {
+        if (api == ForceKeyFrame) _forceKey = value != 0;
+        else if (api == GopSize) _gop = (uint)value;
+        else if (api == MeanBitRate) _bitrate = (uint)value;
+        // Low latency, rate control mode, B-frames and quality/speed change nothing here.
+        return 0;
+    }
 
     public override void SetOutputType(IMFMediaType type)
     {
         if (!Size(type, out Width, out Height) || Width <= 0 || Height <= 0 || (Width | Height) % 2 != 0)
             throw new SharpGenException(new Result(unchecked((int)0xC00D36B4)), "Unsupported frame size."); // MF_E_INVALIDMEDIATYPE
+        try { MediaFactory.MFGetAttributeSize(type, MediaTypeAttributeKeys.FrameRate, out var rate, out var per); _fps = Math.Max(1, rate / Math.Max(1, per)); }
+        catch (SharpGenException) { }
+        try { _bitrate = type.GetUInt32(MediaTypeAttributeKeys.AvgBitrate); }
+        catch (SharpGenException) { }
         _output = type;
     }
 
@@ -118,22 +141,43 @@ internal sealed class H264EncoderCore : TransformCore
         if (_input == null) throw new SharpGenException(ResultCode.TransformTypeNotSet);
         var frame = Bytes(sample);
         if (frame.Length != Width * Height * 3 / 2) throw new ArgumentException("The sample is not one NV12 picture of the set size.");
-        bool key = _previous == null;
+        bool key = _previous == null || _forceKey || (_gop > 0 && _sinceKey + 1 >= _gop);
+        _forceKey = false;
+        _sinceKey = key ? 0 : _sinceKey + 1;
+        // A keyframe may take eight pictures' share of the bitrate; 0 is no limit.
+        long budget = _bitrate == 0 ? long.MaxValue : _bitrate / 8 / _fps * (key ? 8 : 1);
+        byte[] picture = frame, payload = [];
+        for (int dropped = 0; dropped <= 6; dropped += 2)
+        {
+            picture = Reduce(frame, dropped);
+            if (key) payload = Deflate(picture);
+            else
+            {
+                var difference = new byte[picture.Length];
+                for (int i = 0; i < picture.Length; i++) difference[i] = (byte)(picture[i] ^ _previous![i]);
+                payload = Deflate(difference);
+            }
+            if (payload.Length <= budget) break;
+        }
         var w = new MemoryStream();
         if (key)
         {
             Nal(w, 0x67, [(byte)(Width >> 8), (byte)Width, (byte)(Height >> 8), (byte)Height]);  // SPS
             Nal(w, 0x68, [0xCE]);                                                                // PPS
-            Nal(w, 0x65, Deflate(frame));                                                        // IDR slice
         }
-        else
-        {
-            var difference = new byte[frame.Length];
-            for (int i = 0; i < frame.Length; i++) difference[i] = (byte)(frame[i] ^ _previous![i]);
-            Nal(w, 0x41, Deflate(difference));                                                   // non-IDR slice
-        }
-        _previous = frame;
+        Nal(w, key ? (byte)0x65 : (byte)0x41, payload);                                          // IDR or non-IDR slice
+        // The next difference is taken against what the decoder will hold.
+        _previous = picture;
         Ready.Enqueue((w.ToArray(), key, sample.SampleTime));
+    }
+
+    static byte[] Reduce(byte[] frame, int bits)
+    {
+        if (bits == 0) return frame;
+        var mask = (byte)(0xFF << bits);
+        var reduced = new byte[frame.Length];
+        for (int i = 0; i < frame.Length; i++) reduced[i] = (byte)(frame[i] & mask);
+        return reduced;
     }
 
     /// <summary>A start code, the header byte, the payload with emulation prevention, and the stop bit.</summary>

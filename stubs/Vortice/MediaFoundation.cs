@@ -236,6 +236,30 @@ public sealed class IMFTransform : IMFAttributes
         _native = pointer;
     }
 
+    /// <summary>An encoder answers for ICodecAPI: its SetValue calls come back here.</summary>
+    protected override void Created(IntPtr unknown)
+    {
+        if (Core is H264EncoderCore) StandInSetCodecApi(unknown, CodecSetValue);
+    }
+
+    delegate int SetValueCallback(IntPtr unknown, ref Guid api, IntPtr variant);
+    static readonly SetValueCallback CodecSetValue = (IntPtr unknown, ref Guid api, IntPtr variant) =>
+    {
+        if (Find(unknown) is not IMFTransform { Core: H264EncoderCore encoder }) return unchecked((int)0x80004005);
+        // The VARIANT's type, then its value 8 bytes in: the numbers and booleans ICodecAPI takes.
+        ulong? value = Marshal.ReadInt16(variant) switch
+        {
+            3 or 19 => (uint)Marshal.ReadInt32(variant + 8),        // VT_I4, VT_UI4
+            11 => Marshal.ReadInt16(variant + 8) != 0 ? 1u : 0u,     // VT_BOOL
+            20 or 21 => (ulong)Marshal.ReadInt64(variant + 8),       // VT_I8, VT_UI8
+            _ => null,
+        };
+        return value is { } v ? encoder.SetCodecValue(api, v) : unchecked((int)0x80070057); // E_INVALIDARG
+    };
+
+    [DllImport("ole32.dll")]
+    static extern void StandInSetCodecApi(IntPtr unknown, SetValueCallback callback);
+
     public IMFAttributes Attributes => Core.Attributes;
     public void SetInputType(int stream, IMFMediaType type, int flags) => Core.SetInputType(type);
     public void SetOutputType(int stream, IMFMediaType type, int flags) => Core.SetOutputType(type);

@@ -60,6 +60,7 @@ public class ComObject : IDisposable
                     var ours = ManagedClass;
                     Marshal.ThrowExceptionForHR(CoCreateInstance(ref ours, IntPtr.Zero, 1, ref unknown, out _pointer));
                     Issued[_pointer] = this;
+                    Created(_pointer);
                 }
                 return _pointer;
             }
@@ -75,6 +76,9 @@ public class ComObject : IDisposable
     public T QueryInterface<T>() where T : ComObject => QueryInterfaceOrNull<T>() ?? throw new InvalidCastException($"No such interface: {typeof(T).Name}.");
 
     public T? QueryInterfaceOrNull<T>() where T : ComObject => Query(typeof(T)) as T;
+
+    /// <summary>Called once the object has its native IUnknown.</summary>
+    protected virtual void Created(IntPtr unknown) { }
 
     /// <summary>Another interface of the same object; by default the object itself when it is one.</summary>
     protected virtual ComObject? Query(Type type) => type.IsInstanceOfType(this) ? this : null;
