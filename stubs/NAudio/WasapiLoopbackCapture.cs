@@ -47,3 +47,42 @@ public sealed class WasapiLoopbackCapture : IWaveIn
 
     public void Dispose() => _recording = false;
 }
+
+/// <summary>
+/// Stand-in for NAudio.WinMM's WaveOutEvent on machines without Windows audio endpoints: it plays
+/// nothing, but takes what it is given at the rate a device would and counts it.
+/// </summary>
+public sealed class WaveOutEvent : IWavePlayer
+{
+    IWaveProvider? _source;
+    volatile bool _playing;
+
+    public long BytesPlayed { get; private set; }
+    public float Volume { get; set; } = 1;
+    public PlaybackState PlaybackState => _playing ? PlaybackState.Playing : PlaybackState.Stopped;
+    public WaveFormat OutputWaveFormat => _source!.WaveFormat;
+    public event EventHandler<StoppedEventArgs>? PlaybackStopped;
+
+    public void Init(IWaveProvider source) => _source = source;
+
+    public void Play()
+    {
+        if (_playing || _source == null) return;
+        _playing = true;
+        new Thread(() =>
+        {
+            var format = _source.WaveFormat;
+            var buffer = new byte[format.AverageBytesPerSecond / 100];
+            while (_playing)
+            {
+                BytesPlayed += _source.Read(buffer, 0, buffer.Length);
+                Thread.Sleep(10);
+            }
+            PlaybackStopped?.Invoke(this, new StoppedEventArgs());
+        }) { IsBackground = true, Name = "wave-out" }.Start();
+    }
+
+    public void Pause() => _playing = false;
+    public void Stop() => _playing = false;
+    public void Dispose() => _playing = false;
+}

@@ -172,7 +172,7 @@ public sealed class AppModel
     {
         var (quick, remote) = KnownRoutes(c);
         return (await RouteRace.RunAsync(
-            quick, remote, cancel: cancel, grace: 0.7, timeout: 3.0, pace: 0.35).ConfigureAwait(false))?.Route;
+            quick, remote, cancel: cancel, localTimeout: 0.7, otherTimeout: 3.0, grace: 0.35).ConfigureAwait(false))?.Route;
     }
     public void RefreshNearby()
     {
@@ -253,13 +253,13 @@ public sealed class AppModel
         SetSavedPassword(c.Id, null);
     }
 
-    public byte[] TotpSecret
+    public byte[]? TotpSecret
     {
         get
         {
             string? b32 = Store.Secret("host-totp-secret");
             // Returns null when no secret is stored.
-            return b32 is null ? null! : Base32.Decode(b32);
+            return b32 is null ? null : Base32.Decode(b32);
         }
     }
 

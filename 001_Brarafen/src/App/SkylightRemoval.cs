@@ -79,8 +79,8 @@ internal static class SkylightRemoval
         return new List<StepResult>
         {
             failures.Count == 0
-                ? new StepResult(CleanupStep.AppData, StepOutcome.Done, note.Trim())
-                : new StepResult(CleanupStep.AppData, StepOutcome.Failed, string.Join(" ", failures) + note),
+                ? new StepResult(CleanupStep.DeleteAppData, StepOutcome.Done, note.Trim())
+                : new StepResult(CleanupStep.DeleteAppData, StepOutcome.Failed, string.Join(" ", failures) + note),
         };
     }
 
@@ -105,7 +105,7 @@ internal static class SkylightRemoval
         }
         catch (Exception ex)
         {
-            return new StepResult(CleanupStep.Startup, StepOutcome.Failed, ex.Message);
+            return new StepResult(CleanupStep.RemoveRunAtLogin, StepOutcome.Failed, ex.Message);
         }
 
         // Shortcuts aimed at where this copy runs from. One already aimed at a
@@ -152,7 +152,7 @@ internal static class SkylightRemoval
         {
         }
 
-        return new StepResult(CleanupStep.Startup, StepOutcome.Done,
+        return new StepResult(CleanupStep.RemoveRunAtLogin, StepOutcome.Done,
             removed == 0 ? "There was nothing to remove." : "");
     }
 
@@ -185,7 +185,7 @@ internal static class SkylightRemoval
             // A non-null verdict is the reason to skip. Nothing is scheduled on that path.
             if (verdict is not null)
             {
-                return (new StepResult(CleanupStep.InstallFolder, StepOutcome.Skipped,
+                return (new StepResult(CleanupStep.DeleteInstallFolder, StepOutcome.Skipped,
                     verdict + " Delete the folder " + folder + " yourself."), null)!;
             }
 
@@ -193,7 +193,7 @@ internal static class SkylightRemoval
             // Full paths under the system directory, so neither ping nor cmd is found through PATH
             // or the current directory.
             var command = InstallFolderGuard.DeleteCommand(folder, Path.Combine(system, "PING.EXE"));
-            return (new StepResult(CleanupStep.InstallFolder, StepOutcome.Done,
+            return (new StepResult(CleanupStep.DeleteInstallFolder, StepOutcome.Done,
                     "It is deleted a few seconds after Skylight closes."),
                 AfterClosed: () =>
                 {
@@ -220,7 +220,7 @@ internal static class SkylightRemoval
         }
         catch (Exception ex)
         {
-            return (new StepResult(CleanupStep.InstallFolder, StepOutcome.Failed, ex.Message), null)!;
+            return (new StepResult(CleanupStep.DeleteInstallFolder, StepOutcome.Failed, ex.Message), null)!;
         }
     }
 

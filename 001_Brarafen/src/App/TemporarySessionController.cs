@@ -159,11 +159,11 @@ internal sealed class TemporarySessionController
             // The remote desktop is closed before the network it runs through is shut down.
             CloseSession?.Invoke();
             CloseSession = null;
-            results.Add(new StepResult(CleanupStep.Sessions, StepOutcome.Done));
+            results.Add(new StepResult(CleanupStep.EndRemoteSession, StepOutcome.Done));
         }
         catch (Exception ex)
         {
-            results.Add(new StepResult(CleanupStep.Sessions, StepOutcome.Failed, ex.Message));
+            results.Add(new StepResult(CleanupStep.EndRemoteSession, StepOutcome.Failed, ex.Message));
         }
 
         // Each step has its own catch, so one failure is reported and the later steps still run.
@@ -175,13 +175,13 @@ internal sealed class TemporarySessionController
         }
         catch (Exception ex)
         {
-            results.Add(new StepResult(CleanupStep.Tailnet, StepOutcome.Failed, ex.Message));
+            results.Add(new StepResult(CleanupStep.RemoveFromTailnet, StepOutcome.Failed, ex.Message));
         }
 
         // The folder is removed only after the network that was given it has shut down.
         results.Add(await DeleteSessionFolderAsync());
         results.Add(ClearClipboard());
-        results.Add(new StepResult(CleanupStep.Finished, StepOutcome.Done));
+        results.Add(new StepResult(CleanupStep.ClearMemory, StepOutcome.Done));
         IsEnded = true;
         return results;
     }
@@ -265,7 +265,7 @@ internal sealed class TemporarySessionController
         ReleaseLock();
         if (!SafeToDelete())
         {
-            return new StepResult(CleanupStep.SessionFolder, StepOutcome.Failed,
+            return new StepResult(CleanupStep.DeleteSessionFolder, StepOutcome.Failed,
                 "The session folder was not where expected, so nothing was deleted.");
         }
         Exception? last = null;
@@ -276,7 +276,7 @@ internal sealed class TemporarySessionController
             {
                 if (!Directory.Exists(Folder))
                 {
-                    return new StepResult(CleanupStep.SessionFolder, StepOutcome.Done);
+                    return new StepResult(CleanupStep.DeleteSessionFolder, StepOutcome.Done);
                 }
 
                 // A junction or symlink is removed without recursing, so the folder it points to
@@ -284,11 +284,11 @@ internal sealed class TemporarySessionController
                 if (new DirectoryInfo(Folder).Attributes.HasFlag(FileAttributes.ReparsePoint))
                 {
                     Directory.Delete(Folder);
-                    return new StepResult(CleanupStep.SessionFolder, StepOutcome.Done);
+                    return new StepResult(CleanupStep.DeleteSessionFolder, StepOutcome.Done);
                 }
 
                 Directory.Delete(Folder, recursive: true);
-                return new StepResult(CleanupStep.SessionFolder, StepOutcome.Done);
+                return new StepResult(CleanupStep.DeleteSessionFolder, StepOutcome.Done);
             }
             catch (Exception ex)
             {
@@ -297,7 +297,7 @@ internal sealed class TemporarySessionController
             }
         }
 
-        return new StepResult(CleanupStep.SessionFolder, StepOutcome.Failed,
+        return new StepResult(CleanupStep.DeleteSessionFolder, StepOutcome.Failed,
             last?.Message + " Delete " + Folder + " yourself.");
     }
 
@@ -307,7 +307,7 @@ internal sealed class TemporarySessionController
         // A clipboard unchanged since the session began is left as it was.
         if (!TemporarySessionPlan.ShouldClearClipboard(_clipboardAtStart, sequenceNow))
         {
-            return new StepResult(CleanupStep.Clipboard, StepOutcome.Skipped, "The clipboard hadn't changed.");
+            return new StepResult(CleanupStep.ClearClipboard, StepOutcome.Skipped, "The clipboard hadn't changed.");
         }
 
         // Clipboard.Clear throws while another process has the clipboard open, so it is retried 5
@@ -317,7 +317,7 @@ internal sealed class TemporarySessionController
             try
             {
                 Clipboard.Clear();
-                return new StepResult(CleanupStep.Clipboard, StepOutcome.Done);
+                return new StepResult(CleanupStep.ClearClipboard, StepOutcome.Done);
             }
             catch
             {
@@ -325,7 +325,7 @@ internal sealed class TemporarySessionController
             }
         }
 
-        return new StepResult(CleanupStep.Clipboard, StepOutcome.Failed,
+        return new StepResult(CleanupStep.ClearClipboard, StepOutcome.Failed,
             "Windows would not let Skylight clear it. Copy something else to replace what is there.");
     }
 

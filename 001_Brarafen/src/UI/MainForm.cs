@@ -393,10 +393,10 @@ sealed class MainForm : Form
 
 	Control ComputerRow(SavedComputer c)
 	{
-		// && binds tighter than ||, so the non-empty ID check guards only the nearby test. The
-		// private-network test compares IDs directly.
-		var nearby = c.HostID.Length > 0 && _model.Nearby.Any(n => n.HostID == c.HostID)
-			|| _model.PrivateNetwork.Peers.Any(p => p.HostID == c.HostID && p.Online);
+		// The non-empty ID check guards both tests, so a computer without an ID never matches a
+		// peer that has none either.
+		var nearby = c.HostID.Length > 0 && (_model.Nearby.Any(n => n.HostID == c.HostID)
+			|| _model.PrivateNetwork.Peers.Any(p => p.HostID == c.HostID && p.Online));
 		var row = RowPanel();
 		var labels = Column();
 		labels.Controls.Add(Theme.Label(c.Name, Theme.Bold));

@@ -440,7 +440,7 @@ internal sealed class TemporaryReportForm : Form
             // Any outcome other than Succeeded or Skipped is reported as Failed.
             var (word, color) = result.Outcome switch
             {
-                StepOutcome.Succeeded => ("Done", Theme.Good),
+                StepOutcome.Done => ("Done", Theme.Good),
                 StepOutcome.Skipped => ("Skipped", Theme.Secondary),
                 _ => ("Failed", Theme.Bad),
             };

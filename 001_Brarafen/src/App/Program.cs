@@ -1,0 +1,38 @@
+using Brarafen.Core;
+
+namespace Brarafen.App;
+
+static class Program
+{
+    [STAThread]
+    static int Main(string[] args)
+    {
+        // Run by the firewall prompt with administrator rights: add the rules and go.
+        if (args.Length >= 1 && args[0] == "--allow-firewall")
+            return args.Length == 2 && int.TryParse(args[1], out var port) && Firewall.ApplyAllowRules(port) ? 0 : 1;
+        if (args.Length >= 1 && args[0] == UpdateArguments.Flag)
+        {
+            var update = UpdateArguments.Parse(args);
+            var refused = update == null ? "The update's instructions were incomplete, so Skylight was not changed." : Updater.Finish(update);
+            if (refused == null) return 0;
+            Log.Error("Finishing an update: " + refused);
+            if (update?.Background != true) MessageBox.Show(refused, "Skylight Update");
+            return 1;
+        }
+
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
+        // Folders of temporary sessions that ended without cleaning up after themselves.
+        TemporarySessionController.SweepStale();
+        TrayContext context;
+        try { context = new TrayContext(background: args.Contains("--background")); }
+        catch (InvalidDataException e)
+        {
+            // Settings or secrets that can't be read are left as they are: nothing is saved over them.
+            MessageBox.Show(e.Message, "Skylight");
+            return 1;
+        }
+        Application.Run(context);
+        return 0;
+    }
+}

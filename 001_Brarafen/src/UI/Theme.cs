@@ -1,0 +1,50 @@
+namespace Brarafen.UI;
+
+/// <summary>Skylight's colours, fonts and the few controls every page builds from.</summary>
+public static class Theme
+{
+    public static readonly Color Background = Color.FromArgb(245, 246, 248);
+    public static readonly Color Card = Color.White;
+    public static readonly Color Border = Color.FromArgb(222, 225, 230);
+    public static readonly Color Text = Color.FromArgb(28, 30, 33);
+    public static readonly Color Secondary = Color.FromArgb(104, 110, 118);
+    public static readonly Color Accent = Color.FromArgb(0, 103, 192);
+    public static readonly Color Good = Color.FromArgb(16, 124, 16);
+    public static readonly Color Warn = Color.FromArgb(157, 93, 0);
+    public static readonly Color Bad = Color.FromArgb(196, 43, 28);
+
+    public static readonly Font Body = new("Segoe UI", 10f);
+    public static readonly Font Small = new("Segoe UI", 9f);
+    public static readonly Font Bold = new("Segoe UI", 10f, FontStyle.Bold);
+    public static readonly Font Title = new("Segoe UI Semibold", 13f);
+    public static readonly Font Heading = new("Segoe UI Semibold", 17f);
+    public static readonly Font Big = new("Segoe UI Light", 22f);
+
+    public static Label Label(string text, Font? font = null, Color? color = null, Padding? margin = null) => new()
+    {
+        Text = text, Font = font ?? Body, ForeColor = color ?? Text, AutoSize = true,
+        Margin = margin ?? new Padding(0, 2, 0, 6), BackColor = Color.Transparent,
+    };
+
+    public static Button PrimaryButton(string text) => new()
+    {
+        Text = text, AutoSize = true, Font = Bold, BackColor = Accent, ForeColor = Color.White,
+        FlatStyle = FlatStyle.Flat, Padding = new Padding(12, 4, 12, 4), Margin = new Padding(0, 4, 8, 4),
+        FlatAppearance = { BorderSize = 0 },
+    };
+
+    public static Button SecondaryButton(string text) => new()
+    {
+        Text = text, AutoSize = true, Font = Body, BackColor = Card, ForeColor = Text,
+        FlatStyle = FlatStyle.Flat, Padding = new Padding(10, 3, 10, 3), Margin = new Padding(0, 4, 8, 4),
+        FlatAppearance = { BorderColor = Border },
+    };
+
+    /// <summary>The program's icon. The artwork is missing: a blank placeholder.</summary>
+    public static Icon AppIcon()
+    {
+        using var blank = new Bitmap(32, 32);
+        using (var g = Graphics.FromImage(blank)) g.Clear(Accent);
+        return Icon.FromHandle(blank.GetHicon());
+    }
+}
