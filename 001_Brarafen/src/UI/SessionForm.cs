@@ -203,14 +203,42 @@ internal sealed class SessionForm : Form
         e.Handled = true;
     }
 
+    /// <summary>The remote cursor's picture as this window's cursor, through a .cur image of it.</summary>
     void Shape(CursorShape shape)
     {
         try
         {
             using var image = new Bitmap(new MemoryStream(shape.Png));
-            _view.Cursor = new Cursor(image.GetHicon());
+            _view.Cursor = new Cursor(CursorFile(image, (int)shape.HotX, (int)shape.HotY));
         }
         catch (Exception e) when (e is ArgumentException or ExternalException) { _view.Cursor = Cursors.Default; }
+    }
+
+    /// <summary>A .cur file: one 32-bit image, bottom-up, with its AND mask, and the hotspot.</summary>
+    static MemoryStream CursorFile(Bitmap image, int hotX, int hotY)
+    {
+        int w = Math.Min(image.Width, 255), h = Math.Min(image.Height, 255), maskRow = (w + 31) / 32 * 4;
+        var pixels = new MemoryStream();
+        var p = new BinaryWriter(pixels);
+        for (int y = h - 1; y >= 0; y--)
+            for (int x = 0; x < w; x++) p.Write(image.GetPixel(x, y).ToArgb());
+        for (int y = h - 1; y >= 0; y--)
+        {
+            var row = new byte[maskRow];
+            for (int x = 0; x < w; x++) if (image.GetPixel(x, y).A == 0) row[x / 8] |= (byte)(0x80 >> (x % 8));
+            p.Write(row);
+        }
+        var file = new MemoryStream();
+        var f = new BinaryWriter(file);
+        int bytes = 40 + (int)pixels.Length;
+        f.Write((short)0); f.Write((short)2); f.Write((short)1);
+        f.Write((byte)w); f.Write((byte)h); f.Write((byte)0); f.Write((byte)0);
+        f.Write((short)hotX); f.Write((short)hotY); f.Write(bytes); f.Write(22);
+        f.Write(40); f.Write(w); f.Write(h * 2); f.Write((short)1); f.Write((short)32); f.Write(0); f.Write((int)pixels.Length - maskRow * h);
+        f.Write(0); f.Write(0); f.Write(0); f.Write(0);
+        f.Write(pixels.ToArray());
+        file.Position = 0;
+        return file;
     }
 
     /// <summary>Local clipboard text goes across when this window comes forward with something new on it.</summary>
@@ -227,11 +255,9 @@ internal sealed class SessionForm : Form
     }
 
     /// <summary>The host's Opus packets, decoded and played.</summary>
-    void Play(byte[] data)
+    void Play(byte[] opus)
     {
         if (!_model.Settings.ViewerAudio) return;
-        AudioPacket packet;
-        try { packet = AudioPacket.Decode(data); } catch (WireException) { return; }
         if (_output == null)
         {
             _opus = OpusCodecFactory.CreateDecoder(48000, 2, null);
@@ -241,7 +267,7 @@ internal sealed class SessionForm : Form
             _output.Play();
         }
         var samples = new short[5760 * 2];
-        int frames = _opus!.Decode(packet.Data, samples, 5760, false);
+        int frames = _opus!.Decode(opus, samples, 5760, false);
         if (frames <= 0) return;
         var bytes = new byte[frames * 4];
         Buffer.BlockCopy(samples, 0, bytes, 0, bytes.Length);
@@ -318,6 +344,8 @@ internal sealed class SessionForm : Form
     void End()
     {
         _connection?.Disconnect();
+        // The window is gone before the last state arrives, so the record ends here.
+        if (_record != null) { _model.EndSessionRecord(_record, "Disconnected."); _record = null; }
         _output?.Dispose();
         if (_temporary != null) _temporary.CloseSession = null;
     }
