@@ -155,3 +155,56 @@ public class SignInTests
         server.Stop();
     }
 }
+
+public class FileTests
+{
+    [Fact]
+    public void ViewerSendsAFileAndDownloadsOneFromABrowsedFolder()
+    {
+        var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        l.Start(); int port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port; l.Stop();
+        var server = new HostServer(new HostServer.Settings(true, "Test PC", "123456789", "secret", false, new HostPolicy(), port, null, null),
+            new TestHost(), new Ed25519Key()) { Limiter = new AttemptLimiter() };
+        server.Start();
+        var folder = Path.Combine(Path.GetTempPath(), "brarafen-files-" + Guid.NewGuid().ToString("N"));
+        var remote = Directory.CreateDirectory(Path.Combine(folder, "remote")).FullName;
+        var downloads = Directory.CreateDirectory(Path.Combine(folder, "downloads")).FullName;
+        File.WriteAllText(Path.Combine(remote, "notes.txt"), "from the host");
+        var sent = Path.Combine(folder, "upload-" + Guid.NewGuid().ToString("N") + ".txt");
+        File.WriteAllText(sent, "from the viewer");
+        var done = new BlockingCollection<TransferStatus>();
+        var connected = new ManualResetEventSlim();
+        var viewer = new ViewerConnection(new ConnectTarget.Direct("127.0.0.1", port), "secret", "Viewer", a => a())
+        {
+            DownloadsFolder = downloads,
+            OnTransfer = t => { if (t.Phase is TransferPhase.Done or TransferPhase.Failed) done.Add(t); },
+            OnSessionInfo = (_, _) => connected.Set(),
+        };
+        try
+        {
+            viewer.Connect();
+            Assert.True(connected.Wait(20000));
+            viewer.SendFile(sent);
+            Assert.True(done.TryTake(out var upload, 10000));
+            Assert.Equal(TransferPhase.Done, upload.Phase);
+            Assert.Equal("from the viewer", File.ReadAllText(Path.Combine(FileTransfer.DownloadsFolder, Path.GetFileName(sent))));
+
+            var listing = new TaskCompletionSource<DirectoryListing>();
+            viewer.ListDirectory(remote, listing.SetResult);
+            Assert.True(listing.Task.Wait(10000));
+            var entry = Assert.Single(listing.Task.Result.Entries);
+            Assert.Equal("notes.txt", entry.Name);
+            viewer.RequestFile(Path.Combine(remote, entry.Name), entry.Name);
+            Assert.True(done.TryTake(out var download, 10000));
+            Assert.Equal(TransferPhase.Done, download.Phase);
+            Assert.Equal("from the host", File.ReadAllText(Path.Combine(downloads, "notes.txt")));
+        }
+        finally
+        {
+            viewer.Disconnect();
+            server.Stop();
+            File.Delete(Path.Combine(FileTransfer.DownloadsFolder, Path.GetFileName(sent)));
+            Directory.Delete(folder, true);
+        }
+    }
+}

@@ -12,7 +12,7 @@ internal sealed class TemporarySessionController
 {
     /// <summary>Set by <see cref="Start"/>: a one-time session doesn't record its own
     /// comings and goings in the log it is about to throw away on purpose.</summary>
-    public static volatile bool LoggingSuspended;
+    public static bool LoggingSuspended { get => Log.Suspended; set => Log.Suspended = value; }
     private readonly uint _clipboardAtStart;
     private bool _started;
     /// <summary>
