@@ -13,30 +13,30 @@ public static class Theme
     public static readonly Color Warn = Color.FromArgb(157, 93, 0);
     public static readonly Color Bad = Color.FromArgb(196, 43, 28);
 
-    public static readonly Font Body = new("Segoe UI", 10f);
-    public static readonly Font Small = new("Segoe UI", 9f);
-    public static readonly Font Bold = new("Segoe UI", 10f, FontStyle.Bold);
-    public static readonly Font Title = new("Segoe UI Semibold", 13f);
-    public static readonly Font Heading = new("Segoe UI Semibold", 17f);
+    public static readonly Font Body = new("Segoe UI", 9f);
+    public static readonly Font Small = new("Segoe UI", 8f);
+    public static readonly Font Bold = new("Segoe UI", 9f, FontStyle.Bold);
+    public static readonly Font Title = new("Segoe UI Semibold", 11f);
+    public static readonly Font Heading = new("Segoe UI Semibold", 14f);
     public static readonly Font Big = new("Segoe UI Light", 22f);
 
     public static Label Label(string text, Font? font = null, Color? color = null, Padding? margin = null) => new()
     {
         Text = text, Font = font ?? Body, ForeColor = color ?? Text, AutoSize = true,
-        Margin = margin ?? new Padding(0, 2, 0, 6), BackColor = Color.Transparent,
+        Margin = margin ?? new Padding(0, 1, 0, 3), BackColor = Color.Transparent,
     };
 
     public static Button PrimaryButton(string text) => new()
     {
         Text = text, AutoSize = true, Font = Bold, BackColor = Accent, ForeColor = Color.White,
-        FlatStyle = FlatStyle.Flat, Padding = new Padding(12, 4, 12, 4), Margin = new Padding(0, 4, 8, 4),
+        FlatStyle = FlatStyle.Flat, Padding = new Padding(10, 2, 10, 2), Margin = new Padding(0, 3, 8, 3),
         FlatAppearance = { BorderSize = 0 },
     };
 
     public static Button SecondaryButton(string text) => new()
     {
         Text = text, AutoSize = true, Font = Body, BackColor = Card, ForeColor = Text,
-        FlatStyle = FlatStyle.Flat, Padding = new Padding(10, 3, 10, 3), Margin = new Padding(0, 4, 8, 4),
+        FlatStyle = FlatStyle.Flat, Padding = new Padding(8, 1, 8, 1), Margin = new Padding(0, 3, 8, 3),
         FlatAppearance = { BorderColor = Border },
     };
 
