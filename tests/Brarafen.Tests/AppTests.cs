@@ -11,7 +11,7 @@ public class AppTests
         var ui = new SynchronizationContext();
         var first = new AppModel(ui);
         Assert.Equal(9, first.Settings.HostID.Length);
-        var name = "Test PC " + Guid.NewGuid().ToString("N")[..6];
+        var name = "Test PC " + Guid.NewGuid().ToString("N").Substring(0, 6);
         first.Settings.HostName = name;
         first.SetPassword("persisted-" + name);
         first.Stop();

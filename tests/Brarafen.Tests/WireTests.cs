@@ -11,7 +11,7 @@ public class WireTests
         var bytes = new ByteWriter(4).U8(7).Bool(true).U16(0x0102).U32(1).U64(ulong.MaxValue).F64(-2.5)
             .String("héllo").Bytes(new byte[] { 9, 8 }).Raw(new byte[] { 5 }).ToArray();
         // U32(1) is the Annex-B start code only when written big-endian.
-        Assert.Equal(new byte[] { 0, 0, 0, 1 }, bytes[4..8]);
+        Assert.Equal(new byte[] { 0, 0, 0, 1 }, bytes.Skip(4).Take(4));
         var r = new ByteReader(bytes);
         Assert.Equal(7, r.U8());
         Assert.True(r.Bool());
@@ -30,7 +30,7 @@ public class WireTests
     {
         var message = new SessionInfo([new DisplayInfo(1, "Main", 1920, 1080, 1)], 1, true, true, true, true, "Windows").Encode();
         for (int cut = 0; cut < message.Length - 1; cut++)
-            Assert.Throws<WireException>(() => SessionInfo.Decode(message[..cut]));
+            Assert.Throws<WireException>(() => SessionInfo.Decode(message.Take(cut).ToArray()));
         Assert.Throws<WireException>(() => new ByteReader(new ByteWriter(8).String("too long").ToArray()).String(3));
         Assert.Throws<WireException>(() => new ByteReader(new byte[] { 0, 0, 0, 1, 0xFF }).String(10));
     }
