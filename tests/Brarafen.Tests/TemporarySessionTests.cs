@@ -31,3 +31,18 @@ public class TemporarySessionTests
         finally { TemporarySessionController.LoggingSuspended = false; }
     }
 }
+
+public class RemovalTests
+{
+    [Fact]
+    public void InstallFolderThatIsNotASkylightInstallIsLeftAlone()
+    {
+        // The tests' own folder holds far more than the installer puts there: the guard refuses it.
+        var (result, afterClosed) = SkylightRemoval.PrepareInstallFolderDelete();
+        Assert.Equal(CleanupStep.DeleteInstallFolder, result.Step);
+        Assert.Equal(StepOutcome.Skipped, result.Outcome);
+        Assert.Contains("yourself", result.Detail);
+        Assert.Null(afterClosed);
+        Assert.True(File.Exists(Path.Combine(AppContext.BaseDirectory, "BrarafenCore.dll")));
+    }
+}
