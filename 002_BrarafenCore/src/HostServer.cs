@@ -164,6 +164,7 @@ public sealed class HostServer
                 return;
             }
             var remote = (accepted.RemoteEndPoint as IPEndPoint)?.Address ?? IPAddress.None;
+            if (remote.IsIPv4MappedToIPv6) remote = remote.MapToIPv4();
             var queue = new SerialQueue("brarafen.host", ThreadPriority.AboveNormal);
             var transport = new TcpTransport(accepted, queue, IsLocal(remote) ? "Local network" : "The internet");
             var handshake = new HostHandshake(this, transport, queue, remote);
