@@ -16,14 +16,7 @@ public sealed class CodeSetupForm : Form
     {
         _secret = secret;
         Text = "Set Up Verification Codes";
-        Icon = Theme.AppIcon();
-        FormBorderStyle = FormBorderStyle.FixedDialog;
-        MaximizeBox = MinimizeBox = false;
-        StartPosition = FormStartPosition.CenterParent;
-        AutoSize = true;
-        AutoSizeMode = AutoSizeMode.GrowAndShrink;
-        BackColor = Theme.Background;
-        var layout = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, AutoSize = true, Padding = new Padding(20), WrapContents = false };
+        var layout = Theme.Dialog(this);
         layout.Controls.Add(Theme.Label("Scan this code with an authenticator app", Theme.Title));
         layout.Controls.Add(new PictureBox { Image = Render(QrCode.Encode(Totp.SetupUrl(hostName, hostID, secret)), 5), SizeMode = PictureBoxSizeMode.AutoSize });
         layout.Controls.Add(Theme.Label("Or enter this key in the app:", Theme.Small, Theme.Secondary));
@@ -39,7 +32,6 @@ public sealed class CodeSetupForm : Form
         buttons.Controls.Add(turnOn);
         buttons.Controls.Add(cancel);
         layout.Controls.Add(buttons);
-        Controls.Add(layout);
         AcceptButton = turnOn;
         CancelButton = cancel;
     }

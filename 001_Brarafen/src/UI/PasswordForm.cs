@@ -28,14 +28,7 @@ public sealed class PasswordForm : Form
         _askPassword = !codeOnly;
         _askCode = askCode || codeOnly;
         Text = "Connect to " + computer;
-        Icon = Theme.AppIcon();
-        FormBorderStyle = FormBorderStyle.FixedDialog;
-        MaximizeBox = MinimizeBox = false;
-        StartPosition = FormStartPosition.CenterParent;
-        AutoSize = true;
-        AutoSizeMode = AutoSizeMode.GrowAndShrink;
-        BackColor = Theme.Background;
-        var layout = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, AutoSize = true, Padding = new Padding(20), WrapContents = false };
+        var layout = Theme.Dialog(this);
         layout.Controls.Add(Theme.Label(computer, Theme.Title));
         if (message != null) layout.Controls.Add(Theme.Label(message, Theme.Small, Theme.Bad));
         if (_askPassword)
@@ -63,7 +56,6 @@ public sealed class PasswordForm : Form
         buttons.Controls.Add(connect);
         buttons.Controls.Add(cancel);
         layout.Controls.Add(buttons);
-        Controls.Add(layout);
         AcceptButton = connect;
         CancelButton = cancel;
     }

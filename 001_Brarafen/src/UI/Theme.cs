@@ -40,6 +40,21 @@ public static class Theme
         FlatAppearance = { BorderColor = Border },
     };
 
+    /// <summary>Makes <paramref name="form"/> a fixed dialog that fits what it holds; returns the column to fill, already added.</summary>
+    public static FlowLayoutPanel Dialog(Form form)
+    {
+        form.Icon = AppIcon();
+        form.FormBorderStyle = FormBorderStyle.FixedDialog;
+        form.MaximizeBox = form.MinimizeBox = false;
+        form.StartPosition = FormStartPosition.CenterParent;
+        form.AutoSize = true;
+        form.AutoSizeMode = AutoSizeMode.GrowAndShrink;
+        form.BackColor = Background;
+        var layout = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, AutoSize = true, Padding = new Padding(20), WrapContents = false };
+        form.Controls.Add(layout);
+        return layout;
+    }
+
     /// <summary>The program's icon. The artwork is missing: a blank placeholder.</summary>
     public static Icon AppIcon()
     {
