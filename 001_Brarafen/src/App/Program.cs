@@ -22,6 +22,12 @@ static class Program
 
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
+        // An action that fails (a link with no browser to open it, say) is logged and said; Skylight keeps running.
+        Application.ThreadException += (_, e) =>
+        {
+            Log.Error("Unhandled: " + e.Exception);
+            MessageBox.Show(e.Exception.Message, "Skylight");
+        };
         // Folders of temporary sessions that ended without cleaning up after themselves.
         TemporarySessionController.SweepStale();
         TrayContext context;
