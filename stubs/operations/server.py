@@ -84,7 +84,7 @@ def main():
         return
     server = ThreadingHTTPServer(("127.0.0.1", 443), Handler)
     context = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
-    context.load_cert_chain(os.path.join(STATE, "localhost.pem"), os.path.join(STATE, "localhost.key"))
+    context.load_cert_chain(os.path.join(STATE, "cert.pem"), os.path.join(STATE, "cert.key"))
     server.socket = context.wrap_socket(server.socket, server_side=True)
     server.serve_forever()
 

@@ -61,7 +61,7 @@ def main():
         return
     server = ThreadingHTTPServer(("127.0.0.2", 443), Handler)
     context = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
-    context.load_cert_chain(os.path.join(STATE, "updates.pem"), os.path.join(STATE, "updates.key"))
+    context.load_cert_chain(os.path.join(STATE, "cert.pem"), os.path.join(STATE, "cert.key"))
     server.socket = context.wrap_socket(server.socket, server_side=True)
     server.serve_forever()
 
