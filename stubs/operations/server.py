@@ -8,8 +8,10 @@ checked as the workspace would check it: a registered device of that organizatio
 signature over the envelope up to its "signature" member, and a sequence above the last one
 accepted. What arrives is appended to state/received.jsonl with the verdict.
 """
-import base64, json, os, ssl, sys, threading
-from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
+import base64, json, os, sys, threading
+from http.server import BaseHTTPRequestHandler
+sys.path.insert(0, os.path.join(os.path.dirname(os.path.abspath(__file__)), "..", "tls"))
+from serve import serve_tls  # noqa: E402
 from cryptography.hazmat.primitives.asymmetric.ed25519 import Ed25519PublicKey
 from cryptography.exceptions import InvalidSignature
 
@@ -82,11 +84,7 @@ def main():
         devices[sys.argv[3]] = {"org_id": sys.argv[2], "public_key": sys.argv[4]}
         save(devices)
         return
-    server = ThreadingHTTPServer(("127.0.0.1", 443), Handler)
-    context = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
-    context.load_cert_chain(os.path.join(STATE, "cert.pem"), os.path.join(STATE, "cert.key"))
-    server.socket = context.wrap_socket(server.socket, server_side=True)
-    server.serve_forever()
+    serve_tls("127.0.0.1", Handler, STATE)
 
 
 if __name__ == "__main__":

@@ -8,8 +8,10 @@ The package is a zip of the folder under Skylight/ with skylight-build.txt set t
 signed with a key this stand-in makes for itself: the program pins the real service's key, which
 no stand-in has, so the program downloads the package and refuses it.
 """
-import base64, hashlib, io, json, os, ssl, sys, zipfile
-from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
+import base64, hashlib, io, json, os, sys, zipfile
+from http.server import BaseHTTPRequestHandler
+sys.path.insert(0, os.path.join(os.path.dirname(os.path.abspath(__file__)), "..", "tls"))
+from serve import serve_tls  # noqa: E402
 from cryptography.hazmat.primitives.asymmetric.ed25519 import Ed25519PrivateKey
 
 STATE = os.path.join(os.path.dirname(os.path.abspath(__file__)), "state")
@@ -59,11 +61,7 @@ def main():
     if len(sys.argv) == 5 and sys.argv[1] == "publish":
         publish(sys.argv[2], sys.argv[3], sys.argv[4])
         return
-    server = ThreadingHTTPServer(("127.0.0.2", 443), Handler)
-    context = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
-    context.load_cert_chain(os.path.join(STATE, "cert.pem"), os.path.join(STATE, "cert.key"))
-    server.socket = context.wrap_socket(server.socket, server_side=True)
-    server.serve_forever()
+    serve_tls("127.0.0.2", Handler, STATE)
 
 
 if __name__ == "__main__":

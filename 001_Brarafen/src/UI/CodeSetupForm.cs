@@ -24,16 +24,7 @@ public sealed class CodeSetupForm : Form
         layout.Controls.Add(Theme.Label("Then type the six-digit code it shows:", Theme.Body));
         layout.Controls.Add(_code);
         layout.Controls.Add(_error);
-        var buttons = new FlowLayoutPanel { AutoSize = true };
-        var turnOn = Theme.PrimaryButton("Turn On");
-        var cancel = Theme.SecondaryButton("Cancel");
-        cancel.DialogResult = DialogResult.Cancel;
-        turnOn.Click += (_, _) => Confirm();
-        buttons.Controls.Add(turnOn);
-        buttons.Controls.Add(cancel);
-        layout.Controls.Add(buttons);
-        AcceptButton = turnOn;
-        CancelButton = cancel;
+        Theme.DialogButtons(this, layout, "Turn On", Confirm);
     }
 
     void Confirm()

@@ -43,20 +43,11 @@ public sealed class PasswordForm : Form
         }
         layout.Controls.Add(_remember);
         layout.Controls.Add(_error);
-        var buttons = new FlowLayoutPanel { AutoSize = true };
-        var connect = Theme.PrimaryButton("Connect");
-        var cancel = Theme.SecondaryButton("Cancel");
-        cancel.DialogResult = DialogResult.Cancel;
-        connect.Click += (_, _) =>
+        Theme.DialogButtons(this, layout, "Connect", () =>
         {
             if (_askPassword && _password.Text.Length == 0) { _error.Text = "Enter the password."; return; }
             if (_askCode && Code == null) { _error.Text = "Enter the six digits the app shows."; return; }
             DialogResult = DialogResult.OK;
-        };
-        buttons.Controls.Add(connect);
-        buttons.Controls.Add(cancel);
-        layout.Controls.Add(buttons);
-        AcceptButton = connect;
-        CancelButton = cancel;
+        });
     }
 }

@@ -55,6 +55,21 @@ public static class Theme
         return layout;
     }
 
+    /// <summary>The dialog's action and Cancel, at the end of <paramref name="layout"/>, as its Enter and Escape.</summary>
+    public static void DialogButtons(Form form, FlowLayoutPanel layout, string action, Action onAction)
+    {
+        var buttons = new FlowLayoutPanel { AutoSize = true };
+        var primary = PrimaryButton(action);
+        var cancel = SecondaryButton("Cancel");
+        cancel.DialogResult = DialogResult.Cancel;
+        primary.Click += (_, _) => onAction();
+        buttons.Controls.Add(primary);
+        buttons.Controls.Add(cancel);
+        layout.Controls.Add(buttons);
+        form.AcceptButton = primary;
+        form.CancelButton = cancel;
+    }
+
     /// <summary>The program's icon. The artwork is missing: a blank placeholder.</summary>
     public static Icon AppIcon()
     {
