@@ -83,7 +83,7 @@ public sealed class ClipboardSync : IClipboardSync, IDisposable
         return null;
     }
 
-    static void Write(ClipboardContent content)
+    internal static void Write(ClipboardContent content)
     {
         if (content.Text is { } text) { Clipboard.SetText(text.Length > 0 ? text : " "); return; }
         if (content.Png is not { Length: > 0 } png) return;

@@ -3,9 +3,9 @@ using Brarafen.Core;
 namespace Brarafen.UI;
 
 /// <summary>
-/// Asks for what a computer needs to let this PC in: its password, its six-digit verification code,
-/// or both, and whether this is the person's own device (remember the password, and be trusted so
-/// the code is not asked again).
+/// Asks for what a computer needs to let this PC in: its password, or its six-digit verification
+/// code once the password is known, and, with the password, whether this is the person's own device
+/// (remember the password, and be trusted so the code is not asked again).
 /// </summary>
 public sealed class PasswordForm : Form
 {
@@ -21,12 +21,13 @@ public sealed class PasswordForm : Form
     public bool Remember => _remember.Checked;
 
     /// <param name="message">Why it is asked again (a refusal), or null.</param>
-    /// <param name="askCode">The computer also wants a verification code.</param>
+    /// <param name="codeNeeded">The computer also wants a verification code, which the session asks
+    /// for once signed in with the password; this device can't be trusted before that.</param>
     /// <param name="codeOnly">Only the code: the password is already known.</param>
-    public PasswordForm(string computer, string? message, bool askCode, bool codeOnly)
+    public PasswordForm(string computer, string? message, bool codeNeeded, bool codeOnly)
     {
         _askPassword = !codeOnly;
-        _askCode = askCode || codeOnly;
+        _askCode = codeOnly;
         Text = "Connect to " + computer;
         var layout = Theme.Dialog(this);
         layout.Controls.Add(Theme.Label(computer, Theme.Title));
@@ -41,7 +42,7 @@ public sealed class PasswordForm : Form
             layout.Controls.Add(Theme.Label("Verification code from the authenticator app", Theme.Small, Theme.Secondary));
             layout.Controls.Add(_code);
         }
-        layout.Controls.Add(_remember);
+        if (_askPassword && !codeNeeded) layout.Controls.Add(_remember);
         layout.Controls.Add(_error);
         Theme.DialogButtons(this, layout, "Connect", () =>
         {

@@ -1,5 +1,6 @@
 using Brarafen.App;
 using Brarafen.Core;
+using Brarafen.Platform;
 using Brarafen.Video;
 using Concentus;
 using System.Runtime.InteropServices;
@@ -25,10 +26,17 @@ internal sealed class SessionForm : Form
     readonly Label _status = Theme.Label("", Theme.Small, Theme.Secondary, new Padding(8, 8, 8, 0));
     readonly Label _stats = Theme.Label("", Theme.Small, Theme.Secondary, new Padding(8, 8, 8, 0));
     readonly Label _transfer = Theme.Label("", Theme.Small, Theme.Secondary, new Padding(8, 8, 8, 0));
+    readonly Button _displays = Theme.SecondaryButton("Display ▾");
+    readonly CheckBox _privacy = new() { Text = "Screen privacy", AutoSize = true, Margin = new Padding(8, 10, 8, 0), Visible = false };
+    // The captured picture holds no pointer: the host's own is drawn over it, in the shape of its opaque pixels.
+    readonly PictureBox _hostCursor = new() { SizeMode = PictureBoxSizeMode.AutoSize, Visible = false };
+    Point _hotSpot;
+    CursorPosition? _hostPosition;
     ViewerConnection? _connection;
     SessionInfo? _info;
     Guid? _record;
-    bool _connected;
+    bool _connected, _pictureShown, _stalled;
+    uint? _display;
     uint? _lastTransfer;
     string? _lastClipboard;
     IOpusDecoder? _opus;
@@ -43,7 +51,6 @@ internal sealed class SessionForm : Form
         Size = new Size(1100, 720);
         BackColor = Color.Black;
         KeyPreview = true;
-        AllowDrop = true;
 
         var bar = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, BackColor = Theme.Background, WrapContents = false };
         var disconnect = Theme.SecondaryButton("Disconnect");
@@ -58,7 +65,11 @@ internal sealed class SessionForm : Form
         fit.CheckedChanged += (_, _) => _view.FillViewport = fit.Checked;
         var test = Theme.SecondaryButton("Connection Test");
         test.Click += (_, _) => RunTest(test);
-        bar.Controls.AddRange([disconnect, files, test, fit, _status, _transfer, _stats]);
+        _displays.Visible = false;
+        _displays.Click += (_, _) => ChooseDisplay();
+        _privacy.Click += (_, _) => _connection?.SetScreenPrivacy(_privacy.Checked);
+        bar.Controls.AddRange([disconnect, files, _displays, test, fit, _privacy, _status, _transfer, _stats]);
+        _view.Controls.Add(_hostCursor);
         Controls.Add(_view);
         Controls.Add(bar);
 
@@ -67,13 +78,16 @@ internal sealed class SessionForm : Form
         _view.MouseMove += (_, e) => Pointer(e, InputKind.MouseMove);
         _view.MouseDown += (_, e) => { _view.Focus(); Pointer(e, InputKind.MouseDown); };
         _view.MouseUp += (_, e) => Pointer(e, InputKind.MouseUp);
+        // The drawn pointer lies under this PC's own: what it is given belongs to the view beneath.
+        _hostCursor.MouseMove += (_, e) => Pointer(Beneath(e), InputKind.MouseMove);
+        _hostCursor.MouseDown += (_, e) => { _view.Focus(); Pointer(Beneath(e), InputKind.MouseDown); };
+        _hostCursor.MouseUp += (_, e) => Pointer(Beneath(e), InputKind.MouseUp);
+        _view.FirstFrame = () => { _pictureShown = true; if (_connected) _status.Text = ConnectedText; };
         _view.MouseWheel += (_, e) => _connection?.Send(InputEvent.Scroll(0, e.Delta / 120.0));
         KeyDown += (_, e) => Key(e, down: true);
         KeyUp += (_, e) => Key(e, down: false);
         Deactivate += (_, _) => _connection?.Send(InputEvent.ReleaseAll());
         Activated += (_, _) => SendClipboard();
-        DragEnter += (_, e) => e.Effect = e.Data?.GetDataPresent(DataFormats.FileDrop) == true ? DragDropEffects.Copy : DragDropEffects.None;
-        DragDrop += (_, e) => { if (e.Data?.GetData(DataFormats.FileDrop) is string[] paths) foreach (var p in paths) Track(_connection?.SendFile(p)); };
         FormClosed += (_, _) => End();
         Shown += async (_, _) => await Connect();
         if (temporary != null) temporary.CloseSession = () => { if (!IsDisposed) Close(); };
@@ -85,7 +99,9 @@ internal sealed class SessionForm : Form
         // A saved computer races its known routes; a temporary session goes through its own network.
         var ready = _temporary == null ? await _model.QuickRouteAsync(_computer) : null;
         if (IsDisposed) { ready?.Discard(); return; }
-        var c = new ViewerConnection(_target, _password, Environment.MachineName, a => { if (!IsDisposed) BeginInvoke(a); }, ready);
+        // After the window closes its handle is gone before it is disposed; a late callback is dropped.
+        Action<Action> ui = a => { if (IsHandleCreated && !IsDisposed) BeginInvoke(a); };
+        var c = new ViewerConnection(_target, _password, _model.Settings.HostName, ui, ready);
         if (_temporary == null)
         {
             c.DeviceKey = _model.DeviceKey(create: _trustDevice);
@@ -100,7 +116,7 @@ internal sealed class SessionForm : Form
         c.RequestCode = (hello, answer) =>
         {
             _computer.RequiresCode = true;
-            using var dialog = new PasswordForm(_computer.Name, null, askCode: true, codeOnly: true);
+            using var dialog = new PasswordForm(_computer.Name, null, codeNeeded: true, codeOnly: true);
             answer(dialog.ShowDialog(this) == DialogResult.OK ? dialog.Code : null);
         };
         c.OnTrustResult = (ok, message) =>
@@ -109,13 +125,31 @@ internal sealed class SessionForm : Form
             _status.Text = message;
         };
         c.OnState = State;
-        c.OnSessionInfo = (info, _) => { _info = info; SendSettings(); };
+        c.OnSessionInfo = (info, _) =>
+        {
+            _info = info;
+            _displays.Visible = info.Displays.Count > 1;
+            _privacy.Visible = info.ScreenPrivacySupported;
+            SendSettings();
+            // The window was activated before the host said whether the clipboard may cross.
+            SendClipboard();
+        };
         c.OnVideo = _view.Enqueue;
-        c.OnAudio = Play;
+        // Audio arrives on the connection's queue; the output is made, fed and disposed on this thread.
+        c.OnAudio = opus => ui(() => Play(opus));
         c.OnCursorShape = Shape;
-        c.OnClipboard = content => { if (content.Text is { } text && Allowed(i => i.ClipboardAllowed) && _model.Settings.ViewerClipboard) { _lastClipboard = text; Clipboard.SetText(text.Length > 0 ? text : " "); } };
+        c.OnCursorPosition = HostCursor;
+        c.OnScreenPrivacy = on => _privacy.Checked = on;
+        c.OnClipboard = content => { if (content.Text is { } text && Allowed(i => i.ClipboardAllowed) && _model.Settings.ViewerClipboard) { _lastClipboard = text; ClipboardSync.Write(content); } };
         c.OnNotice = text => _status.Text = text;
-        c.OnStats = s => _stats.Text = _model.Settings.ShowStats ? $"{s.Fps} fps · {s.MegabitsPerSecond:0.0} Mbit/s · {s.RoundTripMs:0} ms · {s.Width}×{s.Height} · {s.Path}" : "";
+        c.OnStalled = () => c.SecondsQuiet(Quiet);
+        c.OnStats = s =>
+        {
+            if (_stalled) c.SecondsQuiet(Quiet);
+            // The picture moves with the window's size and arrives after the first position: the pointer follows.
+            if (_hostPosition is { } position) HostCursor(position);
+            _stats.Text = _model.Settings.ShowStats ? $"{s.Fps} fps · {s.MegabitsPerSecond:0.0} Mbit/s · {s.RoundTripMs:0} ms · {s.Width}×{s.Height} · {s.Path}" : "";
+        };
         c.OnTransfer = t =>
         {
             _lastTransfer = t.Phase is TransferPhase.Running or TransferPhase.Preparing ? t.Id : _lastTransfer;
@@ -132,6 +166,17 @@ internal sealed class SessionForm : Form
 
     bool Allowed(Func<SessionInfo, bool> permission) => _info != null && permission(_info);
 
+    string ConnectedText => "Connected to " + _computer.Name + (_pictureShown ? "" : ". Waiting for the first picture…");
+
+    /// <summary>The stall note while the host is quiet, with how long; the connected line again once it is heard.</summary>
+    void Quiet(double? seconds)
+    {
+        if (seconds is not { } quiet || !_connected) return;
+        // The connection's stall limit is three seconds of quiet.
+        _stalled = quiet >= 3;
+        _status.Text = _stalled ? $"The picture has stalled: nothing from {_computer.Name} for {quiet:0} s" : ConnectedText;
+    }
+
     void State(ViewerConnection.State state)
     {
         var c = _connection!;
@@ -141,8 +186,9 @@ internal sealed class SessionForm : Form
             case ViewerConnection.AwaitingApproval: _status.Text = $"Waiting for someone at {_computer.Name} to allow the connection…"; break;
             case ViewerConnection.Connected:
                 _connected = true;
-                _status.Text = "Connected to " + _computer.Name;
+                _status.Text = ConnectedText;
                 if (_temporary != null || c.HostHello is not { } hello) break;
+                _computer.RequiresCode = hello.RequiresCode;
                 _model.ConnectSessionRecord(_record);
                 _model.Upsert(_computer);
                 _model.DidConnect(_computer.Id, hello);
@@ -171,7 +217,7 @@ internal sealed class SessionForm : Form
     {
         if (_info is not { } info || _connection == null) return;
         var s = _model.Settings;
-        _connection.Update(new StreamSettings(info.ActiveDisplay, (StreamQuality)Math.Clamp(s.DefaultQuality, 0, 2),
+        _connection.Update(new StreamSettings(_display ?? info.ActiveDisplay, (StreamQuality)Math.Clamp(s.DefaultQuality, 0, 2),
             s.ViewerAudio && info.AudioAllowed, _view.ClientSize.Width, _view.ClientSize.Height,
             s.UseHevc && HevcSupport.Usable, RollingCanvas: s.UseRollingCanvas, LtrRecovery: s.UseLtrRecovery));
     }
@@ -191,6 +237,19 @@ internal sealed class SessionForm : Form
         });
     }
 
+    MouseEventArgs Beneath(MouseEventArgs e) => new(e.Button, e.Clicks, e.X + _hostCursor.Left, e.Y + _hostCursor.Top, e.Delta);
+
+    /// <summary>The host's displays, the one shown ticked; choosing one asks for it.</summary>
+    void ChooseDisplay()
+    {
+        if (_info is not { } info) return;
+        var menu = new ContextMenuStrip();
+        foreach (var d in info.Displays)
+            ((ToolStripMenuItem)menu.Items.Add($"{d.Name} ({d.WidthPoints}×{d.HeightPoints})", null, (_, _) => { _display = d.Id; SendSettings(); }))
+                .Checked = d.Id == (_display ?? info.ActiveDisplay);
+        menu.Show(_displays, new Point(0, _displays.Height));
+    }
+
     void Key(KeyEventArgs e, bool down)
     {
         if (_connection == null || !Allowed(i => i.ControlAllowed) || !_view.Focused) return;
@@ -203,15 +262,31 @@ internal sealed class SessionForm : Form
         e.Handled = true;
     }
 
-    /// <summary>The remote cursor's picture as this window's cursor, through a .cur image of it.</summary>
+    /// <summary>The remote cursor's picture as this window's cursor, through a .cur image of it, and as the host's drawn pointer.</summary>
     void Shape(CursorShape shape)
     {
         try
         {
-            using var image = new Bitmap(new MemoryStream(shape.Png));
+            var image = new Bitmap(new MemoryStream(shape.Png));
             _view.Cursor = new Cursor(CursorFile(image, (int)shape.HotX, (int)shape.HotY));
+            var opaque = new Region(Rectangle.Empty);
+            for (int y = 0; y < image.Height; y++)
+                for (int x = 0; x < image.Width; x++) if (image.GetPixel(x, y).A > 0) opaque.Union(new Rectangle(x, y, 1, 1));
+            _hostCursor.Image?.Dispose();
+            _hostCursor.Image = image;
+            _hostCursor.Region = opaque;
+            _hotSpot = new Point((int)shape.HotX, (int)shape.HotY);
         }
         catch (Exception e) when (e is ArgumentException or ExternalException) { _view.Cursor = Cursors.Default; }
+    }
+
+    /// <summary>The host's pointer at its place in the picture (X and Y are fractions of the display).</summary>
+    void HostCursor(CursorPosition p)
+    {
+        _hostPosition = p;
+        var picture = _view.PictureRect;
+        _hostCursor.Location = new Point(picture.Left + (int)(p.X * picture.Width) - _hotSpot.X, picture.Top + (int)(p.Y * picture.Height) - _hotSpot.Y);
+        _hostCursor.Visible = p.Visible && _hostCursor.Image != null && picture.Width > 0;
     }
 
     /// <summary>A .cur file: one 32-bit image, bottom-up, with its AND mask, and the hotspot.</summary>
@@ -257,7 +332,7 @@ internal sealed class SessionForm : Form
     /// <summary>The host's Opus packets, decoded and played.</summary>
     void Play(byte[] opus)
     {
-        if (!_model.Settings.ViewerAudio) return;
+        if (IsDisposed || !_model.Settings.ViewerAudio) return;
         if (_output == null)
         {
             _opus = OpusCodecFactory.CreateDecoder(48000, 2, null);
@@ -322,27 +397,24 @@ internal sealed class SessionForm : Form
         _status.Text = "Testing the connection…";
         var viewer = new Dictionary<string, string> { ["os"] = Environment.OSVersion.ToString(), ["decoder"] = _view.DecoderDescription, ["render"] = _view.RenderPath };
         _connection.RunConnectionTest(ViewerConnection.ConnectionTestSeconds, viewer,
-            summary => _status.Text = "Testing the connection… " + summary,
+            s => _status.Text = $"Testing the connection… {s.Seconds:0} s, {s.AverageFps:0} fps, {s.Mbps:0.0} Mbit/s"
+                + (s.RttMs is { } rtt ? $", {rtt.P50:0} ms round trip" : ""),
             recorder =>
             {
                 button.Enabled = true;
-                _status.Text = "Connected to " + _computer.Name;
-                var report = recorder.Report("Skylight connection test: " + _computer.Name);
+                _status.Text = ConnectedText;
+                // A temporary session keeps nothing on this PC.
                 string? saved = null;
-                try
-                {
-                    Directory.CreateDirectory(Log.Folder);
-                    saved = Path.Combine(Log.Folder, $"connection-test-{DateTime.Now:yyyyMMdd-HHmmss}.txt");
-                    File.WriteAllText(saved, report);
-                }
-                catch (IOException) { saved = null; }
-                using var dialog = new ConnectionTestDialog(report, saved);
+                try { if (_temporary == null) saved = recorder.Save(ConnectionTestDialog.Folder, _computer.Name); }
+                catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
+                using var dialog = new ConnectionTestDialog(recorder.Report(_computer.Name), saved);
                 dialog.ShowDialog(this);
             });
     }
 
     void End()
     {
+        _connection?.CancelConnectionTest();
         _connection?.Disconnect();
         // The window is gone before the last state arrives, so the record ends here.
         if (_record != null) { _model.EndSessionRecord(_record, "Disconnected."); _record = null; }
