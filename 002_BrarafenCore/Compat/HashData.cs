@@ -5,11 +5,12 @@ internal static class HashDataCompat
 {
     extension(HMACSHA256)
     {
-        public static byte[] HashData(byte[] key, byte[] source)
-        {
-            using var h = new HMACSHA256(key);
-            return h.ComputeHash(source);
-        }
+        public static byte[] HashData(byte[] key, byte[] source) => Hmac(new HMACSHA256(key), source);
+    }
+
+    internal static byte[] Hmac(HMAC hmac, byte[] source)
+    {
+        using (hmac) return hmac.ComputeHash(source);
     }
 }
 
@@ -17,11 +18,7 @@ internal static class HashDataCompatSha1
 {
     extension(HMACSHA1)
     {
-        public static byte[] HashData(byte[] key, byte[] source)
-        {
-            using var h = new HMACSHA1(key);
-            return h.ComputeHash(source);
-        }
+        public static byte[] HashData(byte[] key, byte[] source) => HashDataCompat.Hmac(new HMACSHA1(key), source);
     }
 
     extension(Rfc2898DeriveBytes)

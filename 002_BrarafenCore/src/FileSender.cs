@@ -49,9 +49,11 @@ public sealed class FileSender
         if (_done) return;
         const int chunk = 256 * 1024;
         var buf = new byte[chunk];
-        // Reads continue only while under 1 MiB is queued, then retry 20 ms later, so one file
-        // cannot flood the channel. With 256 KiB reads the queue can reach about 1.25 MiB.
-        while (_channel.PendingBytes < 1_048_576)
+        // Reads continue only while under 1 MiB is queued, and for at most 1 MiB a step, then retry
+        // 20 ms later, so one file cannot flood the channel, nor hold its queue while a fast socket
+        // drains as fast as it is filled. With 256 KiB reads the queue can reach about 1.25 MiB.
+        int budget = 1_048_576;
+        while (_channel.PendingBytes < 1_048_576 && budget > 0)
         {
             int read;
             try { read = _stream.Read(buf, 0, buf.Length); }
@@ -65,6 +67,7 @@ public sealed class FileSender
             }
             _channel.Send(MsgType.FileChunk, new ByteWriter(read + 4).U32(Id).Raw(buf.AsSpan(0, read)).ToArray());
             _sent += (ulong)read;
+            budget -= read;
             // Progress is reported at most every 0.1 s. An empty file reports 1 to avoid dividing
             // by zero.
             if ((DateTime.UtcNow - _lastProgress).TotalSeconds > 0.1)

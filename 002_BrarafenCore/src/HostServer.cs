@@ -166,17 +166,18 @@ public sealed class HostServer
             var remote = (accepted.RemoteEndPoint as IPEndPoint)?.Address ?? IPAddress.None;
             if (remote.IsIPv4MappedToIPv6) remote = remote.MapToIPv4();
             var queue = new SerialQueue("brarafen.host", ThreadPriority.AboveNormal);
-            var transport = new TcpTransport(accepted, queue, IsLocal(remote) ? "Local network" : "The internet");
+            // The bundled helper's bridge hands a Private Connection peer's connection over from loopback.
+            var path = IPAddress.IsLoopback(remote) ? "Private network" : IsLocal(remote) ? "Local network" : "The internet";
+            var transport = new TcpTransport(accepted, queue, path);
             var handshake = new HostHandshake(this, transport, queue, remote);
             queue.Async(handshake.Begin);
         }
     }
 
-    /// <summary>Loopback, private and link-local addresses are this network; anything else came from outside it.</summary>
+    /// <summary>Private and link-local addresses are this network; anything else came from outside it.</summary>
     internal static bool IsLocal(IPAddress a)
     {
         if (a.IsIPv4MappedToIPv6) a = a.MapToIPv4();
-        if (IPAddress.IsLoopback(a)) return true;
         if (a.AddressFamily == AddressFamily.InterNetworkV6)
             return a.IsIPv6LinkLocal || a.IsIPv6SiteLocal || (a.GetAddressBytes()[0] & 0xFE) == 0xFC;
         var b = a.GetAddressBytes();

@@ -31,8 +31,8 @@ public sealed class Mdns : IDisposable
     Timer? _timer;
     int _ticks;
 
-    /// <summary>What was heard, by instance name; each record keeps its own expiry.</summary>
-    readonly Dictionary<string, Heard> _heard = new(StringComparer.OrdinalIgnoreCase);
+    /// <summary>What was heard, by instance name and host ID, so two PCs of one name are both kept; each record keeps its own expiry.</summary>
+    readonly Dictionary<(string Instance, string HostID), Heard> _heard = new();
     readonly Dictionary<string, (IPAddress Address, DateTime Expires)> _addresses = new(StringComparer.OrdinalIgnoreCase);
     IReadOnlyList<Service> _last = [];
 
@@ -41,7 +41,7 @@ public sealed class Mdns : IDisposable
         public DateTime PtrExpires, SrvExpires;
         public string Target = "";
         public int Port;
-        public string HostID = "";
+        public string Instance = "", HostID = "";
         public IPAddress? Source;
     }
 
@@ -237,6 +237,24 @@ public sealed class Mdns : IDisposable
         }
         for (int i = 0; i < questions; i++) { p.Name(); p.Skip(4); }
         var now = DateTime.UtcNow;
+        // An announcement carries its instance's PTR, SRV and TXT together: the host IDs of its TXT
+        // records are read first, so that each record goes to the entry of its name and ID.
+        var ids = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        int first = p.Position;
+        for (int i = 0; i < answers; i++)
+        {
+            var name = p.Name();
+            ushort type = p.U16();
+            p.Skip(6);
+            int length = p.U16(), end = p.Position + length;
+            while (type == TypeTxt && IsOurs(name) && p.Position < end)
+            {
+                var entry = Encoding.UTF8.GetString(p.Bytes(p.U8()));
+                if (entry.StartsWith("id=", StringComparison.Ordinal)) ids[name] = entry[3..];
+            }
+            p.Position = end;
+        }
+        p.Position = first;
         lock (_lock)
         {
             if (!_browsing) return;
@@ -250,23 +268,15 @@ public sealed class Mdns : IDisposable
                 switch (type)
                 {
                     case TypePtr when string.Equals(name, ServiceType, StringComparison.OrdinalIgnoreCase):
-                        Entry(p.Name()).PtrExpires = expires;
+                        Entry(p.Name(), ids).PtrExpires = expires;
                         break;
                     case TypeSrv when IsOurs(name):
-                        var srv = Entry(name);
+                        var srv = Entry(name, ids);
                         p.Skip(4);
                         srv.Port = p.U16();
                         srv.Target = p.Name();
                         srv.SrvExpires = expires;
                         srv.Source = source;
-                        break;
-                    case TypeTxt when IsOurs(name):
-                        var heard = Entry(name);
-                        while (p.Position < end)
-                        {
-                            var entry = Encoding.UTF8.GetString(p.Bytes(p.U8()));
-                            if (entry.StartsWith("id=", StringComparison.Ordinal)) heard.HostID = entry[3..];
-                        }
                         break;
                     case TypeA when length == 4:
                         var address = new IPAddress(p.Bytes(4));
@@ -283,9 +293,10 @@ public sealed class Mdns : IDisposable
 
     static bool IsOurs(string name) => name.EndsWith("." + ServiceType, StringComparison.OrdinalIgnoreCase);
 
-    Heard Entry(string instance)
+    Heard Entry(string instance, Dictionary<string, string> ids)
     {
-        if (!_heard.TryGetValue(instance, out var h)) _heard[instance] = h = new Heard();
+        var key = (instance.ToLowerInvariant(), ids.TryGetValue(instance, out var id) ? id : "");
+        if (!_heard.TryGetValue(key, out var h)) _heard[key] = h = new Heard { Instance = instance, HostID = key.Item2 };
         return h;
     }
 
@@ -302,7 +313,7 @@ public sealed class Mdns : IDisposable
                 _addresses.Remove(gone);
             list = _heard
                 .Where(h => h.Value.SrvExpires > now && _addresses.ContainsKey(h.Value.Target))
-                .Select(h => new Service(h.Key[..^(ServiceType.Length + 1)], h.Value.HostID, _addresses[h.Value.Target].Address.ToString(), h.Value.Port))
+                .Select(h => new Service(h.Value.Instance[..^(ServiceType.Length + 1)], h.Value.HostID, _addresses[h.Value.Target].Address.ToString(), h.Value.Port))
                 .OrderBy(s => s.Name, StringComparer.OrdinalIgnoreCase).ToList();
             if (list.SequenceEqual(_last)) return;
             _last = list;

@@ -50,14 +50,13 @@ public sealed class WasapiLoopbackCapture : IWaveIn
 
 /// <summary>
 /// Stand-in for NAudio.WinMM's WaveOutEvent on machines without Windows audio endpoints: it plays
-/// nothing, but takes what it is given at the rate a device would and counts it.
+/// nothing, but takes what it is given at the rate a device would.
 /// </summary>
 public sealed class WaveOutEvent : IWavePlayer
 {
     IWaveProvider? _source;
     volatile bool _playing;
 
-    public long BytesPlayed { get; private set; }
     public float Volume { get; set; } = 1;
     public PlaybackState PlaybackState => _playing ? PlaybackState.Playing : PlaybackState.Stopped;
     public WaveFormat OutputWaveFormat => _source!.WaveFormat;
@@ -75,7 +74,7 @@ public sealed class WaveOutEvent : IWavePlayer
             var buffer = new byte[format.AverageBytesPerSecond / 100];
             while (_playing)
             {
-                BytesPlayed += _source.Read(buffer, 0, buffer.Length);
+                _source.Read(buffer, 0, buffer.Length);
                 Thread.Sleep(10);
             }
             PlaybackStopped?.Invoke(this, new StoppedEventArgs());

@@ -174,9 +174,10 @@ internal sealed class H264EncoderCore : TransformCore
     static byte[] Reduce(byte[] frame, int bits)
     {
         if (bits == 0) return frame;
-        var mask = (byte)(0xFF << bits);
+        int mask = 0xFF << bits, half = 1 << (bits - 1);
         var reduced = new byte[frame.Length];
-        for (int i = 0; i < frame.Length; i++) reduced[i] = (byte)(frame[i] & mask);
+        // Rounded to the nearest kept value, so chroma just under 128 stays grey.
+        for (int i = 0; i < frame.Length; i++) reduced[i] = (byte)(Math.Min(frame[i] + half, 255) & mask);
         return reduced;
     }
 

@@ -34,7 +34,6 @@ namespace Vortice.Direct3D11
     public enum MapMode { Read = 1, Write = 2, ReadWrite = 3, WriteDiscard = 4, WriteNoOverwrite = 5 }
     [Flags] public enum MapFlags { None = 0, DoNotWait = 0x100000 }
     [Flags] public enum DeviceCreationFlags : uint { None = 0, SingleThreaded = 1, Debug = 2, BgraSupport = 0x20, VideoSupport = 0x800 }
-    [Flags] public enum ResourceOptionFlags : uint { None = 0, Shared = 2 }
 
     public struct Texture2DDescription
     {
@@ -44,7 +43,6 @@ namespace Vortice.Direct3D11
         public ResourceUsage Usage;
         public BindFlags BindFlags;
         public CpuAccessFlags CPUAccessFlags;
-        public ResourceOptionFlags MiscFlags;
     }
 
     public struct MappedSubresource
@@ -170,7 +168,6 @@ namespace Vortice.DXGI
     {
         public uint Width, Height, BufferCount;
         public Format Format;
-        public bool Stereo;
         public SampleDescription SampleDescription;
         public Usage BufferUsage;
         public Scaling Scaling;

@@ -62,11 +62,12 @@ public enum VideoInterlaceMode { Unknown = 0, Progressive = 2 }
 public enum TMessageType { CommandFlush = 0, CommandDrain = 1, NotifyBeginStreaming = 0x10000000, NotifyEndStreaming = 0x10000001, NotifyEndOfStream = 0x10000002, NotifyStartOfStream = 0x10000003 }
 [Flags] public enum ProcessOutputFlags { None = 0 }
 [Flags] public enum ProcessOutputStatus { None = 0 }
-[Flags] public enum OutputStreamInfoFlags { None = 0, WholeSamples = 1, SingleSamplePerBuffer = 2, FixedSampleSize = 4, ProvidesSamples = 0x100, CanProvideSamples = 0x200 }
+/// <summary>The bits of <see cref="OutputStreamInfo.Flags"/>, a plain DWORD as in the real struct.</summary>
+public static class OutputStreamInfoFlags { public const int ProvidesSamples = 0x100, CanProvideSamples = 0x200; }
 public enum MediaEventTypes { TransformNeedInput = 601, TransformHaveOutput = 602 }
 
 public struct RegisterTypeInfo { public Guid GuidMajorType, GuidSubtype; }
-public struct OutputStreamInfo { public OutputStreamInfoFlags Flags; public int Size, Alignment; }
+public struct OutputStreamInfo { public int Flags; public int Size, Alignment; }
 
 public struct OutputDataBuffer
 {

@@ -19,7 +19,7 @@ static class Program
     static readonly string Registry = Path.Combine(Path.GetTempPath(), "brarafen-network");
     static JsonNode Config = new JsonObject();
     static string State = "Starting", Address = "", Login = "";
-    static string? AuthUrl, Error;
+    static string? AuthUrl;
     static int BridgePort;
     static TcpListener? SignIn;
 
@@ -169,7 +169,7 @@ static class Program
         var status = new JsonObject
         {
             ["state"] = State, ["authURL"] = AuthUrl, ["address"] = State == "Running" ? Address : null,
-            ["bridgePort"] = BridgePort, ["error"] = Error,
+            ["bridgePort"] = BridgePort,
             ["peers"] = new JsonArray(State == "Running" ? Peers().Select(p => (JsonNode?)p.DeepClone()).ToArray() : []),
         };
         Console.Out.WriteLine(status.ToJsonString());

@@ -72,8 +72,6 @@ static int PointerPosition(POINT *p)
     return 1;
 }
 
-int32_t GetCursorPos(POINT *p) { return PointerPosition(p); }
-
 int32_t GetCursorInfo(CURSORINFO *info)
 {
     if (!info || info->cbSize != sizeof(CURSORINFO) || !PointerPosition(&info->ptScreenPos)) return 0;

@@ -16,11 +16,9 @@ internal static class MarshalCompat
 {
     extension(Marshal)
     {
-        /// <summary>QueryInterface with the IID passed by reference, as net48 takes it; a null pointer is E_POINTER, as in COM.</summary>
+        /// <summary>QueryInterface with the IID passed by reference, as net48 takes it.</summary>
         public static int QueryInterface(IntPtr unknown, in Guid iid, out nint result)
         {
-            result = 0;
-            if (unknown == IntPtr.Zero) return unchecked((int)0x80004003);
             var copy = iid;
             int hr = Marshal.QueryInterface(unknown, ref copy, out var p);
             result = p;

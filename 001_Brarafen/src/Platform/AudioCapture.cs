@@ -21,6 +21,9 @@ public sealed class AudioCapture : IAudioSource
     WasapiLoopbackCapture? _capture;
     BufferedWaveProvider? _buffer;
     ISampleProvider? _samples;
+    // A frame a short read left part-filled is completed from the next buffer, not dropped.
+    readonly float[] _frame = new float[FrameSamples * Channels];
+    int _filled;
 
     public void Start()
     {
@@ -43,12 +46,12 @@ public sealed class AudioCapture : IAudioSource
         {
             if (_buffer == null || _samples == null) return;
             _buffer.AddSamples(data, 0, length);
-            var frame = new float[FrameSamples * Channels];
             var packet = new byte[4000];
             // Whole 20 ms frames only; the rest waits for the next buffer.
-            while (_buffer.BufferedDuration.TotalMilliseconds >= 20 && _samples.Read(frame, 0, frame.Length) == frame.Length)
+            while (_buffer.BufferedDuration.TotalMilliseconds >= 20 && (_filled += _samples.Read(_frame, _filled, _frame.Length - _filled)) == _frame.Length)
             {
-                int size = _encoder.Encode(frame, FrameSamples, packet, packet.Length);
+                _filled = 0;
+                int size = _encoder.Encode(_frame, FrameSamples, packet, packet.Length);
                 if (size > 0) OnPacket?.Invoke(packet.AsSpan(0, size).ToArray());
             }
         }

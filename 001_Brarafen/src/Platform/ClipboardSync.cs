@@ -5,66 +5,59 @@ using Brarafen.Core;
 namespace Brarafen.Platform;
 
 /// <summary>
-/// Keeps the two clipboards in step: a thread of its own (the clipboard wants a single-threaded
-/// apartment) watches the clipboard sequence number and reports new text or pictures, and puts
-/// the viewer's content on the clipboard, without reporting that back as a local change.
+/// Keeps the two clipboards in step: every quarter second the clipboard sequence number is checked
+/// and new text or pictures reported, and the viewer's content is put on the clipboard, without
+/// reporting that back as a local change. The clipboard is touched only on the host's window thread,
+/// which owns it (Mono's X11 clipboard is not safe off it either).
 /// </summary>
 public sealed class ClipboardSync : IClipboardSync, IDisposable
 {
     public Action<ClipboardContent>? OnLocalChange { get; set; }
 
-    readonly Queue<ClipboardContent> _incoming = new();
-    readonly AutoResetEvent _wake = new(false);
-    Thread? _thread;
+    readonly SynchronizationContext? _ui;
+    System.Threading.Timer? _timer;
     volatile bool _stopped;
+    uint _sequence;
     ClipboardContent? _last;
+
+    /// <param name="ui">The window thread's context; without one the clipboard is read on the timer's thread.</param>
+    public ClipboardSync(SynchronizationContext? ui) => _ui = ui;
 
     public void Start()
     {
-        if (_thread != null) return;
-        _thread = new Thread(Loop) { IsBackground = true, Name = "clipboard" };
-        _thread.SetApartmentState(ApartmentState.STA);
-        _thread.Start();
+        if (_timer != null) return;
+        OnUi(() => { _sequence = Native.GetClipboardSequenceNumber(); _last = Read(); });
+        _timer = new System.Threading.Timer(_ => OnUi(Poll), null, 250, 250);
     }
 
-    public void Apply(ClipboardContent content)
+    public void Apply(ClipboardContent content) => OnUi(() =>
     {
-        lock (_incoming) _incoming.Enqueue(content);
-        _wake.Set();
-    }
+        Write(content);
+        _last = content;
+        _sequence = Native.GetClipboardSequenceNumber();
+    });
 
-    void Loop()
+    void OnUi(Action action)
     {
-        uint sequence = Native.GetClipboardSequenceNumber();
-        try { _last = Read(); } catch { }
-        while (!_stopped)
+        void Run()
         {
-            try
-            {
-                while (true)
-                {
-                    ClipboardContent? next;
-                    lock (_incoming) next = _incoming.Count > 0 ? _incoming.Dequeue() : null;
-                    if (next == null) break;
-                    Write(next);
-                    _last = next;
-                    sequence = Native.GetClipboardSequenceNumber();
-                }
-                uint now = Native.GetClipboardSequenceNumber();
-                if (now != sequence)
-                {
-                    sequence = now;
-                    // A new sequence number with the same content (re-copied, or another format
-                    // added) is not news.
-                    if (Read() is { } content && !content.SameAs(_last!))
-                    {
-                        _last = content;
-                        OnLocalChange?.Invoke(content);
-                    }
-                }
-            }
+            if (_stopped) return;
+            try { action(); }
             catch (Exception e) { Log.Error("Clipboard: " + e.Message); }
-            _wake.WaitOne(250);
+        }
+        if (_ui == null) Run(); else _ui.Post(_ => Run(), null);
+    }
+
+    void Poll()
+    {
+        uint now = Native.GetClipboardSequenceNumber();
+        if (now == _sequence) return;
+        _sequence = now;
+        // A new sequence number with the same content (re-copied, or another format added) is not news.
+        if (Read() is { } content && !content.SameAs(_last!))
+        {
+            _last = content;
+            OnLocalChange?.Invoke(content);
         }
     }
 
@@ -94,6 +87,6 @@ public sealed class ClipboardSync : IClipboardSync, IDisposable
     public void Dispose()
     {
         _stopped = true;
-        _wake.Set();
+        _timer?.Dispose();
     }
 }

@@ -53,7 +53,7 @@ public sealed class CursorMonitor(uint displayID) : ICursorMonitor, IDisposable
                     _handle = info.Cursor;
                     OnShape?.Invoke(Shape(info.Cursor, shapes.TryGetValue(info.Cursor, out var c) ? c : Cursors.Arrow));
                 }
-                var bounds = (Displays.Find(DisplayID) ?? Displays.List().First()).Bounds;
+                var bounds = Displays.Bounds(DisplayID);
                 var position = new CursorPosition(
                     (info.Position.X - bounds.Left) / (double)Math.Max(1, bounds.Width),
                     (info.Position.Y - bounds.Top) / (double)Math.Max(1, bounds.Height),

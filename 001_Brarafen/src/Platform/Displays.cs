@@ -23,6 +23,9 @@ public static class Displays
 
     public static ScreenMonitor? Find(uint id) => List().FirstOrDefault(m => m.Id == id);
 
+    /// <summary>Where the screen lies on the desktop; the first screen's place when it is gone.</summary>
+    public static Rectangle Bounds(uint id) => (Find(id) ?? List().First()).Bounds;
+
     /// <summary>The screen's size in points, as the viewer lays it out.</summary>
     public static DisplayInfo Info(ScreenMonitor m) =>
         new(m.Id, m.Name, (int)Math.Round(m.Bounds.Width / m.Scale), (int)Math.Round(m.Bounds.Height / m.Scale), m.Scale);

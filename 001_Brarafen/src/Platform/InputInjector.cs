@@ -81,7 +81,7 @@ public sealed class InputInjector(uint displayID) : IInputInjector
 
     Native.Input Mouse(double x, double y, uint flags)
     {
-        var bounds = (Displays.Find(DisplayID) ?? Displays.List().First()).Bounds;
+        var bounds = Displays.Bounds(DisplayID);
         var desktop = SystemInformation.VirtualScreen;
         double px = bounds.Left + Math.Clamp(x, 0, 1) * (bounds.Width - 1);
         double py = bounds.Top + Math.Clamp(y, 0, 1) * (bounds.Height - 1);

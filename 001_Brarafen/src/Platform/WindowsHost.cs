@@ -11,6 +11,8 @@ namespace Brarafen.Platform;
 public sealed class WindowsHost : IHostPlatform
 {
     public string OSDescription { get; } = Describe();
+    /// <summary>The thread that created the host, which owns the clipboard.</summary>
+    readonly SynchronizationContext? _ui = SynchronizationContext.Current;
 
     public IReadOnlyList<DisplayInfo> Displays()
     {
@@ -24,7 +26,7 @@ public sealed class WindowsHost : IHostPlatform
     public IAudioSource CreateAudio() => new AudioCapture();
     public IInputInjector CreateInjector(uint displayID) => new InputInjector(displayID);
     public ICursorMonitor CreateCursorMonitor(uint displayID) => new CursorMonitor(displayID);
-    public IClipboardSync CreateClipboard() => new ClipboardSync();
+    public IClipboardSync CreateClipboard() => new ClipboardSync(_ui);
     /// <summary>
     /// The nudge runs before the holder is returned, so a sleeping display wakes now and then stays
     /// on until the holder is disposed.
@@ -52,7 +54,7 @@ public sealed class WindowsHost : IHostPlatform
         if (path.Length == 2 && path[1] == ':') path += "/";
         // GetFullPath throws on malformed paths. The input then comes back unchanged rather than
         // failing the directory request.
-        try { return System.IO.Path.GetFullPath(path.Replace('/', '\\')); }
+        try { return System.IO.Path.GetFullPath(path.Replace('/', System.IO.Path.DirectorySeparatorChar)); }
         catch { return path; }
     }
 

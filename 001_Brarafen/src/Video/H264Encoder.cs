@@ -137,7 +137,7 @@ public sealed class H264Encoder : IDisposable
         // The buffer holds at least one raw NV12 frame: 1920x1080 gives 3,110,400 bytes.
         _outputSize = Math.Max(output.Size, Width * Height * 3 / 2);
         // When set, Pull passes no sample and takes the one the transform returns.
-        _providesSamples = ((int)output.Flags & 0x300) != 0; // provides or can provide samples
+        _providesSamples = (output.Flags & 0x300) != 0; // provides or can provide samples
 
         _step = "begin streaming";
         mft.ProcessMessage(TMessageType.NotifyBeginStreaming, 0);
