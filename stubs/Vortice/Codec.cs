@@ -174,10 +174,11 @@ internal sealed class H264EncoderCore : TransformCore
     static byte[] Reduce(byte[] frame, int bits)
     {
         if (bits == 0) return frame;
-        int mask = 0xFF << bits, half = 1 << (bits - 1);
+        int half = 1 << (bits - 1);
         var reduced = new byte[frame.Length];
-        // Rounded to the nearest kept value, so chroma just under 128 stays grey.
-        for (int i = 0; i < frame.Length; i++) reduced[i] = (byte)(Math.Min(frame[i] + half, 255) & mask);
+        // Rounded to the nearest kept value (255 standing for 256), so chroma just under 128 stays
+        // grey and white stays white.
+        for (int i = 0; i < frame.Length; i++) reduced[i] = (byte)Math.Min((frame[i] + half) >> bits << bits, 255);
         return reduced;
     }
 

@@ -78,7 +78,9 @@ public sealed class ClipboardSync : IClipboardSync, IDisposable
 
     internal static void Write(ClipboardContent content)
     {
-        if (content.Text is { } text) { Clipboard.SetText(text.Length > 0 ? text : " "); return; }
+        // The string itself as the data object offers the text formats as SetText does; under Mono, SetText
+        // also leaves a format behind that breaks its later reads once another program owns the clipboard.
+        if (content.Text is { } text) { Clipboard.SetDataObject(text.Length > 0 ? text : " "); return; }
         if (content.Png is not { Length: > 0 } png) return;
         using var image = Image.FromStream(new MemoryStream(png));
         Clipboard.SetImage(image);
