@@ -24,6 +24,8 @@ static class Program
     static TcpListener? SignIn;
 
     static string SignedInFile => Path.Combine((string)Config["stateDir"]!, "signed-in");
+    /// <summary>The current one-time sign-in URL, where a person can read it, as the real helper prints it.</summary>
+    static string LoginUrlFile => Path.Combine((string)Config["stateDir"]!, "login-url.txt");
 
     static int Main()
     {
@@ -68,6 +70,7 @@ static class Program
         listener.Start();
         Login = Guid.NewGuid().ToString("N");
         AuthUrl = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}/login/{Login}";
+        File.WriteAllText(LoginUrlFile, AuthUrl + "\n");
         State = "NeedsLogin";
         Report();
         new Thread(() =>
@@ -100,6 +103,7 @@ static class Program
     static void Running()
     {
         AuthUrl = null;
+        File.Delete(LoginUrlFile);
         // One address a node: 127.100.x.y from the node's name and state folder.
         uint hash = 2166136261;
         foreach (char c in (string)Config["hostname"]! + (string)Config["stateDir"]!) hash = (hash ^ c) * 16777619;

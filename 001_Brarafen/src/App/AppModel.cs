@@ -253,13 +253,13 @@ public sealed class AppModel
         SetSavedPassword(c.Id, null);
     }
 
-    public byte[]? TotpSecret
+    public byte[] TotpSecret
     {
         get
         {
             string? b32 = Store.Secret("host-totp-secret");
             // Returns null when no secret is stored.
-            return b32 is null ? null : Base32.Decode(b32);
+            return b32 is null ? null! : Base32.Decode(b32);
         }
     }
 

@@ -2,6 +2,7 @@ using System.Net.Http;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using Brarafen.Core;
+using Brarafen.Platform;
 
 namespace Brarafen.App;
 
@@ -135,15 +136,17 @@ public sealed class OperationsMonitor
     {
         byte[] envelope;
         Uri backend;
+        // The figures take a second (the CPU sample), so they are taken before the lock the window thread also takes.
+        var (ready, sessions) = HostState?.Invoke() ?? (false, 0);
+        var metrics = Metrics(ready, sessions);
         lock (_lock)
         {
             if (_state?.Enrollment is not { } enrollment || _timer == null) return;
             backend = enrollment.Backend;
-            var (ready, sessions) = HostState?.Invoke() ?? (false, 0);
             try
             {
                 var next = Copy(_state);
-                envelope = next.Envelope(Metrics(ready, sessions), DateTimeOffset.UtcNow);
+                envelope = next.Envelope(metrics, DateTimeOffset.UtcNow);
                 Save(next);
                 _state = next;
             }
@@ -178,20 +181,20 @@ public sealed class OperationsMonitor
         {
             ["host_ready"] = hostReady ? 1 : 0,
             ["active_sessions"] = Math.Min(4, Math.Max(0, sessions)),
-            ["uptime_seconds"] = Math.Min(315_576_000, (long)(GetTickCount64() / 1000)),
+            ["uptime_seconds"] = Math.Min(315_576_000, (long)(Native.GetTickCount64() / 1000)),
         };
-        if (GetSystemTimes(out var idle1, out var kernel1, out var user1))
+        if (Native.GetSystemTimes(out var idle1, out var kernel1, out var user1))
         {
             Thread.Sleep(1000);
-            if (GetSystemTimes(out var idle2, out var kernel2, out var user2))
+            if (Native.GetSystemTimes(out var idle2, out var kernel2, out var user2))
             {
                 // Kernel time includes idle time.
                 long busy = (long)(kernel2 - kernel1 + user2 - user1), idle = (long)(idle2 - idle1);
                 if (busy > 0) metrics["cpu_percent"] = Math.Max(0, Math.Min(100, (busy - idle) * 100 / busy));
             }
         }
-        var memory = new MemoryStatus { Length = (uint)Marshal.SizeOf<MemoryStatus>() };
-        if (GlobalMemoryStatusEx(ref memory)) metrics["memory_percent"] = Math.Min(100, memory.Load);
+        var memory = new Native.MemoryStatus { Length = (uint)Marshal.SizeOf<Native.MemoryStatus>() };
+        if (Native.GlobalMemoryStatusEx(ref memory)) metrics["memory_percent"] = Math.Min(100, memory.Load);
         try
         {
             // The system drive; where there is no system folder, the drive Skylight runs from.
@@ -202,20 +205,4 @@ public sealed class OperationsMonitor
         catch (Exception e) when (e is IOException or ArgumentException or UnauthorizedAccessException) { }
         return metrics;
     }
-
-    [StructLayout(LayoutKind.Sequential)]
-    struct MemoryStatus
-    {
-        public uint Length, Load;
-        public ulong TotalPhys, AvailPhys, TotalPageFile, AvailPageFile, TotalVirtual, AvailVirtual, AvailExtendedVirtual;
-    }
-
-    [DllImport("kernel32")]
-    static extern bool GlobalMemoryStatusEx(ref MemoryStatus status);
-
-    [DllImport("kernel32")]
-    static extern bool GetSystemTimes(out ulong idle, out ulong kernel, out ulong user);
-
-    [DllImport("kernel32")]
-    static extern ulong GetTickCount64();
 }

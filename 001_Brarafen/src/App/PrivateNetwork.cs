@@ -122,7 +122,12 @@ public sealed class PrivateNetwork
         if (Enabled && (_helper == null || _helper.HasExited)) Retry();
     }
 
-    public void Login() => Command("login");
+    /// <summary>Asks for a sign-in; a helper that has died is started again first.</summary>
+    public void Login()
+    {
+        if (Enabled && _helper == null) Start();
+        Command("login");
+    }
     public void Logout() => Command("logout");
 
     public void StartTemporary() => Start();
@@ -177,10 +182,11 @@ public sealed class PrivateNetwork
             _helper = helper;
             helper.StandardInput.WriteLine(config);
             helper.StandardInput.Flush();
-            _reader = new Thread(() => Read(helper)) { IsBackground = true, Name = "private-network" };
-            _reader.Start();
+            // Set before the reader starts, so the helper's first status is not overwritten.
             State = "Starting";
             Error = null;
+            _reader = new Thread(() => Read(helper)) { IsBackground = true, Name = "private-network" };
+            _reader.Start();
         }
         catch (Exception e)
         {

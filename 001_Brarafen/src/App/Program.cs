@@ -1,4 +1,5 @@
 using Brarafen.Core;
+using Brarafen.Video;
 
 namespace Brarafen.App;
 
@@ -8,7 +9,7 @@ static class Program
     static int Main(string[] args)
     {
         // Run by the firewall prompt with administrator rights: add the rules and go.
-        if (args.Length >= 1 && args[0] == "--allow-firewall")
+        if (args.Length >= 1 && args[0] == Firewall.AllowArgument)
             return args.Length == 2 && int.TryParse(args[1], out var port) && Firewall.ApplyAllowRules(port) ? 0 : 1;
         if (args.Length >= 1 && args[0] == UpdateArguments.Flag)
         {
@@ -30,9 +31,11 @@ static class Program
         };
         // Folders of temporary sessions that ended without cleaning up after themselves.
         TemporarySessionController.SweepStale();
+        // The decoder probe runs now, off the window thread, before a setting or session asks for it.
+        HevcSupport.ProbeInBackground();
         TrayContext context;
         try { context = new TrayContext(background: args.Contains("--background")); }
-        catch (InvalidDataException e)
+        catch (Exception e) when (e is InvalidDataException or IOException)
         {
             // Settings or secrets that can't be read are left as they are: nothing is saved over them.
             MessageBox.Show(e.Message, "Skylight");

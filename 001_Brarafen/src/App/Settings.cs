@@ -29,7 +29,8 @@ public sealed class Settings
     public bool PrivateNetworkEnabled { get; set; }
     /// <summary>"tailscale" or "beta".</summary>
     public string NetworkProvider { get; set; } = "tailscale";
-    public string BetaNetworkServer { get; set; } = "";
+    /// <summary>The Skylight Beta service's origin. The real one is not known here: a placeholder, as updates.example is.</summary>
+    public string BetaNetworkServer { get; set; } = "https://beta.example";
 
     // This PC as a viewer.
     public bool ViewerEnabled { get; set; } = true;

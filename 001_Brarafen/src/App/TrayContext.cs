@@ -13,7 +13,7 @@ internal sealed class TrayContext : ApplicationContext
     public static TrayContext Current { get; private set; } = null!;
 
     public AppModel Model { get; }
-    public Updater Updater { get; } = new();
+    public Updater Updater { get; }
 
     readonly NotifyIcon _tray;
     readonly List<SessionForm> _sessions = [];
@@ -26,16 +26,23 @@ internal sealed class TrayContext : ApplicationContext
         if (SynchronizationContext.Current is not WindowsFormsSynchronizationContext)
             SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
         Model = new AppModel(SynchronizationContext.Current!);
+        // Made after the window thread's context, which it installs updates on.
+        Updater = new Updater();
         Model.AskApproval = AskApproval;
         Model.Start();
-        Updater.MayInstall = () => Model.HostSessions.Count == 0 && _sessions.Count == 0;
+        Updater.MayInstall = () => Model.HostSessions.Count == 0 && _sessions.Count == 0 && (_temporary == null || _temporary.IsDisposed);
         Updater.BeforeExit = Model.Stop;
 
         var menu = new ContextMenuStrip();
         menu.Items.Add("Open Skylight", null, (_, _) => ShowMain());
         menu.Items.Add("Temporary Session…", null, (_, _) => StartTemporarySession());
         menu.Items.Add(new ToolStripSeparator());
-        menu.Items.Add("Exit", null, (_, _) => ExitThread());
+        menu.Items.Add("Exit", null, async (_, _) =>
+        {
+            // A temporary session ends as its own window would end it, leaving nothing behind.
+            if (_temporary is { IsDisposed: false } temporary) await temporary.EndAsync();
+            ExitThread();
+        });
         _tray = new NotifyIcon { Icon = Theme.AppIcon(), Text = "Skylight", ContextMenuStrip = menu, Visible = true };
         _tray.DoubleClick += (_, _) => ShowMain();
         if (!background) ShowMain();
@@ -53,26 +60,17 @@ internal sealed class TrayContext : ApplicationContext
     Action AskApproval(string name, string peer, Action<bool> decide)
     {
         bool answered = false;
-        var prompt = new Form
-        {
-            Text = "Skylight", Icon = Theme.AppIcon(), TopMost = true, StartPosition = FormStartPosition.CenterScreen,
-            FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, MinimizeBox = false, AutoSize = true,
-            AutoSizeMode = AutoSizeMode.GrowAndShrink, BackColor = Theme.Background,
-        };
-        var layout = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, AutoSize = true, Padding = new Padding(20) };
+        var prompt = new Form { Text = "Skylight", TopMost = true };
+        var layout = Theme.Dialog(prompt);
+        // It may come with no Skylight window open, so it stands in the middle of the screen.
+        prompt.StartPosition = FormStartPosition.CenterScreen;
         layout.Controls.Add(Theme.Label($"{name} wants to connect to this PC", Theme.Title));
         layout.Controls.Add(Theme.Label($"From {peer}. Allow only someone you expect.", Theme.Small, Theme.Secondary));
-        var buttons = new FlowLayoutPanel { AutoSize = true };
-        var allow = Theme.PrimaryButton("Allow");
-        var decline = Theme.SecondaryButton("Decline");
         void Answer(bool ok) { if (answered) return; answered = true; decide(ok); prompt.Close(); }
-        allow.Click += (_, _) => Answer(true);
-        decline.Click += (_, _) => Answer(false);
+        Theme.DialogButtons(prompt, layout, "Allow", () => Answer(true));
+        // The prompt is not modal, so its Cancel answers rather than closing it by its DialogResult.
+        ((Control)prompt.CancelButton!).Click += (_, _) => Answer(false);
         prompt.FormClosed += (_, _) => Answer(false);
-        buttons.Controls.Add(allow);
-        buttons.Controls.Add(decline);
-        layout.Controls.Add(buttons);
-        prompt.Controls.Add(layout);
         prompt.Show();
         prompt.Activate();
         // Withdrawn when the viewer went away: the prompt closes without an answer.

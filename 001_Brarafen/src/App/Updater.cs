@@ -35,6 +35,8 @@ public sealed class Updater : IDisposable
     readonly HttpClient _http;
     readonly System.Threading.Timer _timer;
     readonly SemaphoreSlim _busy = new(1, 1);
+    /// <summary>The window thread, where installing asks who is connected, stops the model and exits.</summary>
+    readonly SynchronizationContext? _ui = SynchronizationContext.Current;
     (byte[] Zip, UpdatePackage Package, long Build)? _ready;
 
     public Updater() : this(new HttpClientHandler()) { }
@@ -69,7 +71,12 @@ public sealed class Updater : IDisposable
         }
         finally { _busy.Release(); }
         if (interactive) MessageBox.Show(Status, "Skylight Updates");
-        if (_ready != null && (MayInstall?.Invoke() ?? false)) Install();
+        if (_ready != null)
+        {
+            // A timer's check finishes on a pool thread: the install step runs on the window thread.
+            void InstallIfFree() { if (MayInstall?.Invoke() ?? false) Install(); }
+            if (_ui != null) _ui.Post(_ => InstallIfFree(), null); else InstallIfFree();
+        }
         return Status;
     }
 
@@ -128,34 +135,41 @@ public sealed class Updater : IDisposable
 
     /// <summary>
     /// The start's <see cref="UpdateArguments.Flag"/> step: waits for the old process, checks the
-    /// package again with the Core's checks and the install folder with <see cref="InstallFolderGuard"/>,
-    /// replaces the files, and starts the new version. Returns the message of a refusal, or null.
+    /// package again with the Core's checks, replaces the files, and starts Skylight again, whatever
+    /// was decided: the old process has already quit for the update. Returns the message of a
+    /// refusal, or null.
     /// </summary>
     public static string? Finish(UpdateArguments a)
     {
         try { Process.GetProcessById(a.Pid).WaitForExit(30_000); }
         catch (ArgumentException) { }
-        if (!a.IsLegacy)
+        try
         {
-            var zip = File.ReadAllBytes(a.Zip!);
-            var package = new UpdatePackage("", zip.Length, a.Sha256!, a.Signature!);
-            if (!UpdateFeed.VerifyPackage(package, zip, a.Build, ReadBuild(a.Install)))
-                return "The update's signature could not be verified, so Skylight was not changed.";
-            var entries = Directory.EnumerateFileSystemEntries(a.Install).Select(Path.GetFileName).ToList();
-            var runningFrom = Path.Combine(a.Install, InstallFolderGuard.MainExe);
-            if (InstallFolderGuard.Check(a.Install, entries!, runningFrom, [Environment.GetFolderPath(Environment.SpecialFolder.Windows),
-                    Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles)],
-                    new DirectoryInfo(a.Install).Attributes.HasFlag(FileAttributes.ReparsePoint)) is { } refused)
-                return refused;
+            if (a.IsLegacy) return null;
+            byte[] zip;
+            try
+            {
+                zip = File.ReadAllBytes(a.Zip!);
+                var package = new UpdatePackage("", zip.Length, a.Sha256!, a.Signature!);
+                if (!UpdateFeed.VerifyPackage(package, zip, a.Build, ReadBuild(a.Install)))
+                    return "The update's signature could not be verified, so Skylight was not changed.";
+            }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException or InvalidDataException)
+            {
+                return $"The update could not be read ({e.Message}), so Skylight was not changed.";
+            }
             foreach (var (path, bytes) in UpdateFeed.ReadFiles(zip))
             {
                 var target = Path.Combine(a.Install, path.Replace('/', Path.DirectorySeparatorChar));
                 Directory.CreateDirectory(Path.GetDirectoryName(target)!);
                 File.WriteAllBytes(target, bytes);
             }
+            return null;
         }
-        Process.Start(new ProcessStartInfo(Path.Combine(a.Install, InstallFolderGuard.MainExe), a.Background ? "--background" : "") { UseShellExecute = false });
-        return null;
+        finally
+        {
+            Process.Start(new ProcessStartInfo(Path.Combine(a.Install, InstallFolderGuard.MainExe), a.Background ? "--background" : "") { UseShellExecute = false });
+        }
     }
 
     public void Dispose()

@@ -2,7 +2,7 @@ using System.Runtime.InteropServices;
 
 namespace Brarafen.Platform;
 
-/// <summary>The user32 and kernel32 functions the Platform classes call.</summary>
+/// <summary>The user32 and kernel32 functions the Platform classes and Operations' figures call.</summary>
 public static class Native
 {
     public const uint InputMouse = 0, InputKeyboard = 1;
@@ -53,4 +53,20 @@ public static class Native
     // points, and Windows reads both the same.
     [DllImport("kernel32")]
     public static extern uint SetThreadExecutionState(uint state);
+
+    [StructLayout(LayoutKind.Sequential)]
+    public struct MemoryStatus
+    {
+        public uint Length, Load;
+        public ulong TotalPhys, AvailPhys, TotalPageFile, AvailPageFile, TotalVirtual, AvailVirtual, AvailExtendedVirtual;
+    }
+
+    [DllImport("kernel32")]
+    public static extern bool GlobalMemoryStatusEx(ref MemoryStatus status);
+
+    [DllImport("kernel32")]
+    public static extern bool GetSystemTimes(out ulong idle, out ulong kernel, out ulong user);
+
+    [DllImport("kernel32")]
+    public static extern ulong GetTickCount64();
 }

@@ -185,6 +185,7 @@ sealed class MainForm : Form
 			_nav[i].Tab.BackColor = i == index ? Color.White : Color.Transparent;
 			_nav[i].Tab.Font = i == index ? Theme.Bold : Theme.Body;
 		}
+		_content.AutoScrollPosition = Point.Empty;  // a page opens at its top
 		Rebuild();
 	}
 
@@ -615,6 +616,7 @@ sealed class MainForm : Form
 		dialog.Controls.Add(list);
 		dialog.Controls.Add(search);
 		Refresh();
+		dialog.Shown += (_, _) => search.Focus();
 		dialog.ShowDialog(this);
 		// The chosen action runs only after the palette has closed, so actions that open their own
 		// dialogs, such as Connect, are not stacked on top of it. Escape or closing leaves chosen

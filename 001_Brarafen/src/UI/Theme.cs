@@ -70,11 +70,14 @@ public static class Theme
         form.CancelButton = cancel;
     }
 
-    /// <summary>The program's icon. The artwork is missing: a blank placeholder.</summary>
+    static Icon? _appIcon;
+
+    /// <summary>The program's icon, made once: each GetHicon is a handle of its own. The artwork is missing: a blank placeholder.</summary>
     public static Icon AppIcon()
     {
+        if (_appIcon != null) return _appIcon;
         using var blank = new Bitmap(32, 32);
         using (var g = Graphics.FromImage(blank)) g.Clear(Accent);
-        return Icon.FromHandle(blank.GetHicon());
+        return _appIcon = Icon.FromHandle(blank.GetHicon());
     }
 }
