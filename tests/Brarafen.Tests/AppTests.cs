@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using Brarafen.App;
 using Xunit;
 
@@ -21,5 +22,34 @@ public class AppTests
         Assert.Equal(first.Settings.HostID, second.Settings.HostID);
         Assert.Equal("persisted-" + name, second.Password);
         second.Stop();
+    }
+}
+
+public class FirewallTests
+{
+    /// <summary>Skylight.exe as the firewall prompt starts it, with the netsh stand-in first on PATH.</summary>
+    static int AllowFirewall(string port)
+    {
+        var start = new ProcessStartInfo("mono", $"\"{Path.Combine(AppContext.BaseDirectory, "Skylight.exe")}\" {Firewall.AllowArgument} {port}") { UseShellExecute = false };
+        var netsh = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..", "stubs", "firewall"));
+        start.EnvironmentVariables["PATH"] = netsh + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH");
+        using var process = Process.Start(start)!;
+        Assert.True(process.WaitForExit(60000));
+        return process.ExitCode;
+    }
+
+    [Fact]
+    public void AllowFirewallAsksNetshForTheRulesAndRefusesABadPort()
+    {
+        var log = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Brarafen", "netsh.log");
+        int before = File.Exists(log) ? File.ReadAllLines(log).Length : 0;
+        Assert.Equal(0, AllowFirewall("47800"));
+        var asked = File.ReadAllLines(log).Skip(before).ToList();
+        Assert.StartsWith("advfirewall firewall delete rule name=all dir=in", asked[0]);
+        foreach (var name in Firewall.RuleNames(47800))
+            Assert.Single(asked, line => line.StartsWith($"advfirewall firewall add rule name={name} dir=in action=allow"));
+
+        Assert.Equal(1, AllowFirewall("70000"));
+        Assert.Equal(before + asked.Count, File.ReadAllLines(log).Length);
     }
 }

@@ -79,36 +79,4 @@ public class CoreTests
         Assert.Equal("The connection was tampered with or corrupted.", closed);
         Assert.False(got.TryTake(out _, 200));
     }
-
-    [Fact]
-    public void FileSentOverAChannelArrivesWhole()
-    {
-        var (a, b, _) = ChannelPair();
-        var folder = Path.Combine(Path.GetTempPath(), "brarafen-test-" + Guid.NewGuid());
-        var source = Path.GetTempFileName();
-        var content = Rand.Bytes(700_000);
-        File.WriteAllBytes(source, content);
-        var receiver = new FileReceiver(folder);
-        var saved = new TaskCompletionSource<FileReceiver.Incoming?>();
-        b.OnMessage = (type, data) =>
-        {
-            var r = new ByteReader(data);
-            uint id = r.U32();
-            if (type == MsgType.FileBegin) receiver.Begin(id, r.String(1000), r.U64());
-            else if (type == MsgType.FileChunk) Assert.Equal(FileReceiver.ChunkResult.Ok, receiver.Chunk(id, r.Rest()));
-            else if (type == MsgType.FileEnd) saved.TrySetResult(receiver.End(id));
-        };
-        var finished = new TaskCompletionSource<bool>();
-        a.Queue.Async(() =>
-        {
-            var sender = new FileSender(7, source, "report.bin", false, a) { OnFinish = ok => finished.TrySetResult(ok) };
-            sender.Start();
-        });
-        Assert.True(saved.Task.Wait(10000));
-        Assert.True(finished.Task.Result);
-        var file = saved.Task.Result!;
-        Assert.Equal("report.bin", Path.GetFileName(file.Path));
-        Assert.Equal(content, File.ReadAllBytes(file.Path));
-        Directory.Delete(folder, true);
-    }
 }

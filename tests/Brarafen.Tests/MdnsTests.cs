@@ -8,21 +8,26 @@ namespace Brarafen.Tests;
 public class MdnsTests
 {
     [Fact]
-    public void OneInstanceFindsAnothersAdvertisementUntilItStops()
+    public void OneInstanceFindsAnothersAdvertisementUntilItStopsAndTwoOfOneNameBoth()
     {
         using var host = new Mdns();
+        using var twin = new Mdns();
         using var browser = new Mdns();
         var lists = new BlockingCollection<IReadOnlyList<Mdns.Service>>();
         browser.OnChange = lists.Add;
         host.Advertise("Alpha PC", 47811, "111222333");
+        twin.Advertise("Alpha PC", 47812, "444555666");
         browser.Browse();
 
-        Mdns.Service? found = null;
-        while (found == null && lists.TryTake(out var list, 10000)) found = list.FirstOrDefault(s => s.HostID == "111222333");
+        IReadOnlyList<Mdns.Service> heard = [];
+        while (heard.Count(s => s.Name == "Alpha PC") < 2 && lists.TryTake(out var list, 10000)) heard = list;
+        var found = heard.FirstOrDefault(s => s.HostID == "111222333");
         Assert.NotNull(found);
         Assert.Equal("Alpha PC", found!.Name);
         Assert.Equal(47811, found.Port);
         Assert.True(System.Net.IPAddress.TryParse(found.Address, out _));
+        // Another PC of the same name is kept apart by its ID.
+        Assert.Equal(47812, Assert.Single(heard, s => s.HostID == "444555666").Port);
 
         host.StopAdvertising();
         bool gone = false;

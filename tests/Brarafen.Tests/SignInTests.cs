@@ -1,70 +1,60 @@
 using System.Collections.Concurrent;
-using System.Net;
-using System.Net.Sockets;
+using System.Windows.Forms;
 using Brarafen.Core;
+using Brarafen.Video;
+using Concentus;
 using Xunit;
 
 namespace Brarafen.Tests;
 
+/// <summary>A viewer whose states, session info and video are collected as they arrive.</summary>
+sealed class Viewer
+{
+    public readonly ViewerConnection Connection;
+    public readonly BlockingCollection<ViewerConnection.State> States = new();
+    public readonly ConcurrentQueue<ViewerConnection.State> Seen = new();
+    public readonly TaskCompletionSource<SessionInfo> Info = new();
+    public readonly TaskCompletionSource<VideoPacket> Video = new();
+
+    public Viewer(int port, string password)
+    {
+        Connection = new ViewerConnection(new ConnectTarget.Direct("127.0.0.1", port), password, "Viewer", a => a())
+        {
+            OnSessionInfo = (info, _) => Info.TrySetResult(info),
+            OnVideo = v => Video.TrySetResult(v),
+        };
+        Connection.OnState = s => { Seen.Enqueue(s); States.Add(s); };
+    }
+
+    public ViewerConnection.State Final()
+    {
+        Connection.Connect();
+        while (States.TryTake(out var s, 20000))
+            if (s is ViewerConnection.Connected or ViewerConnection.Disconnected) return s;
+        throw new TimeoutException("No final state.");
+    }
+}
+
 public class SignInTests
 {
-    static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        int port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
-
-    static HostServer Host(int port, bool approval = false, byte[]? totp = null, TrustedDeviceList? trusted = null)
-    {
-        var server = new HostServer(new HostServer.Settings(true, "Test PC", "123456789", "secret", approval, new HostPolicy(), port, totp, trusted),
-            new TestHost(), new Ed25519Key()) { Limiter = new AttemptLimiter() };
-        server.Start();
-        Assert.Equal(HostServer.LinkState.Running, server.State);
-        return server;
-    }
-
-    /// <summary>A viewer whose states, session info and video are collected as they arrive.</summary>
-    sealed class Viewer
-    {
-        public readonly ViewerConnection Connection;
-        public readonly BlockingCollection<ViewerConnection.State> States = new();
-        public readonly ConcurrentQueue<ViewerConnection.State> Seen = new();
-        public readonly TaskCompletionSource<SessionInfo> Info = new();
-        public readonly TaskCompletionSource<VideoPacket> Video = new();
-
-        public Viewer(int port, string password)
-        {
-            Connection = new ViewerConnection(new ConnectTarget.Direct("127.0.0.1", port), password, "Viewer", a => a())
-            {
-                OnSessionInfo = (info, _) => Info.TrySetResult(info),
-                OnVideo = v => Video.TrySetResult(v),
-            };
-            Connection.OnState = s => { Seen.Enqueue(s); States.Add(s); };
-        }
-
-        public ViewerConnection.State Final()
-        {
-            Connection.Connect();
-            while (States.TryTake(out var s, 20000))
-                if (s is ViewerConnection.Connected or ViewerConnection.Disconnected) return s;
-            throw new TimeoutException("No final state.");
-        }
-    }
-
     [Fact]
-    public void ViewerSignsInAndGetsSessionInfoAndVideo()
+    public void ViewerSignsInAndGetsSessionInfoAndThePicture()
     {
-        int port = FreePort();
-        var server = Host(port);
+        int port = Hosting.FreePort();
+        var server = Hosting.Start(port);
         var viewer = new Viewer(port, "secret");
         Assert.IsType<ViewerConnection.Connected>(viewer.Final());
         Assert.True(viewer.Info.Task.Wait(10000));
-        Assert.Equal("Test display", viewer.Info.Task.Result.Displays[0].Name);
+        var display = viewer.Info.Task.Result.Displays[0];
+        Assert.Equal("Main display", display.Name);
         Assert.True(viewer.Video.Task.Wait(10000));
         Assert.True(viewer.Video.Task.Result.IsKeyframe);
+        // The host's screen, captured and encoded, decodes to a picture of the display's size.
+        using (var decoder = new VideoDecoder(VideoCodec.H264))
+        {
+            var picture = Assert.Single(decoder.Decode(viewer.Video.Task.Result));
+            Assert.Equal((display.WidthPoints, display.HeightPoints), (picture.Width, picture.Height));
+        }
         viewer.Connection.Disconnect();
         server.Stop();
     }
@@ -72,8 +62,8 @@ public class SignInTests
     [Fact]
     public void WrongPasswordIsRefusedThenLockedOut()
     {
-        int port = FreePort();
-        var server = Host(port);
+        int port = Hosting.FreePort();
+        var server = Hosting.Start(port);
         for (int i = 1; i < AttemptLimiter.MaxFailures; i++)
         {
             var wrong = new Viewer(port, "guess" + i);
@@ -92,9 +82,9 @@ public class SignInTests
     [Fact]
     public void HostWithAVerificationCodeAsksForItAndAcceptsTheCurrentOne()
     {
-        int port = FreePort();
+        int port = Hosting.FreePort();
         var secret = Totp.NewSecret();
-        var server = Host(port, totp: secret);
+        var server = Hosting.Start(port, totp: secret);
         var asked = false;
         var viewer = new Viewer(port, "secret");
         viewer.Connection.RequestCode = (hello, answer) =>
@@ -115,8 +105,8 @@ public class SignInTests
     [Fact]
     public void DeclinedApprovalEndsTheAttempt()
     {
-        int port = FreePort();
-        var server = Host(port, approval: true);
+        int port = Hosting.FreePort();
+        var server = Hosting.Start(port, approval: true);
         string? askedFor = null;
         server.Approve = (name, peer, decide) => { askedFor = name; decide(false); return () => { }; };
         var viewer = new Viewer(port, "secret");
@@ -130,14 +120,12 @@ public class SignInTests
     [Fact]
     public void TrustedDeviceSignsInWithoutTheCode()
     {
-        int port = FreePort();
+        int port = Hosting.FreePort();
         var trusted = new TrustedDeviceList();
         var device = new Ed25519Key();
         trusted.Enroll(device.PublicKey, "Laptop");
         var identity = new Ed25519Key();
-        var server = new HostServer(new HostServer.Settings(true, "Test PC", "123456789", "secret", false, new HostPolicy(), port, Totp.NewSecret(), trusted),
-            new TestHost(), identity) { Limiter = new AttemptLimiter() };
-        server.Start();
+        var server = Hosting.Start(port, totp: Totp.NewSecret(), trusted: trusted, identity: identity);
         var viewer = new Viewer(port, "secret");
         viewer.Connection.DeviceKey = device;
         viewer.Connection.TrustedBy = identity.PublicKey;
@@ -161,11 +149,8 @@ public class FileTests
     [Fact]
     public void ViewerSendsAFileAndDownloadsOneFromABrowsedFolder()
     {
-        var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-        l.Start(); int port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port; l.Stop();
-        var server = new HostServer(new HostServer.Settings(true, "Test PC", "123456789", "secret", false, new HostPolicy(), port, null, null),
-            new TestHost(), new Ed25519Key()) { Limiter = new AttemptLimiter() };
-        server.Start();
+        int port = Hosting.FreePort();
+        var server = Hosting.Start(port);
         var folder = Path.Combine(Path.GetTempPath(), "brarafen-files-" + Guid.NewGuid().ToString("N"));
         var remote = Directory.CreateDirectory(Path.Combine(folder, "remote")).FullName;
         var downloads = Directory.CreateDirectory(Path.Combine(folder, "downloads")).FullName;
@@ -206,5 +191,66 @@ public class FileTests
             File.Delete(Path.Combine(FileTransfer.DownloadsFolder, Path.GetFileName(sent)));
             Directory.Delete(folder, true);
         }
+    }
+}
+
+public class SessionMediaTests
+{
+    /// <summary>A viewer signed in to a new host, and the host, ended by the returned action.</summary>
+    static (Viewer Viewer, SessionInfo Info, Action End) Session()
+    {
+        int port = Hosting.FreePort();
+        var server = Hosting.Start(port);
+        var viewer = new Viewer(port, "secret");
+        Assert.IsType<ViewerConnection.Connected>(viewer.Final());
+        Assert.True(viewer.Info.Task.Wait(10000));
+        return (viewer, viewer.Info.Task.Result, () => { viewer.Connection.Disconnect(); server.Stop(); });
+    }
+
+    [Fact]
+    public void HostSoundArrivesAsOpusTheViewerDecodes()
+    {
+        var (viewer, info, end) = Session();
+        var sound = new BlockingCollection<byte[]>();
+        viewer.Connection.OnAudio = sound.Add;
+        try
+        {
+            viewer.Connection.Update(new StreamSettings(info.ActiveDisplay, StreamQuality.Balanced, Audio: true));
+            var decoder = OpusCodecFactory.CreateDecoder(48000, 2, null);
+            var samples = new short[960 * 2];
+            bool heard = false;
+            for (int i = 0; i < 10; i++)
+            {
+                Assert.True(sound.TryTake(out var packet, 10000));
+                // 20 ms of 48 kHz stereo each, and, once the encoder has started, not silence.
+                Assert.Equal(960, decoder.Decode(packet, samples, 960, false));
+                heard |= samples.Any(s => Math.Abs((int)s) > 100);
+            }
+            Assert.True(heard);
+        }
+        finally { end(); }
+    }
+
+    [Fact]
+    public void ClipboardTextCrossesBothWays()
+    {
+        var (viewer, _, end) = Session();
+        var arrived = new BlockingCollection<string>();
+        viewer.Connection.OnClipboard = content => { if (content.Text != null) arrived.Add(content.Text); };
+        try
+        {
+            var toHost = "to the host " + Guid.NewGuid();
+            viewer.Connection.SendClipboard(ClipboardContent.FromText(toHost));
+            string onHost = "";
+            for (int i = 0; i < 50 && onHost != toHost; i++) { Thread.Sleep(100); onHost = Hosting.OnWindowThread(Clipboard.GetText); }
+            Assert.Equal(toHost, onHost);
+
+            var fromHost = "from the host " + Guid.NewGuid();
+            Hosting.OnWindowThread(() => { Clipboard.SetText(fromHost); return true; });
+            string? got = null;
+            while (got != fromHost && arrived.TryTake(out got, 10000)) { }
+            Assert.Equal(fromHost, got);
+        }
+        finally { end(); }
     }
 }

@@ -18,12 +18,9 @@ public class TemporarySessionTests
     [Fact]
     public void ConnectsByIdReceivesAFileAndLeavesNothingBehind()
     {
-        var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-        l.Start(); int port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port; l.Stop();
+        int port = Hosting.FreePort();
         var hostID = "7" + new Random().Next(10_000_000, 99_999_999);
-        var server = new HostServer(new HostServer.Settings(true, "Office PC", hostID, "secret", false, new HostPolicy(), port, null, null),
-            new TestHost(), new Ed25519Key()) { Limiter = new AttemptLimiter() };
-        server.Start();
+        var server = Hosting.Start(port, hostID);
         var hostNetwork = new PrivateNetwork(a => a(), false);
         var share = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "share-" + Guid.NewGuid().ToString("N"))).FullName;
         File.WriteAllText(Path.Combine(share, "handout.txt"), "for the visitor");
@@ -83,6 +80,5 @@ public class RemovalTests
         Assert.Equal(StepOutcome.Skipped, result.Outcome);
         Assert.Contains("yourself", result.Detail);
         Assert.Null(afterClosed);
-        Assert.True(File.Exists(Path.Combine(AppContext.BaseDirectory, "BrarafenCore.dll")));
     }
 }

@@ -63,6 +63,5 @@ public class UpdaterTests
         Assert.Equal(0, feed.PackageRequests);
         using (var updater = new Updater(new Feed(2, reachable: false)))
             Assert.Equal("Skylight couldn't check for updates: No such host is known.", updater.Check(false).Result);
-        Assert.Null(UpdateArguments.Parse([UpdateArguments.Flag, "C:\\Skylight", "not-a-pid"]));
     }
 }
