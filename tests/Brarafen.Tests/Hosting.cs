@@ -5,12 +5,18 @@ using Brarafen.Core;
 using Brarafen.Platform;
 using Xunit;
 
+// One test at a time: they share this process's window thread, clipboard (a temporary session clears
+// it as it ends) and screen, and Mono's first loading of a type on several threads at once is not
+// reliable ("Method has zero rva").
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Brarafen.Tests;
 
 /// <summary>
 /// What the hosting tests share: a free loopback port, and a host joined as AppModel joins it: the
-/// program's own WindowsHost, made on a window thread of its own (which owns the clipboard), with
-/// remote access covered.
+/// program's own WindowsHost, made on the tests' one window thread (which owns the clipboard), with
+/// remote access covered. Every window of the tests lives on that thread: Mono marshals every
+/// window thread's context through one control, made on the first thread that needs one.
 /// </summary>
 static class Hosting
 {

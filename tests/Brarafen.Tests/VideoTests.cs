@@ -16,20 +16,15 @@ public class VideoTests
     /// <summary>Shows a window with a coloured block on the screen until the returned action closes it.</summary>
     static Action ShowPattern()
     {
-        Form? form = null;
-        var shown = new ManualResetEventSlim();
-        var thread = new Thread(() =>
+        var form = Hosting.OnWindowThread(() =>
         {
-            form = new Form { StartPosition = FormStartPosition.Manual, Location = new Point(0, 0), Size = new Size(320, 240), BackColor = Color.Red, FormBorderStyle = FormBorderStyle.None };
-            form.Controls.Add(new Panel { BackColor = Color.Blue, Bounds = new Rectangle(40, 40, 100, 80) });
-            form.Shown += (_, _) => shown.Set();
-            Application.Run(form);
+            var pattern = new Form { StartPosition = FormStartPosition.Manual, Location = new Point(0, 0), Size = new Size(320, 240), BackColor = Color.Red, FormBorderStyle = FormBorderStyle.None };
+            pattern.Controls.Add(new Panel { BackColor = Color.Blue, Bounds = new Rectangle(40, 40, 100, 80) });
+            pattern.Show();
+            return pattern;
         });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        Assert.True(shown.Wait(10000));
         Thread.Sleep(500);
-        return () => form!.Invoke(new Action(form.Close));
+        return () => Hosting.OnWindowThread(() => { form.Close(); return true; });
     }
 
     [Fact]
