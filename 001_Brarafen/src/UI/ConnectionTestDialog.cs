@@ -46,7 +46,7 @@ internal sealed class ConnectionTestDialog : Form
         copy.Click += (_, _) =>
         {
             // The button says "Copied" only after the clipboard took the text.
-            try { Clipboard.SetText(report.Replace("\n", "\r\n")); copy.Text = "Copied"; }
+            try { Clipboard.SetDataObject(report.Replace("\n", "\r\n"), true); copy.Text = "Copied"; }
             catch (Exception e) { MessageBox.Show(this, "Couldn't copy: " + e.Message, "Connection Test"); }
         };
         save.Click += (_, _) =>

@@ -652,7 +652,7 @@ sealed class MainForm : Form
 		else
 		{
 			var copyKey = new Button { Text = "Copy public enrollment key", AutoSize = true };
-			copyKey.Click += (_, _) => Perform(() => Clipboard.SetText(monitor.PublicKey()));
+			copyKey.Click += (_, _) => Perform(() => Clipboard.SetDataObject(monitor.PublicKey(), true));
 			layout.Controls.Add(copyKey);
 			TextBox Field(string label)
 			{
@@ -732,7 +732,7 @@ sealed class MainForm : Form
 		var reveal = Theme.SecondaryButton("Show");
 		reveal.Click += (_, _) => { password.UseSystemPasswordChar = !password.UseSystemPasswordChar; reveal.Text = password.UseSystemPasswordChar ? "Show" : "Hide"; };
 		var copy = Theme.SecondaryButton("Copy");
-		copy.Click += (_, _) => Clipboard.SetText("Skylight ID: " + SkylightID.Format(s.HostID) + "\nPassword: " + _model.Password);
+		copy.Click += (_, _) => Clipboard.SetDataObject("Skylight ID: " + SkylightID.Format(s.HostID) + "\nPassword: " + _model.Password, true);
 		var save = Theme.SecondaryButton("Save");
 		save.Click += (_, _) =>
 		{
