@@ -61,7 +61,7 @@ public sealed class ClipboardSync : IClipboardSync, IDisposable
         }
     }
 
-    static ClipboardContent? Read()
+    internal static ClipboardContent? Read()
     {
         if (Clipboard.ContainsText()) return ClipboardContent.FromText(Clipboard.GetText());
         if (Clipboard.ContainsImage() && Clipboard.GetImage() is { } image)

@@ -38,7 +38,7 @@ internal sealed class SessionForm : Form
     bool _connected, _pictureShown, _stalled;
     uint? _display;
     uint? _lastTransfer;
-    string? _lastClipboard;
+    ClipboardContent? _lastClipboard;
     IOpusDecoder? _opus;
     BufferedWaveProvider? _sound;
     WaveOutEvent? _output;
@@ -140,7 +140,13 @@ internal sealed class SessionForm : Form
         c.OnCursorShape = Shape;
         c.OnCursorPosition = HostCursor;
         c.OnScreenPrivacy = on => _privacy.Checked = on;
-        c.OnClipboard = content => { if (content.Text is { } text && Allowed(i => i.ClipboardAllowed) && _model.Settings.ViewerClipboard) { _lastClipboard = text; ClipboardSync.Write(content); } };
+        c.OnClipboard = content =>
+        {
+            if (!Allowed(i => i.ClipboardAllowed) || !_model.Settings.ViewerClipboard) return;
+            _lastClipboard = content;
+            try { ClipboardSync.Write(content); }
+            catch (Exception e) { Log.Error("Clipboard: " + e.Message); }
+        };
         c.OnNotice = text => _status.Text = text;
         c.OnStalled = () => c.SecondsQuiet(Quiet);
         c.OnStats = s =>
@@ -316,17 +322,18 @@ internal sealed class SessionForm : Form
         return file;
     }
 
-    /// <summary>Local clipboard text goes across when this window comes forward with something new on it.</summary>
+    /// <summary>Local clipboard text, else a picture, goes across when this window comes forward with something new on it.</summary>
     void SendClipboard()
     {
         if (_connection == null || !Allowed(i => i.ClipboardAllowed) || !_model.Settings.ViewerClipboard) return;
         try
         {
-            if (!Clipboard.ContainsText() || Clipboard.GetText() is not { } text || text == _lastClipboard) return;
-            _lastClipboard = text;
-            _connection.SendClipboard(ClipboardContent.FromText(text));
+            if (ClipboardSync.Read() is not { } content || content.SameAs(_lastClipboard!)) return;
+            _lastClipboard = content;
+            _connection.SendClipboard(content);
         }
-        catch (ExternalException) { }
+        // Another program's clipboard can fail to read (Mono throws on a picture-only one): logged, as the host does.
+        catch (Exception e) { Log.Error("Clipboard: " + e.Message); }
     }
 
     /// <summary>The host's Opus packets, decoded and played.</summary>
