@@ -39,13 +39,15 @@ public sealed class ClipboardSync : IClipboardSync, IDisposable
 
     void OnUi(Action action)
     {
-        void Run()
-        {
-            if (_stopped) return;
-            try { action(); }
-            catch (Exception e) { Log.Error("Clipboard: " + e.Message); }
-        }
+        void Run() { if (!_stopped) Logged(action); }
         if (_ui == null) Run(); else _ui.Post(_ => Run(), null);
+    }
+
+    /// <summary>A clipboard that can't be read or written (another program's, or Mono's on a picture) is logged, not thrown.</summary>
+    internal static void Logged(Action action)
+    {
+        try { action(); }
+        catch (Exception e) { Log.Error("Clipboard: " + e.Message); }
     }
 
     void Poll()

@@ -144,8 +144,7 @@ internal sealed class SessionForm : Form
         {
             if (!Allowed(i => i.ClipboardAllowed) || !_model.Settings.ViewerClipboard) return;
             _lastClipboard = content;
-            try { ClipboardSync.Write(content); }
-            catch (Exception e) { Log.Error("Clipboard: " + e.Message); }
+            ClipboardSync.Logged(() => ClipboardSync.Write(content));
         };
         c.OnNotice = text => _status.Text = text;
         c.OnStalled = () => c.SecondsQuiet(Quiet);
@@ -326,14 +325,12 @@ internal sealed class SessionForm : Form
     void SendClipboard()
     {
         if (_connection == null || !Allowed(i => i.ClipboardAllowed) || !_model.Settings.ViewerClipboard) return;
-        try
+        ClipboardSync.Logged(() =>
         {
             if (ClipboardSync.Read() is not { } content || content.SameAs(_lastClipboard!)) return;
             _lastClipboard = content;
             _connection.SendClipboard(content);
-        }
-        // Another program's clipboard can fail to read (Mono throws on a picture-only one): logged, as the host does.
-        catch (Exception e) { Log.Error("Clipboard: " + e.Message); }
+        });
     }
 
     /// <summary>The host's Opus packets, decoded and played.</summary>
