@@ -1,5 +1,7 @@
 using System.Diagnostics;
+using System.Windows.Forms;
 using Brarafen.App;
+using Brarafen.UI;
 using Xunit;
 
 namespace Brarafen.Tests;
@@ -22,6 +24,24 @@ public class AppTests
         Assert.Equal(first.Settings.HostID, second.Settings.HostID);
         Assert.Equal("persisted-" + name, second.Password);
         second.Stop();
+    }
+
+    [Fact]
+    public void SearchingSavedComputersReplacesEveryRow()
+    {
+        var model = new AppModel(new SynchronizationContext());
+        for (int i = 0; i < 4; i++) model.Settings.Computers.Add(new SavedComputer { Name = "Office " + i, Address = $"127.0.0.{i + 2}" });
+        Hosting.OnWindowThread(() =>
+        {
+            using var main = new MainForm(model);
+            var rows = Hosting.Descendants(main).OfType<TableLayoutPanel>().ToList();
+            Assert.Equal(4, rows.Count);
+            Hosting.Descendants(main).OfType<TextBox>().Single(box => box.AccessibleName == "Search saved computers").Text = "Office 2";
+            Assert.All(rows, row => Assert.True(row.IsDisposed));
+            Assert.Single(Hosting.Descendants(main).OfType<TableLayoutPanel>());
+            return true;
+        });
+        model.Stop();
     }
 }
 

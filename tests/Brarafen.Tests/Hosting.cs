@@ -45,6 +45,10 @@ static class Hosting
         return result;
     }
 
+    /// <summary>Every control inside <paramref name="parent"/>, for the tests that drive the program's windows.</summary>
+    public static IEnumerable<Control> Descendants(Control parent) =>
+        parent.Controls.Cast<Control>().SelectMany(child => Descendants(child).Prepend(child));
+
     public static int FreePort()
     {
         var l = new TcpListener(IPAddress.Loopback, 0);

@@ -1,5 +1,7 @@
 using System.Net.Http;
+using System.Windows.Forms;
 using Brarafen.App;
+using Brarafen.UI;
 using Brarafen.Core;
 using Xunit;
 
@@ -65,6 +67,56 @@ public class TemporarySessionTests
             hostNetwork.SetEnabled(false);
             server.Stop();
             Directory.Delete(share, true);
+        }
+    }
+
+    [Fact]
+    public void WindowConnectsThroughTheTrayAndItsReceivedFilesButtonWorks()
+    {
+        int port = Hosting.FreePort();
+        var hostID = "7" + new Random().Next(10_000_000, 99_999_999);
+        var server = Hosting.Start(port, hostID);
+        var hostNetwork = new PrivateNetwork(a => a(), false);
+        using var http = new HttpClient();
+        var (tray, window) = Hosting.OnWindowThread(() =>
+        {
+            var context = new TrayContext(background: true);
+            context.StartTemporarySession();
+            return (context, Application.OpenForms.OfType<TemporarySessionForm>().Single());
+        });
+        try
+        {
+            hostNetwork.Configure(hostID, port);
+            hostNetwork.SetEnabled(true);
+            SignIn(hostNetwork, http);
+            // The window's own device signs in as a person would: at the URL its helper writes down.
+            var folder = new DirectoryInfo(Path.GetTempPath()).GetDirectories(TemporarySessionConfig.Prefix + "*").OrderBy(d => d.CreationTimeUtc).Last();
+            var login = Path.Combine(folder.FullName, "login-url.txt");
+            for (int i = 0; i < 100 && !File.Exists(login); i++) Thread.Sleep(100);
+            http.GetStringAsync(File.ReadAllText(login).Trim()).Wait();
+            var peers = Hosting.OnWindowThread(() => Hosting.Descendants(window).OfType<ListBox>().Single());
+            for (int i = 0; i < 100 && Hosting.OnWindowThread(() => peers.Items.Count) == 0; i++) Thread.Sleep(100);
+
+            var received = Hosting.OnWindowThread(() =>
+            {
+                var controls = Hosting.Descendants(window).ToList();
+                controls.OfType<TextBox>().Single(box => box.PlaceholderText == "Skylight ID or address").Text = hostID;
+                controls.OfType<TextBox>().Single(box => box.UseSystemPasswordChar).Text = "secret";
+                controls.OfType<Button>().Single(button => button.Text == "Connect").PerformClick();
+                var button = controls.OfType<Button>().Single(button => button.Text == "Show Received Files");
+                button.PerformClick();
+                return button;
+            });
+            Assert.True(Hosting.OnWindowThread(() => received.Visible && received.Enabled));
+            Assert.True(Directory.Exists(Path.Combine(folder.FullName, "Received")));
+        }
+        finally
+        {
+            window.EndBlocking();
+            Hosting.OnWindowThread(() => { window.Close(); tray.ExitThread(); return true; });
+            TemporarySessionController.LoggingSuspended = false;
+            hostNetwork.SetEnabled(false);
+            server.Stop();
         }
     }
 }

@@ -244,7 +244,7 @@ public sealed class AppModel
             _history?.RemoveComputer(computerID);
             Changed?.Invoke();
         }
-        catch { /* History is a convenience; a failed write must not be reported as a connection problem. */ }
+        catch { LogActivity("Could not save local session history."); }
     }
 
     public void ClearTrust(SavedComputer c)

@@ -148,8 +148,9 @@ internal static class SkylightRemoval
                 }
             }
         }
-        catch
+        catch (Exception ex)
         {
+            return new StepResult(CleanupStep.RemoveRunAtLogin, StepOutcome.Failed, ex.Message);
         }
 
         return new StepResult(CleanupStep.RemoveRunAtLogin, StepOutcome.Done,

@@ -341,8 +341,9 @@ sealed class MainForm : Form
 		column.Controls.Add(results);
 		void RebuildResults()
 		{
-			// Old rows are disposed before clearing, since Clear alone only detaches them.
-			foreach (Control old in results.Controls) old.Dispose();
+			// Old rows are disposed before clearing, since Clear alone only detaches them. Each
+			// disposed row leaves the collection, so the loop runs over a copy of it.
+			foreach (var old in results.Controls.Cast<Control>().ToList()) old.Dispose();
 			results.Controls.Clear();
 			// An empty search matches everything, and the search covers both name and address.
 			// Favorites sort first except on Recent Connections, then by most recent connection
@@ -412,6 +413,8 @@ sealed class MainForm : Form
 		connect.Click += (_, _) => Connect(c);
 		var more = Theme.SecondaryButton("…");
 		var menu = new ContextMenuStrip();
+		// The menu is not a child of the row, so it is disposed with it.
+		row.Disposed += (_, _) => menu.Dispose();
 		menu.Items.Add("Computer Details…", null, (_, _) =>
 		{
 			using var dialog = new Form { Text = $"{c.Name} · Computer Details", Size = new(600, 330), StartPosition = FormStartPosition.CenterParent, Font = Theme.Body };

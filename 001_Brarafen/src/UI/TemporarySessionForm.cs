@@ -267,8 +267,7 @@ internal sealed class TemporarySessionForm : Form
         var password = _password.Text;
         _password.Text = "";
 
-        // This must be set before Refresh. Otherwise Refresh would re-enable the picker card and
-        // keep rebuilding the list.
+        // This must be set before Refresh. Otherwise Refresh would keep rebuilding the list.
         _connected = true; // let Refresh still update the status line, but stop offering the picker
         _connect.Enabled = false;
         _typed.Enabled = false;
@@ -317,9 +316,10 @@ internal sealed class TemporarySessionForm : Form
                 break;
         }
 
-        // The picker is usable only while the network is ready and no connection has been handed
-        // off.
-        _pickCard.Enabled = net.IsReady && !_connected;
+        // The picker is usable only while the network is ready. Once a connection has been handed
+        // off, Go has disabled the picker's own controls, and the card stays enabled for the
+        // received-files button inside it.
+        _pickCard.Enabled = net.IsReady || _connected;
         if (_connected) return;
 
         // _peerIds always stays index-aligned with _peers.Items, because Go reads the ID by the

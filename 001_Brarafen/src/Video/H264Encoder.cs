@@ -101,7 +101,7 @@ public sealed class H264Encoder : IDisposable
         var mft = activate.ActivateObject<IMFTransform>();
         _mft = mft;
 
-        var attr = mft.Attributes;
+        using var attr = mft.Attributes;
         _async = false;
         // A missing attribute means the transform is synchronous.
         try { _async = attr.GetUInt32(TransformAttributeKeys.TransformAsync) != 0; }
@@ -271,8 +271,14 @@ public sealed class H264Encoder : IDisposable
                     case MediaEventTypes.TransformHaveOutput:
                         Output? o;
                         // Pull runs under the lock so it does not overlap ProcessInput or a
-                        // bitrate change.
-                        lock (_lock) o = Pull();
+                        // bitrate change. A transform that reports an error, or one that Dispose
+                        // closed meanwhile, gives a null output rather than ending the process.
+                        try { lock (_lock) o = Pull(); }
+                        catch (Exception ex)
+                        {
+                            if (!_disposed) { Log.Error("Encode: " + ex.Message); OnOutput?.Invoke(null!); }
+                            break;
+                        }
                         if (o is not null)
                         {
                             Interlocked.Decrement(ref _pending);

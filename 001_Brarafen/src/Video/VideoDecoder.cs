@@ -117,7 +117,7 @@ public sealed class VideoDecoder : IDisposable
 
 	void Start(Guid inputSubtype)
 	{
-		try { _mft!.Attributes.Set(CodecApi.LowLatencyMode, 1u); } catch { }
+		try { using var attr = _mft!.Attributes; attr.Set(CodecApi.LowLatencyMode, 1u); } catch { }
 
 		using (var input = MediaFactory.MFCreateMediaType())
 		{

@@ -183,7 +183,10 @@ public sealed class VideoView : Control
         catch (Exception e)
         {
             Log.Error($"Video setup: {e}");
-            // The thread ends here, so this control never shows video after a setup failure.
+            // The thread ends here, so this control never shows video after a setup failure; what
+            // setup made before it failed is freed now.
+            foreach (var d in decoders.Values) d.Dispose();
+            _gpu?.Dispose();
             BeginInvokeSafe(() => MessageBox.Show(FindForm(), "Skylight can't show video on this PC: " + e.Message, "Skylight"));
             return;
         }
