@@ -25,7 +25,7 @@ public sealed class FileSender
     {
         Id = id; _file = file; Name = name; _temporary = temporary; _channel = channel;
         // Size is read once at open and announced in FileBegin. The receiver rejects any transfer
-        // whose total differs from it.
+        // whose total differs from it, so Step reads no further than it.
         _stream = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
         Size = (ulong)_stream.Length;
     }
@@ -56,7 +56,7 @@ public sealed class FileSender
         while (_channel.PendingBytes < 1_048_576 && budget > 0)
         {
             int read;
-            try { read = _stream.Read(buf, 0, buf.Length); }
+            try { read = _stream.Read(buf, 0, (int)Math.Min((ulong)buf.Length, Size - _sent)); }
             catch { Cancel(true); return; }   // vanished mid-transfer → treat as cancelled
             if (read == 0)
             {

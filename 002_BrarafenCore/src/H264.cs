@@ -57,8 +57,8 @@ public static class H264
             var len = (int)BinaryPrimitives.ReadUInt32BigEndian(s[i..]);
             i += 4;
             // A zero or overrunning length stops parsing, and units already read are still
-            // returned.
-            if (len <= 0 || i + len > s.Length) break;
+            // returned. The length is compared with what is left, so a large one cannot overflow.
+            if (len <= 0 || len > s.Length - i) break;
             units.Add(s.Slice(i, len).ToArray());
             i += len;
         }

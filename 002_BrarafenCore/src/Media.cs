@@ -275,7 +275,7 @@ public sealed class MediaListener
             {
                 DualMode = true
             };
-            socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.IpTimeToLive, true);
+            socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
             if (OperatingSystem.IsWindows())
                 // Windows reports ICMP port-unreachable against a UDP socket as ConnectionReset.
                 socket.IOControl(unchecked((int)0x9800000C), new byte[4], null);
@@ -340,8 +340,10 @@ public sealed class MediaListener
         while (true)
         {
             int n;
+            // Windows reports a datagram larger than the buffer as MessageSize; it is dropped like
+            // any other stranger's.
             try { n = socket.ReceiveFrom(buffer, ref from); }
-            catch (SocketException se) when (se.SocketErrorCode == SocketError.ConnectionReset) { continue; }
+            catch (SocketException se) when (se.SocketErrorCode is SocketError.ConnectionReset or SocketError.MessageSize) { continue; }
             catch { break; }
             // Peek reads the cleartext link id without decrypting; malformed datagrams and unknown
             // ids are dropped here, and authentication happens in the link.

@@ -585,7 +585,8 @@ public sealed class ViewerConnection
     {
         var recorder = _test;
         var done = _testDone;
-        if (recorder is null || done is null) return;
+        // A test that has not finished is a newer one than the delayed delivery was for.
+        if (recorder is null || done is null || recorder.Finished is null) return;
         _test = null;
         _testDone = null;
         _ui(() => done(recorder));

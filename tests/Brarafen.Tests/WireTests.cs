@@ -33,5 +33,7 @@ public class WireTests
             Assert.Throws<WireException>(() => SessionInfo.Decode(message.Take(cut).ToArray()));
         Assert.Throws<WireException>(() => new ByteReader(new ByteWriter(8).String("too long").ToArray()).String(3));
         Assert.Throws<WireException>(() => new ByteReader(new byte[] { 0, 0, 0, 1, 0xFF }).String(10));
+        // A NAL unit length just under 2^31 overruns the frame: the split stops there.
+        Assert.Empty(H264.SplitAvcc(new byte[] { 0x7F, 0xFF, 0xFF, 0xFE, 1, 2, 3 }));
     }
 }
