@@ -340,8 +340,8 @@ public sealed class MediaListener
         while (true)
         {
             int n;
-            // Windows reports a datagram larger than the buffer as MessageSize; it is dropped like
-            // any other stranger's.
+            // Windows reports a datagram larger than the buffer as MessageSize; that datagram is
+            // dropped and the loop goes on.
             try { n = socket.ReceiveFrom(buffer, ref from); }
             catch (SocketException se) when (se.SocketErrorCode is SocketError.ConnectionReset or SocketError.MessageSize) { continue; }
             catch { break; }
