@@ -159,8 +159,8 @@ public sealed class AppModel
             // A peer matches by HostID, by the saved address, or by a peer name typed as the
             // address.
             Brarafen.App.PrivateNetwork.Peer? p = PrivateNetwork.Peers.FirstOrDefault(p => (c.HostID.Length > 0 && p.HostID == c.HostID) || p.Address == c.Address || p.Name == c.Address);
-            // The port is always 47800, regardless of the saved address or Settings.Port.
-            if (p is not null) remote.Add(new ConnectTarget.PrivateNetwork(p.Address, 47800, bridge));
+            // The port is always the default one, regardless of the saved address or Settings.Port.
+            if (p is not null) remote.Add(new ConnectTarget.PrivateNetwork(p.Address, Skylight.DefaultPort, bridge));
         }
         // Only a direct address becomes a remote route. A bare ID adds nothing here.
         if (ConnectTarget.Parse(c.Address) is ConnectTarget.Direct direct) remote.Add(direct);
@@ -450,7 +450,7 @@ public sealed class AppModel
         if (PrivateNetwork.IsReady && PrivateNetwork.Bridge is VpnBridgeEndpoint bridge)
         {
             Brarafen.App.PrivateNetwork.Peer? p = PrivateNetwork.Peers.FirstOrDefault(p => (c.HostID.Length > 0 && p.HostID == c.HostID) || p.Address == c.Address || p.Name == c.Address);
-            if (p is not null) return new ConnectTarget.PrivateNetwork(p.Address, 47800, bridge);
+            if (p is not null) return new ConnectTarget.PrivateNetwork(p.Address, Skylight.DefaultPort, bridge);
         }
         ConnectTarget? saved = ConnectTarget.Parse(c.Address);
         // An ID alone can't be dialled, so with no nearby or private route there is no target.

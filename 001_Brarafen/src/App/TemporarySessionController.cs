@@ -119,9 +119,9 @@ internal sealed class TemporarySessionController
         }
 
         computer = new SavedComputer { Name = live!.DisplayName, Address = live.Address, HostID = live.HostID };
-        // A matched peer is always reached at its listed address on port 47800, whatever port was
+        // A matched peer is always reached at its listed address on the default port, whatever port was
         // typed.
-        return new ConnectTarget.PrivateNetwork(live.Address, 47800, bridge);
+        return new ConnectTarget.PrivateNetwork(live.Address, Skylight.DefaultPort, bridge);
     }
 
     public void ShowReceivedFiles()

@@ -74,7 +74,7 @@ public sealed class H264Encoder : IDisposable
             // One instance is reused across candidates: a failed Open is closed and the next
             // transform tried, so Name and _step describe the last attempt.
             foreach (var activate in MF.Enumerate(TransformCategoryGuids.VideoEncoder,
-                         0x44u, // MFT_ENUM_FLAG_HARDWARE | MFT_ENUM_FLAG_SORTANDFILTER
+                         MF.EnumHardware | MF.EnumSortAndFilter,
                          VideoFormatGuids.NV12, VideoFormatGuids.H264))
             {
                 try { if (enc.Open(activate, hardware: true)) return enc; }
@@ -82,7 +82,7 @@ public sealed class H264Encoder : IDisposable
             }
         }
         foreach (var activate in MF.Enumerate(TransformCategoryGuids.VideoEncoder,
-                     0x41u, // MFT_ENUM_FLAG_SYNCMFT | MFT_ENUM_FLAG_SORTANDFILTER
+                     MF.EnumSyncMft | MF.EnumSortAndFilter,
                      VideoFormatGuids.NV12, VideoFormatGuids.H264))
         {
             try { if (enc.Open(activate, hardware: false)) return enc; }
@@ -137,7 +137,7 @@ public sealed class H264Encoder : IDisposable
         // The buffer holds at least one raw NV12 frame: 1920x1080 gives 3,110,400 bytes.
         _outputSize = Math.Max(output.Size, Width * Height * 3 / 2);
         // When set, Pull passes no sample and takes the one the transform returns.
-        _providesSamples = (output.Flags & 0x300) != 0; // provides or can provide samples
+        _providesSamples = (output.Flags & (OutputStreamInfoFlags.ProvidesSamples | OutputStreamInfoFlags.CanProvideSamples)) != 0;
 
         _step = "begin streaming";
         mft.ProcessMessage(TMessageType.NotifyBeginStreaming, 0);

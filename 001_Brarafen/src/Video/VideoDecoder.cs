@@ -91,7 +91,7 @@ public sealed class VideoDecoder : IDisposable
 		// VCN each register one); only synchronous ones that produce NV12 are listed, sorted,
 		// and the first that starts wins.
 		Exception? last = null;
-		foreach (var activate in MF.Enumerate(TransformCategoryGuids.VideoDecoder, 65u, MF.HevcSubtype, VideoFormatGuids.NV12))
+		foreach (var activate in MF.Enumerate(TransformCategoryGuids.VideoDecoder, MF.EnumSyncMft | MF.EnumSortAndFilter, MF.HevcSubtype, VideoFormatGuids.NV12))
 		{
 			string name;
 			try { name = activate.GetString(TransformAttributeKeys.MftFriendlyNameAttribute); } catch { name = "HEVC decoder"; }
