@@ -119,8 +119,8 @@ internal sealed class TemporarySessionController
         }
 
         computer = new SavedComputer { Name = live!.DisplayName, Address = live.Address, HostID = live.HostID };
-        // A matched peer is always reached at its listed address on the default port, whatever port was
-        // typed.
+        // A matched peer is always reached at its listed address on the default port, whatever
+        // port was typed.
         return new ConnectTarget.PrivateNetwork(live.Address, Skylight.DefaultPort, bridge);
     }
 

@@ -15,7 +15,7 @@ namespace Brarafen.UI;
 internal sealed class TemporarySessionForm : Form
 {
     private readonly AppModel _model;
-    private readonly TemporarySessionController _c;
+    private readonly TemporarySessionController _controller;
 
     private readonly Label _status;
     private readonly PictureBox _qr = new() { SizeMode = PictureBoxSizeMode.AutoSize, Visible = false, Margin = new Padding(0, 8, 0, 8) };
@@ -45,7 +45,7 @@ internal sealed class TemporarySessionForm : Form
     public TemporarySessionForm(AppModel model)
     {
         _model = model;
-        _c = new TemporarySessionController(model);
+        _controller = new TemporarySessionController(model);
         // This is decided once per window. The checkbox is only added when it is true.
         _mayRemove = TemporarySessionController.MayOfferRemoval(model);
 
@@ -149,7 +149,7 @@ internal sealed class TemporarySessionForm : Form
         foreach (var label in layout.Controls.OfType<Label>()) label.MaximumSize = new Size(510, 0);
 
         _received.Visible = false;
-        _received.Click += (_, _) => _c.ShowReceivedFiles();
+        _received.Click += (_, _) => _controller.ShowReceivedFiles();
         _end.Click += (_, _) => { _ = EndAsync(removeSkylight: _mayRemove && _remove.Checked); };
         _connect.Click += (_, _) => Go();
         _peers.SelectedIndexChanged += (_, _) => { if (_peers.SelectedIndex >= 0) _typed.Text = ""; };
@@ -161,9 +161,9 @@ internal sealed class TemporarySessionForm : Form
 
         // The form may be disposed while the network still reports changes, so those reports are
         // ignored then.
-        _c.Network.OnChange = () => { if (!IsDisposed) Refresh(); };
+        _controller.Network.OnChange = () => { if (!IsDisposed) Refresh(); };
         FormClosing += OnClosing;
-        _c.Start();
+        _controller.Start();
         Refresh();
     }
 
@@ -176,9 +176,9 @@ internal sealed class TemporarySessionForm : Form
         if (_endTask is not null) return _endTask;
         // RunEndAsync completes this source in its finally block. Awaiters therefore always see
         // completion, never an exception from ending.
-        var blanking = new TaskCompletionSource();
-        _endTask = blanking.Task;
-        _ = RunEndAsync(removeSkylight, blanking);
+        var ended = new TaskCompletionSource();
+        _endTask = ended.Task;
+        _ = RunEndAsync(removeSkylight, ended);
         return _endTask;
     }
 
@@ -190,7 +190,7 @@ internal sealed class TemporarySessionForm : Form
         if (_endTask is not null) return;
         // A completed task here makes any later EndAsync return at once without ending again.
         _endTask = Task.CompletedTask;
-        try { _c.EndBlocking(); } catch { /* never stop the shutdown */ }
+        try { _controller.EndBlocking(); } catch { /* never stop the shutdown */ }
         // Lets OnClosing pass the close through instead of cancelling it.
         _allowClose = true;
     }
@@ -202,7 +202,7 @@ internal sealed class TemporarySessionForm : Form
         {
             Enabled = false;
             _status.Text = "Ending the temporary session…";
-            var results = await _c.EndAsync();
+            var results = await _controller.EndAsync();
             var context = TrayContext.Current;
             Action? finishRemoval = null;
             // _mayRemove is checked again because callers can pass removeSkylight directly.
@@ -260,7 +260,7 @@ internal sealed class TemporarySessionForm : Form
         if (_password.Text.Length == 0) { _error.Text = "Enter the password."; _password.Focus(); return; }
 
         // On failure the password stays in the box so the user can retry without retyping it.
-        var target = _c.Resolve(typed, out var saved, out var problem);
+        var target = _controller.Resolve(typed, out var saved, out var problem);
         if (target is null) { _error.Text = problem ?? "That computer can't be reached."; return; }
         // The password is copied out before the box is cleared, and only that copy is handed to
         // the tray.
@@ -276,7 +276,7 @@ internal sealed class TemporarySessionForm : Form
         _received.Visible = true;
 
         // Hand this temporary session to the tray to connect.
-        TrayContext.Current.OpenTemporarySession(_c, saved, target, password);
+        TrayContext.Current.OpenTemporarySession(_controller, saved, target, password);
         Refresh();
     }
 
@@ -286,7 +286,7 @@ internal sealed class TemporarySessionForm : Form
     /// </summary>
     private new void Refresh()
     {
-        var net = _c.Network;
+        var net = _controller.Network;
         switch (net.State)
         {
             case "Running":
@@ -307,7 +307,7 @@ internal sealed class TemporarySessionForm : Form
                 break;
             case "Failed":
                 _status.ForeColor = Theme.Bad;
-                _status.Text = _c.Network.Error ?? "The temporary connection could not start.";
+                _status.Text = _controller.Network.Error ?? "The temporary connection could not start.";
                 _qr.Visible = _open.Visible = _browserNote.Visible = false;
                 break;
             default:
@@ -377,7 +377,7 @@ internal sealed class TemporarySessionForm : Form
 
     private void OpenAuthURL()
     {
-        var url = _c.Network.AuthURL;
+        var url = _controller.Network.AuthURL;
         if (url is null) return;
         // UseShellExecute must be true for a URL to open in the default browser. .NET defaults it
         // to false.
@@ -437,17 +437,17 @@ internal sealed class TemporaryReportForm : Form
         foreach (var result in results)
         {
             var row = new FlowLayoutPanel { AutoSize = true, WrapContents = false, FlowDirection = FlowDirection.LeftToRight, Margin = new Padding(0, 6, 0, 0) };
-            // Any outcome other than Succeeded or Skipped is reported as Failed.
+            // Any outcome other than Done or Skipped is reported as Failed.
             var (word, color) = result.Outcome switch
             {
                 StepOutcome.Done => ("Done", Theme.Good),
                 StepOutcome.Skipped => ("Skipped", Theme.Secondary),
                 _ => ("Failed", Theme.Bad),
             };
-            var tiny = Theme.Label(word, Theme.Bold, color);
+            var outcome = Theme.Label(word, Theme.Bold, color);
             // A fixed width keeps every step title in one column whatever the outcome word is.
-            tiny.AutoSize = false;
-            tiny.Width = 64;
+            outcome.AutoSize = false;
+            outcome.Width = 64;
             var texts = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.TopDown, WrapContents = false };
             texts.Controls.Add(Theme.Label(result.Title, Theme.Body));
             if (result.Detail.Length > 0)
@@ -456,7 +456,7 @@ internal sealed class TemporaryReportForm : Form
                 detail.MaximumSize = new Size(420, 0);
                 texts.Controls.Add(detail);
             }
-            row.Controls.Add(tiny);
+            row.Controls.Add(outcome);
             row.Controls.Add(texts);
             layout.Controls.Add(row);
         }

@@ -295,15 +295,15 @@ public sealed class H264Encoder : IDisposable
     private Output? Pull()
     {
         IMFTransform mft = _mft!;
-        IMFSample? any = null;
+        IMFSample? allocated = null;
         if (!_providesSamples)
         {
-            any = MediaFactory.MFCreateSample();
+            allocated = MediaFactory.MFCreateSample();
             using var mem = MediaFactory.MFCreateMemoryBuffer(_outputSize);
-            any.AddBuffer(mem);
+            allocated.AddBuffer(mem);
         }
 
-        var buf = new OutputDataBuffer { StreamID = 0, Sample = any };
+        var buf = new OutputDataBuffer { StreamID = 0, Sample = allocated };
         Result hr = mft.ProcessOutput(ProcessOutputFlags.None, 1,
             ref buf, out ProcessOutputStatus _);
 
@@ -334,8 +334,8 @@ public sealed class H264Encoder : IDisposable
         {
             // A sample the transform supplied is disposed here; the one allocated above is
             // disposed separately.
-            if (buf.Sample is not null && buf.Sample != any) buf.Sample.Dispose();
-            any?.Dispose();
+            if (buf.Sample is not null && buf.Sample != allocated) buf.Sample.Dispose();
+            allocated?.Dispose();
             buf.Events?.Dispose();
         }
     }

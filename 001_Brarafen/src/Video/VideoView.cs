@@ -428,9 +428,9 @@ public sealed class VideoView : Control
         int w = f.Width & ~1, h = f.Height & ~1;
         // Where the picture lands: the whole of it, letterboxed into this
         // window's shape, with bars where the aspect ratios don't agree.
-        double f2 = Math.Min((double)bw / w, (double)bh / h);
-        // 1920×1080 in a 1280×1024 buffer: f2 = 2/3, giving 1280×720 at (0, 152).
-        int dw = (int)Math.Round(w * f2), dh = (int)Math.Round(h * f2);
+        double scale = Math.Min((double)bw / w, (double)bh / h);
+        // 1920×1080 in a 1280×1024 buffer: scale = 2/3, giving 1280×720 at (0, 152).
+        int dw = (int)Math.Round(w * scale), dh = (int)Math.Round(h * scale);
         var rect = new Rectangle((bw - dw) / 2, (bh - dh) / 2, dw, dh);
         // Stretched to the whole window instead.
         if (_fillViewport)
