@@ -45,7 +45,7 @@ public class PrivateNetworkTests
         {
             a.ShutdownTemporaryBlocking(TimeSpan.FromSeconds(5));
             b.ShutdownTemporaryBlocking(TimeSpan.FromSeconds(5));
-            Assert.Equal("Removed", a.RemovalState);
+            Assert.Equal("Removed", a.State);
             Assert.False(a.KilledAtShutdown);
             Directory.Delete(folderA, true);
             Directory.Delete(folderB, true);

@@ -52,7 +52,6 @@ public sealed class PrivateNetwork
     public bool IsReady => State == "Running" && Bridge != null;
 
     // What a temporary session's cleanup reads.
-    public string RemovalState => State;
     public bool EverSignedIn { get; private set; }
     public bool SawMachineAuth { get; private set; }
     public bool KilledAtShutdown { get; private set; }

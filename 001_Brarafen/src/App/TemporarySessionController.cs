@@ -28,7 +28,6 @@ internal sealed class TemporarySessionController
 
     public string Name { get; }
     public string Folder { get; }
-    public string NodeFolder => Folder;
     public string ReceivedFolder => Path.Combine(Folder, "Received");
     public PrivateNetwork Network { get; }
     public bool IsEnding { get; private set; }
@@ -171,7 +170,7 @@ internal sealed class TemporarySessionController
         {
             await Network.ShutdownTemporaryAsync(TemporarySessionPlan.HelperWait);
             results.Add(TemporarySessionPlan.TailnetResult(
-                Network.RemovalState, Network.EverSignedIn, Network.SawMachineAuth, Network.KilledAtShutdown));
+                Network.State, Network.EverSignedIn, Network.SawMachineAuth, Network.KilledAtShutdown));
         }
         catch (Exception ex)
         {
