@@ -12,7 +12,7 @@ public sealed class AppModel
     /// The prompt returns an action that withdraws it again if the request goes away first.
     /// </summary>
     public Func<string, string, Action<bool>, Action>? AskApproval;
-    private readonly System.Threading.SynchronizationContext _ui;
+    private readonly SynchronizationContext _ui;
     private IDisposable? _awake;
 
     public Settings Settings { get; }
@@ -24,7 +24,7 @@ public sealed class AppModel
     public event Action? Changed;
     public OperationsMonitor OperationsMonitor { get; } = new();
 
-    public IReadOnlyList<Brarafen.Core.Mdns.Service> Nearby { get; private set; } = Array.Empty<Brarafen.Core.Mdns.Service>();
+    public IReadOnlyList<Mdns.Service> Nearby { get; private set; } = Array.Empty<Mdns.Service>();
     /// Open viewer sessions. Shown while this PC is hosting.
     public IReadOnlyList<HostSession> HostSessions { get; private set; } = Array.Empty<HostSession>();
 
@@ -34,7 +34,7 @@ public sealed class AppModel
     private readonly Mdns _mdns = new();
     private readonly Dictionary<string, (Mdns.Service Service, DateTime When)> _seen = new();
 
-    public AppModel(System.Threading.SynchronizationContext ui)
+    public AppModel(SynchronizationContext ui)
     {
         _ui = ui;
         Settings = Store.LoadSettings();
@@ -47,12 +47,12 @@ public sealed class AppModel
             Store.Save(Settings);
             Changed?.Invoke();
         });
-        Brarafen.Core.AttemptLimiter.Shared.TrustedFile = System.IO.Path.Combine(Store.Folder, "trusted-addresses.json");
+        AttemptLimiter.Shared.TrustedFile = Path.Combine(Store.Folder, "trusted-addresses.json");
         try
         {
             // If the file can't be read, _history stays null and every history call below does
             // nothing.
-            _history = new LocalSessionHistory(System.IO.Path.Combine(Store.Folder, "session-history.json"), 500);
+            _history = new LocalSessionHistory(Path.Combine(Store.Folder, "session-history.json"), 500);
         }
         catch
         {
@@ -84,7 +84,7 @@ public sealed class AppModel
         {
             // The prompt is created on the UI thread, but the withdraw action is returned to the
             // server's thread. The gate marks the moment withdraw has been assigned.
-            System.Threading.ManualResetEventSlim? gate = new();
+            ManualResetEventSlim? gate = new();
             Action withdraw = () => { };
             Ui(() =>
             {
@@ -117,7 +117,7 @@ public sealed class AppModel
             DateTime now = DateTime.UtcNow;
             // This stamps each service with the time it was last listed. KnownRoutes keeps trying
             // it for 15 s after it drops out of the list.
-            foreach (Brarafen.Core.Mdns.Service s in Nearby) _seen[s.Name] = (s, now);
+            foreach (Mdns.Service s in Nearby) _seen[s.Name] = (s, now);
             Changed?.Invoke();
         });
         _mdns.Browse();
@@ -146,7 +146,7 @@ public sealed class AppModel
             // Services seen within the last 15 s still count, which covers a host that briefly
             // drops out of browsing.
             DateTime cutoff = DateTime.UtcNow.AddSeconds(-15);
-            foreach (Brarafen.Core.Mdns.Service s in Nearby.Concat(_seen.Values.Where(v => v.When > cutoff).Select(v => v.Service)))
+            foreach (Mdns.Service s in Nearby.Concat(_seen.Values.Where(v => v.When > cutoff).Select(v => v.Service)))
             {
                 ConnectTarget.Nearby n = new(s.Address, s.Port, c.Name);
                 // A service listed both in Nearby and in the recent list is added once.
@@ -158,7 +158,7 @@ public sealed class AppModel
         {
             // A peer matches by HostID, by the saved address, or by a peer name typed as the
             // address.
-            Brarafen.App.PrivateNetwork.Peer? p = PrivateNetwork.Peers.FirstOrDefault(p => (c.HostID.Length > 0 && p.HostID == c.HostID) || p.Address == c.Address || p.Name == c.Address);
+            PrivateNetwork.Peer? p = PrivateNetwork.Peers.FirstOrDefault(p => (c.HostID.Length > 0 && p.HostID == c.HostID) || p.Address == c.Address || p.Name == c.Address);
             // The port is always the default one, regardless of the saved address or Settings.Port.
             if (p is not null) remote.Add(new ConnectTarget.PrivateNetwork(p.Address, Skylight.DefaultPort, bridge));
         }
@@ -416,7 +416,7 @@ public sealed class AppModel
     }
 
     /// Match by Skylight ID, so a computer is found again if its address changed.
-    public SavedComputer ComputerFor(Brarafen.Core.Mdns.Service s)
+    public SavedComputer ComputerFor(Mdns.Service s)
     {
         // An empty HostID never matches a saved computer.
         var existing = Settings.Computers.FirstOrDefault(x => s.HostID.Length > 0 && x.HostID == s.HostID);
@@ -440,16 +440,16 @@ public sealed class AppModel
 
     /// The address the viewer actually connects to: re-found by Skylight ID so a changed address still reaches
     /// the same machine, otherwise through the private network, and last the saved address.
-    public Brarafen.Core.ConnectTarget? Target(SavedComputer c)
+    public ConnectTarget? Target(SavedComputer c)
     {
         if (c.HostID.Length > 0)
         {
-            Brarafen.Core.Mdns.Service? known = Nearby.FirstOrDefault(n => n.HostID == c.HostID);
+            Mdns.Service? known = Nearby.FirstOrDefault(n => n.HostID == c.HostID);
             if (known is not null) return new ConnectTarget.Nearby(known.Address, known.Port, c.Name);
         }
         if (PrivateNetwork.IsReady && PrivateNetwork.Bridge is VpnBridgeEndpoint bridge)
         {
-            Brarafen.App.PrivateNetwork.Peer? p = PrivateNetwork.Peers.FirstOrDefault(p => (c.HostID.Length > 0 && p.HostID == c.HostID) || p.Address == c.Address || p.Name == c.Address);
+            PrivateNetwork.Peer? p = PrivateNetwork.Peers.FirstOrDefault(p => (c.HostID.Length > 0 && p.HostID == c.HostID) || p.Address == c.Address || p.Name == c.Address);
             if (p is not null) return new ConnectTarget.PrivateNetwork(p.Address, Skylight.DefaultPort, bridge);
         }
         ConnectTarget? saved = ConnectTarget.Parse(c.Address);
@@ -461,16 +461,16 @@ public sealed class AppModel
     {
         if (!PrivateNetwork.Enabled) return "It isn't on this network. To connect over the internet, turn on Private Connection on both computers.";
         if (!PrivateNetwork.IsReady) return "Private Connection isn't ready yet. Sign in to Tailscale under This PC, then try again.";
-        Brarafen.App.PrivateNetwork.Peer? peer = PrivateNetwork.Peers.FirstOrDefault(p => c.HostID.Length > 0 && p.HostID == c.HostID);
+        PrivateNetwork.Peer? peer = PrivateNetwork.Peers.FirstOrDefault(p => c.HostID.Length > 0 && p.HostID == c.HostID);
         if (peer is not null && !peer.Online) return "It's on your private network but offline. Make sure it's awake, signed in, and running Skylight.";
         return "It isn't on this network or your private network. Open Skylight on that computer, turn on Private Connection, and sign in to the same Tailscale account.";
     }
 
     /// True when the host shows a key other than the one pinned here. No pin is not a change.
-    public bool IdentityChanged(SavedComputer c, Brarafen.Core.HostHello hello) => c.PinnedKey is not null && c.PinnedKey != Convert.ToHexString(hello.IdentityKey);
+    public bool IdentityChanged(SavedComputer c, HostHello hello) => c.PinnedKey is not null && c.PinnedKey != Convert.ToHexString(hello.IdentityKey);
 
     /// Pins the key the host showed and records when and as whom it was reached.
-    public void DidConnect(Guid id, Brarafen.Core.HostHello hello)
+    public void DidConnect(Guid id, HostHello hello)
     {
         SavedComputer? c = Settings.Computers.FirstOrDefault(c => c.Id == id);
         if (c is null) return;

@@ -33,7 +33,7 @@ internal sealed class TemporarySessionController
     public bool IsEnding { get; private set; }
     public bool IsEnded { get; private set; }
     /// <summary>Closes the remote desktop running through this private network.</summary>
-    public System.Action? CloseSession;
+    public Action? CloseSession;
 
     public TemporarySessionController(AppModel model)
     {

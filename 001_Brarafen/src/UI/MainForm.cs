@@ -210,7 +210,7 @@ sealed class MainForm : Form
 			_model.Activity.FirstOrDefault(),
 			s.PrivateNetworkEnabled, s.RequireVerificationCode,
 			string.Join(",", _model.Trusted.Snapshot().Select(d => d.Key + d.LastUsed)),
-			_page == 4 && s.HostEnabled && Brarafen.App.Firewall.IsBlocked());
+			_page == 4 && s.HostEnabled && Firewall.IsBlocked());
 	}
 
 	void Refresh()
@@ -693,7 +693,7 @@ sealed class MainForm : Form
 		card.Controls.Add(enabled);
 		var state = _model.Server.State;
 		// The firewall is checked only while hosting is on and the host server is running.
-		var blocked = s.HostEnabled && state == HostServer.LinkState.Running && Brarafen.App.Firewall.IsBlocked();
+		var blocked = s.HostEnabled && state == HostServer.LinkState.Running && Firewall.IsBlocked();
 		var (dotTitle, dotColor) = !s.HostEnabled ? ("Off", Theme.Secondary)
 			: blocked ? ("● Blocked by Windows Firewall", Theme.Bad)
 			: state switch { HostServer.LinkState.Failed => ("● " + _model.Server.StateError, Theme.Bad),
@@ -720,7 +720,7 @@ sealed class MainForm : Form
 				// The button is disabled for the duration of the await. The Rebuild that follows
 				// replaces it with a fresh button that reflects the new firewall state.
 				allow.Enabled = false;
-				if (!await Brarafen.App.Firewall.Allow(s.Port)) MessageBox.Show(this, "Skylight is still blocked. Approve the administrator prompt, or allow Skylight in Windows Security › Firewall & network protection › Allow an app through firewall.", "Skylight");
+				if (!await Firewall.Allow(s.Port)) MessageBox.Show(this, "Skylight is still blocked. Approve the administrator prompt, or allow Skylight in Windows Security › Firewall & network protection › Allow an app through firewall.", "Skylight");
 				Rebuild();
 			};
 			card.Controls.Add(allow);
@@ -745,7 +745,7 @@ sealed class MainForm : Form
 			_model.SetPassword(password.Text.Trim());
 		};
 		var generate = Theme.SecondaryButton("New Password");
-		generate.Click += (_, _) => _model.SetPassword(Brarafen.App.Store.GeneratePassword());
+		generate.Click += (_, _) => _model.SetPassword(Store.GeneratePassword());
 		passwordRow.Controls.AddRange([password, reveal, copy, save, generate]);
 		card.Controls.Add(passwordRow);
 		column.Controls.Add(NewCard(card));
@@ -1004,7 +1004,7 @@ sealed class MainForm : Form
 
 		var about = Column();
 		about.Controls.Add(Theme.Label("About", Theme.Title));
-		about.Controls.Add(Theme.Label("Skylight " + Brarafen.App.Updater.CurrentVersion + " for Windows", Theme.Body));
+		about.Controls.Add(Theme.Label("Skylight " + Updater.CurrentVersion + " for Windows", Theme.Body));
 		about.Controls.Add(Theme.Label("Updates install automatically when nobody is connected.", Theme.Small, Theme.Secondary));
 		var checkUpdates = Theme.SecondaryButton("Check for Updates…");
 		checkUpdates.Click += async (_, _) =>

@@ -51,7 +51,7 @@ public sealed class H264Encoder : IDisposable
     private int _pending;
     private readonly object _lock = new();
 
-    private readonly Brarafen.Core.VideoSubmissionClock _submissionClock = new();
+    private readonly VideoSubmissionClock _submissionClock = new();
 
     // Config
     private readonly int _fps;
