@@ -48,10 +48,10 @@ public sealed class ScreenPipeline : IVideoPipeline
 		_bitrate = bitrate;
 
 		_capture = DesktopCapture.Acquire(monitor, Signal, CaptureStopped);
-		Gpu gpu = _gpu = _capture.Gpu;
+		_gpu = _capture.Gpu;
 		try
 		{
-			_encoder = Prepare(monitor, gpu, out _converter, out _nv12, out _staging);
+			_encoder = Prepare(monitor, _gpu, out _converter, out _nv12, out _staging);
 		}
 		catch
 		{

@@ -106,7 +106,7 @@ public sealed class VideoDecoder : IDisposable
 			{
 				last = ex;
 				Log.Error($"HEVC decoder {name}: {ex.Message}");
-				(_mft as IDisposable)?.Dispose();
+				_mft?.Dispose();
 				_mft = null;
 				_outputSet = false;
 			}
@@ -345,7 +345,7 @@ public sealed class VideoDecoder : IDisposable
 	public void Dispose()
 	{
 		try { _mft?.ProcessMessage(TMessageType.NotifyEndStreaming, nuint.Zero); } catch { }
-		(_mft as IDisposable)?.Dispose();
+		_mft?.Dispose();
 		_mft = null;
 	}
 }
