@@ -17,7 +17,7 @@ public abstract record ConnectTarget
     /// <returns>where to connect, or nothing if the text is not a valid form</returns>
     public static ConnectTarget Parse(string text)
     {
-        // 先把数字串判成 ID，避免它被判成主机名。
+        // Digits are taken as an ID first, so they are never read as a host name.
         var trimmed = text.Trim();
         var digits = new string([.. trimmed.Where(c => !char.IsWhiteSpace(c) && c != '-')]);
         if (digits.Length == 9 && digits.All(char.IsAsciiDigit))

@@ -4,7 +4,7 @@ using System.Text;
 
 namespace Brarafen.Core;
 
-/// <summary>Media envelope constants (spec §1).</summary>
+/// <summary>Media envelope constants.</summary>
 public static class MediaWire
 {
     /// <summary>Kind(1)+LinkID(4)+Sequence(8).</summary>
@@ -18,14 +18,14 @@ public static class MediaWire
 
     public const int MaxAudio = 1100;
 
-    /// <summary>Kind and LinkID without payload processing (spec §5.8).</summary>
+    /// <summary>Kind and LinkID without payload processing.</summary>
     public static (byte Kind, uint LinkID)? Peek(ReadOnlySpan<byte> d) =>
         d.Length < 29
             ? null
             : (d[0], BinaryPrimitives.ReadUInt32BigEndian(d.Slice(1, 4)));
 }
 
-/// <summary>Media encryption/replay with a dedicated master (spec §5.8).</summary>
+/// <summary>Media encryption/replay with a dedicated master.</summary>
 public sealed class MediaCipher
 {
     private readonly Aead _send, _receive;
@@ -87,7 +87,7 @@ public sealed class MediaCipher
     }
 }
 
-/// <summary>1024-bit anti-replay window; position 0 is invalid (spec §5.8).</summary>
+/// <summary>1024-bit anti-replay window; position 0 is invalid.</summary>
 public sealed class ReplayWindow
 {
     private readonly ulong[] _bits = new ulong[16];
@@ -114,11 +114,11 @@ public sealed class ReplayWindow
 }
 
 /// <summary>
-/// The whole-frame encoding seam (spec §5.3-§5.4). XOR-parity per frame.
+/// The whole-frame encoding seam. XOR-parity per frame.
 /// </summary>
 public static class FrameFragmenter
 {
-    /// <summary>ceil(n · ratio) bounded to n, zero for zero or negative ratios (M15).</summary>
+    /// <summary>ceil(n · ratio) bounded to n, zero for zero or negative ratios.</summary>
     public static int ParityCount(int n, double ratio) => n <= 0 || ratio <= 0 ? 0 : Math.Min(n, Math.Max(1, (int)Math.Ceiling(n * ratio)));
 
     /// <summary>Whole encoded frame bytes → every fragment, recovery flag stamped.</summary>
@@ -128,7 +128,7 @@ public static class FrameFragmenter
         // An empty payload still yields one header-only data fragment.
         var n = Math.Max(1, (payload.Length + Data - 1) / Data);
         // n=10, ratio 0.25 gives ceil(2.5)=3 parity fragments.
-        var p = Math.Clamp(ParityCount(n, parityRatio), 0, n);   // M15: B=1/n <=> 0 < ratio <= 1/n.
+        var p = Math.Clamp(ParityCount(n, parityRatio), 0, n);   // one parity fragment for any 0 < ratio <= 1/n
         var result = new List<Fragment>(n + p);
         var sums = new byte[p][]; var sizes = new int[p];
         for (var i = 0; i < p; i++) { sums[i] = new byte[Data]; }

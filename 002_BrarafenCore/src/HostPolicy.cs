@@ -1,6 +1,6 @@
 namespace Brarafen.Core;
 
-/// <summary>Какие фичи разрешено использовать.</summary>
+/// <summary>Which features a viewer may use.</summary>
 public sealed record HostPolicy(
     bool Audio = true,
     bool Clipboard = true,

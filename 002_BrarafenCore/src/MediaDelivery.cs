@@ -1,8 +1,8 @@
 namespace Brarafen.Core;
 
 /// <summary>
-/// One confident delivered-rate observation (spec §4): interval-bulk bytes over the whole interval,
-/// trusted only for long, well-filled intervals — never an intersplit rate (M6).
+/// One confident delivered-rate observation: interval-bulk bytes over the whole interval,
+/// trusted only for long, well-filled intervals — never an intersplit rate.
 /// </summary>
 internal sealed class MediaDeliveryMeter
 {
@@ -30,7 +30,7 @@ internal sealed class MediaDeliveryMeter
     }
 }
 
-/// <summary>Latest valid sent report (spec §4), expired after 1 s.</summary>
+/// <summary>Latest valid sent report, expired after 1 s.</summary>
 internal sealed class MediaDeliveryEstimate
 {
     private (ulong At, int Rate)? _sample;
@@ -50,7 +50,7 @@ internal sealed class MediaDeliveryEstimate
     public int? Rate(ulong now) => _sample is { } s && now >= s.At && now - s.At <= 1_000_000 ? s.Rate : null;
 }
 
-/// <summary>One media offer (spec §6).</summary>
+/// <summary>One media offer.</summary>
 public sealed record MediaOffer(uint LinkID, byte[] Key, ushort Port)
 {
     public byte[] Encode() =>

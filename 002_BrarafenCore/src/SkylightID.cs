@@ -1,10 +1,10 @@
 namespace Brarafen.Core;
 
 /// <summary>
-/// 天穹码：九位数字共享码。
+/// The Skylight ID: a nine-digit code to share.
 /// </summary>
 /// <remarks>
-/// 首位固定非零，余下八位随机。
+/// The first digit is never zero; the other eight are random.
 /// </remarks>
 public static class SkylightID
 {

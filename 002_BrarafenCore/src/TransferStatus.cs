@@ -1,6 +1,6 @@
 namespace Brarafen.Core;
 
-/// <summary>附件流水线的一帧：当前推进了多少、现在处于流程的哪一段。</summary>
+/// <summary>One moment of a file transfer: how far it has got, and which stage it is in.</summary>
 /// <param name="Id">the transfer's own number.</param>
 /// <param name="Name">what the file is called.</param>
 /// <param name="Incoming">true for a file the peer sent us, false for one we send.</param>
@@ -17,7 +17,7 @@ public sealed record TransferStatus(
     string Message = "",
     string SavedPath = null) { }
 
-/// <summary>查看端的画面统计。</summary>
+/// <summary>The viewer's picture statistics.</summary>
 /// <param name="Fps">frames per second.</param>
 /// <param name="MegabitsPerSecond">throughput in megabits per second.</param>
 /// <param name="RoundTripMs">control round trip in milliseconds.</param>
