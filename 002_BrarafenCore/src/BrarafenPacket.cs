@@ -47,7 +47,7 @@ public sealed record StreamSettings(uint DisplayID, StreamQuality Quality, bool 
         var rawQuality = r.U8();
         // Quality bytes above 2 decode as 1 instead of failing, so an unknown level still yields
         // settings.
-        var quality = (StreamQuality)(byte)(rawQuality > 2 ? 1 : rawQuality);
+        var quality = (StreamQuality)(rawQuality > 2 ? 1 : rawQuality);
         var s = new StreamSettings(id, quality, r.Bool());
         // Each optional field is read only when enough bytes remain, so shorter payloads keep the
         // defaults. The order must match Encode.
@@ -115,9 +115,9 @@ public sealed class VideoPacket {
                 p.Canvas.Add(c);
             }
         }
-        var count2 = r.U8();
-        for (var i = 0; i < (count2 & 0x7F); i++) p.ParameterSets.Add(r.Bytes(67108864));
-        p.Codec = (count2 & 0x80) != 0 ? VideoCodec.Hevc : VideoCodec.H264;
+        var countAndCodec = r.U8();
+        for (var i = 0; i < (countAndCodec & 0x7F); i++) p.ParameterSets.Add(r.Bytes(67108864));
+        p.Codec = (countAndCodec & 0x80) != 0 ? VideoCodec.Hevc : VideoCodec.H264;
         // Frame data has no length prefix and takes everything left, so it must stay the last
         // field in Encode.
         p.Data = r.Rest();

@@ -31,7 +31,7 @@ public abstract record ConnectTarget
         }
 
         var host = trimmed;
-        var port = 47800;
+        int port = Skylight.DefaultPort;
         var inBrackets = false;
         if (host.StartsWith('['))
         {
@@ -83,7 +83,7 @@ public abstract record ConnectTarget
     {
         /// <summary>``host`` or ``host:port``, as a user would read it back.</summary>
         public override string ToString() =>
-            Port == 47800 ? Host :
+            Port == Skylight.DefaultPort ? Host :
             $"{(Host.Contains(':') ? $"[{Host}]" : Host)}:{Port}";
     }
 

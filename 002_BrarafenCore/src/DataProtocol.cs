@@ -57,7 +57,7 @@ public sealed class MediaCipher
     {
         // Incremented first so the first packet carries 1; the replay window rejects 0.
         _sendSequence++;
-        var header = new byte[13]; header[0] = (byte)kind;
+        var header = new byte[MediaWire.HeaderSize]; header[0] = (byte)kind;
         BinaryPrimitives.WriteUInt32BigEndian(header.AsSpan(1), LinkID);
         BinaryPrimitives.WriteUInt64BigEndian(header.AsSpan(5), _sendSequence);
         // The header is associated data, so kind, LinkID and sequence are authenticated with the
@@ -79,7 +79,7 @@ public sealed class MediaCipher
         // packets cannot move the window.
         if (!_window.IsNew(sequence)) { return null; }
 
-        var payload = _receive.Open(Nonce(sequence), d[13..], d[..13]);
+        var payload = _receive.Open(Nonce(sequence), d[MediaWire.HeaderSize..], d[..MediaWire.HeaderSize]);
         if (payload is null) { return null; }
 
         _window.Mark(sequence);

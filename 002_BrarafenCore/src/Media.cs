@@ -496,7 +496,7 @@ public sealed class HostMediaLink
         var fragments = FrameFragmenter.Fragments(number, keyframe, payload, ParityRatio);
         // Each fragment counts its body, fixed overheads of 13 and 16 bytes and IP/UDP, so the
         // wire budget learns how much a frame grows on the wire.
-        int wireBytes = fragments.Sum(fragment => fragment.Body.Length + 13 +
+        int wireBytes = fragments.Sum(fragment => fragment.Body.Length + MediaWire.HeaderSize +
                                                  16 + MediaPacer.IpUdpOverhead);
         _videoWireBudget.Record(payload.Length, wireBytes, Timestamp.Now());
         _history[number] = fragments.Where(f => f.Kind == MediaKind.Video).Select(f => f.Body).ToList();

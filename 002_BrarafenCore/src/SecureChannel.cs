@@ -77,9 +77,9 @@ public sealed class SecureChannel
             record[0] = (byte)type;
             record[1] = (byte)(offset + take < all.Length ? 1 : 0); // more to come
             Buffer.BlockCopy(all, offset, record, 2, take);
-            var sealed2 = _sealer.Seal(record);
-            BytesSent += (ulong)sealed2.Length;
-            _transport.Send(sealed2);
+            var sealedRecord = _sealer.Seal(record);
+            BytesSent += (ulong)sealedRecord.Length;
+            _transport.Send(sealedRecord);
             offset += take;
         } while (offset < all.Length);
     }

@@ -850,12 +850,12 @@ public sealed class ViewerConnection
 
             case MsgType.FileEnd:
                 // The name falls back from the receiver's record, to the status, to "The file".
-                var name2 = Receiver.Files.TryGetValue(id, out var inProgress) ? inProgress.Name
+                var fileName = Receiver.Files.TryGetValue(id, out var inProgress) ? inProgress.Name
                     : _transfers.TryGetValue(id, out var known) ? known.Name : "The file";
                 if (Receiver.End(id) is { } done)
                     Update(id, s => s with { Progress = 1, SavedPath = done.Path, Phase = TransferPhase.Done, Message = "Saved " + done.Name + " to Downloads." });
                 else if (_transfers.ContainsKey(id))
-                    Update(id, s => s with { Phase = TransferPhase.Failed, Message = name2 + " arrived incomplete." });
+                    Update(id, s => s with { Phase = TransferPhase.Failed, Message = fileName + " arrived incomplete." });
                 break;
 
             case MsgType.FileCancel:
